@@ -6,6 +6,7 @@ using System.Windows.Input;
 using Microsoft.VisualStudio.Text.Editor;
 
 using CKTen_CSharpHelper;
+using VSHub;
 
 namespace ObtaNix
 {
@@ -29,7 +30,7 @@ namespace ObtaNix
         }       // ViEmuKeyProcessor
 
         /// <summary>
-        /// Only acts when Module1.sk is set, and then only looks up the interceptor; the input is
+        /// Only acts while the emulation is enabled, and then only looks up the interceptor; the input is
         /// not marked handled.
         /// </summary>
         public override void TextInput(TextCompositionEventArgs args)
@@ -38,7 +39,7 @@ namespace ObtaNix
             {
                 // Any failure is routed to ExceptionHandling so key input is never broken by a
                 // throw.
-                if ( Module1.sk )
+                if ( Hub.Get().IsViEmuEnabled() )
                 {
                     this.TryRegister();
                     return;

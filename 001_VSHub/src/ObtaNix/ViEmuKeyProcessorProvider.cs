@@ -2,7 +2,7 @@ using System.ComponentModel.Composition;
 using Microsoft.VisualStudio.Text.Editor;
 using Microsoft.VisualStudio.Utilities;
 
-using CKTen_CSharpHelper;
+using VSHub;
 
 namespace ObtaNix
 {

@@ -14,6 +14,7 @@ using Microsoft.VisualStudio.Text.Editor;
 using Microsoft.VisualStudio.Text.Formatting;
 
 using NGBridge;
+using garvetia;
 
 namespace VSHub
 {

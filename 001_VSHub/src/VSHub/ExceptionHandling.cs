@@ -6,7 +6,7 @@ using Microsoft.VisualStudio.Text.Editor;
 using Microsoft.VisualStudio.Text;
 
 using Microsoft.VisualStudio.Shell;
-using ViEmuDialogs;
+
 
 namespace VSHub
 {

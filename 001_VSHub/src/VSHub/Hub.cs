@@ -157,7 +157,7 @@ namespace VSHub
 			// 2. check wrong renewal license
 			if (m_iPendingWelcomeDialog)
 			{
-				Window wnd = null;
+				System.Windows.Window wnd = null;
 				if (CommonFuncs.SupportExpired) 
 				{
 					wnd = new VTUIHelper.SupportExpired();
@@ -194,7 +194,7 @@ namespace VSHub
 					CommonFuncs.FirstRun = false;
 					CommonFuncs.SupportExpired = false;
 					CommonFuncs.WrongLicense = false;
-					Window mainwnd = System.Windows.Application.Current.MainWindow;
+					System.Windows.Window mainwnd = System.Windows.Application.Current.MainWindow;
 					wnd.Owner = mainwnd;
 					wnd.ShowDialog();
 				}

@@ -16,7 +16,7 @@ namespace VSHub
 
 	using EnvDTE;
 	using garvetia;
-	using ViEmuDialogs;
+
 
 //	-----------------------------------------
 

@@ -17,7 +17,7 @@ using Microsoft.VisualStudio.Text.Tagging;
 
 using EnvDTE;
 using garvetia;
-using ViEmuDialogs; 
+
 
 namespace VSHub
 {

@@ -178,6 +178,38 @@ namespace VSHub
         }
 
 
+        public unsafe void Set_IncSearchRange( VI_TRange range )
+        {
+            Clear_IncSearchRange();
+            SnapshotSpan span = Conversions.SpanFromRange( m_qBuffer.CurrentSnapshot, &range );
+            m_IncSearchRange = span;
+            Update( span );
+        }
+
+        public unsafe void Add_VisualRange( VI_TRange range )
+        {
+            SnapshotSpan span = Conversions.SpanFromRange( m_qBuffer.CurrentSnapshot, &range );
+            m_lstVisualRanges.Add( span );
+            Update( span );
+        }
+
+        public unsafe void Add_HLSearchRange( VI_TRange range )
+        {
+            SnapshotSpan span = Conversions.SpanFromRange( m_qBuffer.CurrentSnapshot, &range );
+            m_lstHLSearchRanges.Add( span );
+            Update( span );
+        }
+
+        // Removes the search highlights that overlap the range
+        public unsafe void Remove_HLSearchRanges( VI_TRange range )
+        {
+            SnapshotSpan span = Conversions.SpanFromRange( m_qBuffer.CurrentSnapshot, &range );
+            TranslateSpans( span.Snapshot, SpanTrackingMode.EdgeExclusive );
+            int nRemoved = m_lstHLSearchRanges.RemoveAll( hl => hl.OverlapsWith( span ) || span.Contains( hl ) );
+            if( nRemoved > 0 )
+                Update( span );
+        }
+
         #region IClassifier Members
 
         ///<summary>Used to report that the results of GetClassificationSpans have changed.</summary>

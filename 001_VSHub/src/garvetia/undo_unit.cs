@@ -7,6 +7,7 @@ using Microsoft.VisualStudio;
 using Microsoft.VisualStudio.Text;
 using Microsoft.VisualStudio.Text.Editor;
 using Microsoft.VisualStudio.Utilities;
+using VSHub;
 
 namespace garvetia
 {
@@ -69,7 +70,7 @@ namespace garvetia
 
         public virtual void GetUnitType(out Guid pClsid, out int plID)
         {
-            pClsid = Module1.vs;
+            pClsid = NGUndo_Guids.CLSID_NGUndoParentUnit_Ten;
             plID = 0;
         }       // STDMETHOD(GetUnitType)
 
@@ -229,7 +230,7 @@ namespace garvetia
 
         public virtual void GetUnitType(out Guid pClsid, out int plID)
         {
-            pClsid = Module1.vq;
+            pClsid = NGUndo_Guids.CLSID_NGUndoMarkerUnit_Ten;
             plID = 0;
         }       // STDMETHOD(GetUnitType)
 

@@ -1,0 +1,4 @@
+namespace VSActions
+{
+    public static class PackageCommands { }
+}

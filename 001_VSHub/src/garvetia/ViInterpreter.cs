@@ -1,0 +1,13 @@
+using System;
+using VSHub;
+
+namespace garvetia
+{
+    public sealed class ViInterpreter
+    {
+        private static ViInterpreter s_qInterp = new ViInterpreter();
+        public static ViInterpreter Get() { return s_qInterp; }
+        public unsafe void ProcessKey(cl* pCore, BufAccess qBA, char chKey) { }
+        public unsafe string ExecuteExLine(cl* pCore, BufAccess qBA, string strLine) { return null; }
+    }
+}
