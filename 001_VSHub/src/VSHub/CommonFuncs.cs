@@ -86,6 +86,18 @@ namespace VSHub
             ViInterpreter.Get().ProcessKey(pCore, qBA, chKey);
         }
 
+        // Starts characterwise visual mode on the view at its cursor
+        public static unsafe void EnterVisualMode(cl* pCore, BufAccess qBA)
+        {
+            ViInterpreter.Get().EnterVisualMode(pCore, qBA);
+        }
+
+        // The mode as the status bar shows it ("-- INSERT --"), empty in normal mode
+        public static unsafe string GetModeString(cl* pCore)
+        {
+            return ViInterpreter.Get().GetModeString(pCore);
+        }
+
         // Runs one ex command line; returns the error message, or null
         public static unsafe string ExecuteExLine(cl* pCore, BufAccess qBA, string strLine)
         {
