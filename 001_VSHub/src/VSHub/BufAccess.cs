@@ -63,6 +63,18 @@ namespace VSHub
         return ( uEffFirstVisualCol != uEffLastVisualCol ? true : false );
       }
 
+      // The block with corners posA and posB, up to and including posB's column
+      public TRngIter( BufAccess qBA, VI_TPos posA, VI_TPos posB, garvetia.TextRangeType rngt )
+      {
+        m_qBA = qBA;
+        m_rngt = rngt;
+        m_posBeg = ( posA.line <= posB.line ) ? posA : posB;
+        m_posEnd = ( posA.line <= posB.line ) ? posB : posA;
+        uint uColA = qBA.CalcVisualCol( posA ), uColB = qBA.CalcVisualCol( posB );
+        m_uFirstVisualCol = Math.Min( uColA, uColB );
+        m_uLastVisualCol = Math.Max( uColA, uColB ) + 1;
+      }
+
       private BufAccess m_qBA;
       private VI_TPos m_posBeg;
       private VI_TPos m_posEnd;
@@ -2512,10 +2524,8 @@ namespace VSHub
               break;
 
             default:
-              // Half the distance between the first and last fully visible lines. This is not
-              // offset from the first line, so if that line is not index 0 the result is above the
-              // true middle.
-              qLine = m_qView.TextViewLines[ (int)( uFirstVisible - uListStart ) / 2 ];
+              // Half way between the first and last fully visible lines.
+              qLine = m_qView.TextViewLines[ (int)( uListStart + ( uFirstVisible - uListStart ) / 2 ) ];
               break;
             }
 

@@ -56,6 +56,17 @@ namespace VSHub
 
     public Interceptor GetInterceptor() { return m_qInterceptor; }
 
+    // The physical columns of line uLine inside the block with corners posA and posB
+    public unsafe bool GetBlockLine( VI_TPos posA, VI_TPos posB, uint uLine, out uint uPhysBeg, out uint uNumChars )
+    {
+      TRngIter qIter = new TRngIter( this, posA, posB, TextRangeType.VI_TRANGE_BLOCK );
+      uint uBeg, uNum;
+      bool bInside = qIter.GetLineHam( uLine, &uBeg, &uNum );
+      uPhysBeg = uBeg;
+      uNumChars = uNum;
+      return bInside;
+    }
+
     // The line terminator used by line uLine, or by the line above it when uLine has none
     private unsafe char* GetLineTerminator( uint uLine )
     {

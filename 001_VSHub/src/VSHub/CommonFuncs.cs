@@ -106,6 +106,7 @@ namespace VSHub
 
         public static void Bridge_SetupLowLevelThings()
         {
+            ViInterpreter.Reset();
             ClipboardModeAlwaysVisual = true;
         }
 

@@ -611,6 +611,14 @@ namespace VSHub
         /// <returns> OLE error (0 = Success) </returns>
         public int QueryInterface(object queriedObject, Type objType, ref object objRet)
         {
+            // A managed object answers by its own type
+            if (!Marshal.IsComObject(queriedObject))
+            {
+                if (!objType.IsInstanceOfType(queriedObject))
+                    return VSConstants.E_NOINTERFACE;
+                objRet = queriedObject;
+                return VSConstants.S_OK;
+            }
             IntPtr pUnknown = Marshal.GetIUnknownForObject(queriedObject);
             IntPtr ip = new IntPtr();
             int retVal;
@@ -650,6 +658,17 @@ namespace VSHub
                 case Preference.WrapScanForNonTextBuffers: *(bool*)((byte*)m_pViCore + 4630) = b; break;
                 case Preference.Use_Quick_YIW: *(bool*)((byte*)m_pViCore + 4636) = b; break;
                 case Preference.Use_C_PP_Auto_indent: *(bool*)((byte*)m_pViCore + 4633) = b; break;
+                case Preference.IgnoreCapsLock: m_pViCore->ignorecapslock = b; break;
+                case Preference.BeepOnErrors: m_pViCore->errorbells = b; break;
+                case Preference.IgnoreCase: m_pViCore->ignorecase = b; break;
+                case Preference.SmartCase: m_pViCore->smartcase = b; break;
+                case Preference.HLSearch: m_pViCore->hlsearch = (byte)(b ? 1 : 0); break;
+                case Preference.IncSearch: m_pViCore->incsearch = b; break;
+                case Preference.UseVSSelection:
+                    foreach (Interceptor i in m_lInterceptors)
+                        if (i.GetBufAccess() != null)
+                            i.GetBufAccess().OnUseVSSelChanged();
+                    break;
 				default: break;
             }
 		}

@@ -51,7 +51,12 @@ namespace VSHub
 			m_bExecutingOwnDTECommand = true;
 			try
 			{
-				qDTE.ExecuteCommand(strCommand, "");
+				// The command's arguments follow its name after a space
+				int iSpace = strCommand.IndexOf(' ');
+				if (iSpace < 0)
+					qDTE.ExecuteCommand(strCommand, "");
+				else
+					qDTE.ExecuteCommand(strCommand.Substring(0, iSpace), strCommand.Substring(iSpace + 1));
 				return VSConstants.S_OK;
 			}
 			catch (Exception)

@@ -13,7 +13,7 @@ namespace VSHub
 	public sealed class Interceptor : IOleCommandTarget, IDisposable
 	{
 		// Keys that the editor has no character for
-		public const char KEY_ESC = (char)27;
+		public const char KEY_ESC = '\uF700';
 		public const char KEY_LEFT = '\uF701';
 		public const char KEY_RIGHT = '\uF702';
 		public const char KEY_UP = '\uF703';
