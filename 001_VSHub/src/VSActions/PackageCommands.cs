@@ -1,6 +1,6 @@
 using System;
 using System.Collections.Generic;
-using System.Diagnostics;
+using Process = System.Diagnostics.Process;
 using System.IO;
 using EnvDTE;
 using VSHub;

@@ -1,4 +1,5 @@
 using System;
+using System.Runtime.CompilerServices;
 using System.Windows.Controls;
 using System.Windows.Media;
 using System.Windows.Shapes;
@@ -59,6 +60,13 @@ namespace VSHub
         {
             if (m_qLayer == null)
                 return;
+            Draw();
+        }
+
+        // Apart from Redraw, so that its WPF types are only loaded where there is a layer to draw on
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        private void Draw()
+        {
             m_qLayer.RemoveAllAdornments();
             if (!m_bEnabled || m_qView.IsClosed)
                 return;
