@@ -240,7 +240,7 @@ namespace VsHost
 						m_ptAnchor = (ptCaret == qLine.End) ? qLine.EndIncludingLineBreak : ptCaret + 1;
 					Type("", false);
 					break;
-				case Cmd2K.LEFT: MoveCaret((ptCaret == qLine.Start) ? PointAt(nLine - 1, int.MaxValue) : ptCaret - 1); break;
+				case Cmd2K.LEFT: MoveCaret((ptCaret == qLine.Start) ? (IsLine(nLine - 1) ? PointAt(nLine - 1, int.MaxValue) : ptCaret) : ptCaret - 1); break;
 				case Cmd2K.RIGHT: MoveCaret((ptCaret == qLine.End) ? (IsLine(nLine + 1) ? PointAt(nLine + 1, 0) : ptCaret) : ptCaret + 1); break;
 				case Cmd2K.UP: MoveCaret(PointAt(nLine - 1, nCol)); break;
 				case Cmd2K.DOWN: MoveCaret(PointAt(nLine + 1, nCol)); break;
