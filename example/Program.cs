@@ -35,6 +35,7 @@ namespace Example
 			Console.Write(v.TextSnapshot.GetText());
 			Console.WriteLine("--- caret (1-based): line " + (nLine + 1) + ", column " + (nCol + 1));
 			Console.WriteLine("--- mode: " + Hub.Get().GetViMode() + " \"" + CommonFuncs.GetModeString(Hub.Get().GetViCore()) + "\"");
+			Console.WriteLine("--- status bar: " + qHost.StatusText);
 			Console.WriteLine("--- enabled: " + Hub.Get().IsViEmuEnabled());
 			Console.WriteLine("--- DTE commands: " + string.Join(" | ", qHost.Commands));
 			Console.WriteLine("--- output pane:");

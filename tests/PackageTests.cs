@@ -1,8 +1,6 @@
 using System;
-using System.Collections.Generic;
 using System.IO;
 using Microsoft.VisualStudio.TextManager.Interop;
-using Microsoft.Win32;
 using VSActions;
 using VsHost;
 using VSHub;
@@ -13,65 +11,11 @@ using Xunit;
 
 namespace Tests
 {
-	// The package started in the stand-in host on a file, with default preferences; the preferences
-	// and files a test changes are put back afterwards
-	public sealed class PackageTests : IDisposable
+	public sealed class PackageTests : HostTest
 	{
-		private readonly Dictionary<string, object> m_dSavedPrefs = new Dictionary<string, object>();
-		private readonly string m_strFile = Path.GetTempFileName();
-		private readonly string m_strConfigFile = Hub.Get().GetConfigFilePath();
-		private readonly string m_strSavedConfig;
-		private readonly bool m_bHadVendorKey = Registry.CurrentUser.OpenSubKey(@"Software\Dranoto") != null;
-		private Host m_qHost;
-		private View m_qView;
-
-		public PackageTests()
-		{
-			using (RegistryKey k = Registry.CurrentUser.OpenSubKey(CommonFuncs.c_strPreferencesKey))
-			{
-				foreach (string strName in (k != null) ? k.GetValueNames() : new string[0])
-					m_dSavedPrefs[strName] = k.GetValue(strName);
-			}
-			Registry.CurrentUser.DeleteSubKeyTree(CommonFuncs.c_strPreferencesKey, false);
-			m_strSavedConfig = File.Exists(m_strConfigFile) ? File.ReadAllText(m_strConfigFile) : null;
-			File.Delete(m_strConfigFile);
-		}
-
 		private void Start()
 		{
-			File.WriteAllText(m_strFile, "hello\n");
-			m_qHost = new Host();
-			m_qView = m_qHost.OpenView(m_strFile);
-		}
-
-		private void Shutdown()
-		{
-			m_qHost.Shutdown();
-			m_qHost = null;
-		}
-
-		public void Dispose()
-		{
-			if (m_qHost != null)
-				Shutdown();
-			File.Delete(m_strFile);
-			File.Delete(m_strConfigFile);
-			if (m_strSavedConfig != null)
-				File.WriteAllText(m_strConfigFile, m_strSavedConfig);
-			Registry.CurrentUser.DeleteSubKeyTree(m_bHadVendorKey ? CommonFuncs.c_strPreferencesKey : @"Software\Dranoto", false);
-			if (m_dSavedPrefs.Count > 0)
-			{
-				using (RegistryKey k = Registry.CurrentUser.CreateSubKey(CommonFuncs.c_strPreferencesKey))
-				{
-					foreach (KeyValuePair<string, object> kv in m_dSavedPrefs)
-						k.SetValue(kv.Key, kv.Value);
-				}
-			}
-		}
-
-		private static object SavedPreference(Preference p)
-		{
-			return Registry.GetValue(@"HKEY_CURRENT_USER\" + CommonFuncs.c_strPreferencesKey, p.ToString(), null);
+			Start("hello\n");
 		}
 
 		[Fact]

@@ -6,6 +6,7 @@ using System;
 using System.Collections.Generic;
 using System.ComponentModel.Design;
 using System.IO;
+using System.Reflection;
 using System.Runtime.InteropServices;
 using System.Text;
 using System.Threading;
@@ -85,6 +86,12 @@ namespace VsHost
 			}
 			m_qTextManager.RegisterView(v, v.m_qBuffer);
 			m_qTextManager.m_qActiveView = v;
+			// The taggers and the classifier the editor asks for when it shows the view
+			v.m_qSelectionTagger = new ViEmuSelectionTaggerProvider().CreateTagger<ViEmuSelectionTag>(v, v.m_qBuffer) as ViEmuSelectionTagger;
+			v.m_qHLSearchTagger = new ViEmuHLSearchTaggerProvider().CreateTagger<ViEmuHLSearchTag>(v, v.m_qBuffer) as ViEmuHLSearchTagger;
+			ViEmuSelectionClassifierProvider qProvider = new ViEmuSelectionClassifierProvider();
+			typeof(ViEmuSelectionClassifierProvider).GetField("ClassificationRegistry", BindingFlags.NonPublic | BindingFlags.Instance).SetValue(qProvider, m_qShell);
+			v.m_qClassifier = qProvider.GetClassifier(v.m_qBuffer) as ViEmuClassifier;
 		}
 
 		public CodeWindow WindowOf(View v)

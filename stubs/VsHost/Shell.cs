@@ -17,6 +17,7 @@ using Microsoft.VisualStudio.ExtensionManager;
 using Microsoft.VisualStudio.OLE.Interop;
 using Microsoft.VisualStudio.Shell.Interop;
 using Microsoft.VisualStudio.Text;
+using Microsoft.VisualStudio.Text.Classification;
 using Microsoft.VisualStudio.Text.Editor;
 using Microsoft.VisualStudio.TextManager.Interop;
 using Microsoft.VisualStudio.Threading;
@@ -27,7 +28,7 @@ namespace VsHost
 {
 	public sealed class Shell : IOleServiceProvider, System.IServiceProvider, IVsActivityLog, IVsOutputWindow, IVsStatusbar,
 		IVsUIShell, IVsExtensionManager, IVsTaskSchedulerService, IVsTaskSchedulerService2, IComponentModel,
-		ITextDocumentFactoryService, IVsEditorAdaptersFactoryService
+		ITextDocumentFactoryService, IVsEditorAdaptersFactoryService, IClassificationTypeRegistryService
 	{
 		private readonly Dictionary<Guid, object> m_dServices = new Dictionary<Guid, object>();
 		private readonly JoinableTaskContext m_qTaskContext;
@@ -184,6 +185,14 @@ namespace VsHost
 		public event EventHandler<TextDocumentEventArgs> TextDocumentCreated { add { throw NI(); } remove { throw NI(); } }
 		public event EventHandler<TextDocumentEventArgs> TextDocumentDisposed { add { throw NI(); } remove { throw NI(); } }
 
+		// IClassificationTypeRegistryService: the types the classifier asks for by name
+		public IClassificationType GetClassificationType(string strType) { return new ClassificationType(strType); }
+		public IClassificationType CreateClassificationType(string a, IEnumerable<IClassificationType> b) { throw NI(); }
+		public IClassificationType CreateTransientClassificationType(IEnumerable<IClassificationType> a) { throw NI(); }
+		public IClassificationType CreateTransientClassificationType(params IClassificationType[] a) { throw NI(); }
+		public ILayeredClassificationType GetClassificationType(ClassificationLayer a, string b) { throw NI(); }
+		public ILayeredClassificationType CreateClassificationType(ClassificationLayer a, string b, IEnumerable<IClassificationType> c) { throw NI(); }
+
 		// IVsEditorAdaptersFactoryService: a view is its own adapter
 		public IWpfTextView GetWpfTextView(IVsTextView qAdapter) { return qAdapter as IWpfTextView; }
 		public IVsTextView GetViewAdapter(ITextView qView) { return qView as IVsTextView; }
@@ -270,5 +279,16 @@ namespace VsHost
 		public int Skip(uint a) { throw Shell.NI(); }
 		public int Reset() { throw Shell.NI(); }
 		public int Clone(out IEnumWindowFrames a) { throw Shell.NI(); }
+	}
+
+	public sealed class ClassificationType : IClassificationType
+	{
+		private readonly string m_strName;
+
+		public ClassificationType(string strName) { m_strName = strName; }
+
+		public string Classification { get { return m_strName; } }
+		public bool IsOfType(string strType) { return strType == m_strName; }
+		public IEnumerable<IClassificationType> BaseTypes { get { throw Shell.NI(); } }
 	}
 }

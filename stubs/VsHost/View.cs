@@ -23,6 +23,8 @@ using Microsoft.VisualStudio.Utilities;
 using TextBounds = Microsoft.VisualStudio.Text.Formatting.TextBounds;
 using Cmd2K = Microsoft.VisualStudio.VSConstants.VSStd2KCmdID;
 
+using VSHub;
+
 namespace VsHost
 {
 	public sealed class View : IVsTextView, IWpfTextView, IVsCompoundAction, IOleCommandTarget, ITextCaret, ITextSelection,
@@ -39,9 +41,15 @@ namespace VsHost
 		private SnapshotPoint m_ptAnchor;
 		private TextSelMode m_SelMode;
 		private bool m_bCaretHidden;
+		// Columns past the end of the caret's line (virtual space)
+		private int m_nCaretVirtual;
 		public int m_nTopLine;
 		private ViewLines m_qViewLines;
 		public readonly List<Region> m_lRegions = new List<Region>();
+		// The view's taggers and classifier, as the editor made them
+		public ViEmuSelectionTagger m_qSelectionTagger;
+		public ViEmuHLSearchTagger m_qHLSearchTagger;
+		public ViEmuClassifier m_qClassifier;
 
 		public View(TextManager qTextManager, TextBuffer qBuffer)
 		{
@@ -68,6 +76,7 @@ namespace VsHost
 		// Moves the caret, dropping the selection, and scrolls it into view
 		public void MoveCaret(SnapshotPoint pt)
 		{
+			m_nCaretVirtual = 0;
 			m_ptCaret = m_ptAnchor = pt;
 			ScrollToCaret();
 		}
@@ -105,13 +114,21 @@ namespace VsHost
 
 		// IVsTextView
 		public int GetBuffer(out IVsTextLines qLines) { qLines = m_qBuffer; return VSConstants.S_OK; }
-		public int GetCaretPos(out int nLine, out int nCol) { LineCol(CaretPoint, out nLine, out nCol); return VSConstants.S_OK; }
+		public int GetCaretPos(out int nLine, out int nCol)
+		{
+			LineCol(CaretPoint, out nLine, out nCol);
+			if (m_ptCaret != m_ptCaret.GetContainingLine().End)
+				m_nCaretVirtual = 0;
+			nCol += m_nCaretVirtual;
+			return VSConstants.S_OK;
+		}
 
 		public int SetCaretPos(int nLine, int nCol)
 		{
 			if (!IsLine(nLine))
 				return VSConstants.E_INVALIDARG;
 			MoveCaret(PointAt(nLine, nCol));
+			m_nCaretVirtual = Math.Max(0, nCol - m_ptCaret.GetContainingLine().Length);
 			return VSConstants.S_OK;
 		}
 
@@ -130,6 +147,7 @@ namespace VsHost
 				return VSConstants.E_INVALIDARG;
 			m_ptAnchor = PointAt(nAnchorLine, nAnchorCol);
 			m_ptCaret = PointAt(nEndLine, nEndCol);
+			m_nCaretVirtual = 0;
 			ScrollToCaret();
 			return VSConstants.S_OK;
 		}
@@ -248,8 +266,8 @@ namespace VsHost
 				case Cmd2K.END: case Cmd2K.EOL: MoveCaret(qLine.End); break;
 				case Cmd2K.PAGEUP: ScrollTo(m_nTopLine - c_nLines); MoveCaret(PointAt(nLine - c_nLines, nCol)); break;
 				case Cmd2K.PAGEDN: ScrollTo(m_nTopLine + c_nLines); MoveCaret(PointAt(nLine + c_nLines, nCol)); break;
-				case Cmd2K.UP_EXT: m_ptCaret = PointAt(nLine - 1, nCol); ScrollToCaret(); break;
-				case Cmd2K.DOWN_EXT: m_ptCaret = PointAt(nLine + 1, nCol); ScrollToCaret(); break;
+				case Cmd2K.UP_EXT: m_ptCaret = PointAt(nLine - 1, nCol); m_nCaretVirtual = 0; ScrollToCaret(); break;
+				case Cmd2K.DOWN_EXT: m_ptCaret = PointAt(nLine + 1, nCol); m_nCaretVirtual = 0; ScrollToCaret(); break;
 				case Cmd2K.CANCEL: m_ptAnchor = ptCaret; break;
 				default: return (int)Constants.OLECMDERR_E_NOTSUPPORTED;
 			}
@@ -285,6 +303,7 @@ namespace VsHost
 		{
 			m_ptAnchor = bReversed ? span.End : span.Start;
 			m_ptCaret = bReversed ? span.Start : span.End;
+			m_nCaretVirtual = 0;
 			ScrollToCaret();
 		}
 

@@ -41,10 +41,6 @@ namespace VSHub
             Redraw();
         }
 
-        public bool IsEnabled() { return m_bEnabled; }
-        public uint GetWidth() { return m_uWidth; }
-        public uint GetHeight() { return m_uHeight; }
-
         private void OnCaretPositionChanged(object sender, CaretPositionChangedEventArgs e)
         {
             Redraw();
