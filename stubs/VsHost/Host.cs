@@ -13,6 +13,7 @@ using System.Threading;
 using System.Windows.Threading;
 using Microsoft.VisualStudio;
 using Microsoft.VisualStudio.Shell;
+using Microsoft.VisualStudio.Text;
 using Microsoft.VisualStudio.Shell.Interop;
 using Microsoft.VisualStudio.Threading;
 using ObtaNix;
@@ -92,6 +93,7 @@ namespace VsHost
 			ViEmuSelectionClassifierProvider qProvider = new ViEmuSelectionClassifierProvider();
 			typeof(ViEmuSelectionClassifierProvider).GetField("ClassificationRegistry", BindingFlags.NonPublic | BindingFlags.Instance).SetValue(qProvider, m_qShell);
 			v.m_qClassifier = qProvider.GetClassifier(v.m_qBuffer) as ViEmuClassifier;
+			v.m_qClassifier.GetClassificationSpans(new SnapshotSpan(v.TextSnapshot, 0, v.TextSnapshot.Length));
 		}
 
 		public CodeWindow WindowOf(View v)

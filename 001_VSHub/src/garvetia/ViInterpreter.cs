@@ -62,6 +62,13 @@ namespace garvetia
         public void ProcessKey(cl* pCore, BufAccess qBA, char chKey)
         {
             Begin(pCore, qBA);
+            if (m_bInsertGroupOpen && (ViMode)pCore->mode != ViMode.VI_MODE_INSERT)
+            {
+                // Normal mode was entered from outside the core: the insert ends here
+                qBA.EndUndoGroup();
+                m_bInsertGroupOpen = false;
+                FinishRecording();
+            }
             if (qBA.CheckExternalChanges(true))
                 OnExternalChange();
             // Commands are read as if Caps Lock were off
