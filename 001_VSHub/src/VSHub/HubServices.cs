@@ -155,6 +155,17 @@ namespace VSHub
 			}
 		}
 
+		// The start's licence and trial checks. A notice that is due is shown once the first view opens.
+		public void CheckLicenseAndTrial()
+		{
+			Module1.InitializeTrialCheck();
+			string strKey = NGBridge.LicenseTools.GetStoredKey("ViEmuVS");
+			// A stored key that does not validate is a wrong licence
+			CommonFuncs.WrongLicense = strKey != null && !NGBridge.LicenseTools.IsValidKey(strKey, "ViEmu for Visual Studio");
+			m_iPendingWelcomeDialog = CommonFuncs.FirstRun || CommonFuncs.TrialAboutToExpire || CommonFuncs.TrialExpired
+				|| CommonFuncs.SupportExpired || CommonFuncs.WrongLicense;
+		}
+
 		public bool HadConfigFileError()
 		{
 			return m_had_viemurc_error;

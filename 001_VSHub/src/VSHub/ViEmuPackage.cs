@@ -20,6 +20,7 @@ namespace VSHub
 		{
 			base.Initialize();
 			Hub.Get().Initialize(this);
+			Hub.Get().CheckLicenseAndTrial();
 			OleMenuCommandService qMcs = GetService(typeof(IMenuCommandService)) as OleMenuCommandService;
 			if (qMcs == null)
 				return;
