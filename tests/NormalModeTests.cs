@@ -126,6 +126,11 @@ namespace Tests
 		[InlineData("abcdef\nx\nabcdef\n", "4ljj", "2,4")]      // the wanted column survives a short line
 		[InlineData("a\nb\nc\n", "2G", "1,0")]
 		[InlineData("a\nb\n  c", "G", "2,2")]
+		[InlineData("ab\ncd\n", "j<BS><BS>", "0,0")]                // Backspace and Space cross lines
+		[InlineData("ab\ncd\n", "l  ", "1,1")]
+		[InlineData("a\n  b\nc\n", "jMk", "0,0")]
+		[InlineData("abc\n  de\n", "jg$g^", "1,2")]
+		[InlineData("abcd\nef\n", "3lgjgk", "0,3")]
 		public void MotionsMoveTheCaret(string strText, string strKeys, string strCaret)
 		{
 			Run(strText, strKeys);

@@ -48,11 +48,12 @@ namespace Tests
 		[Fact]
 		public unsafe void ConfigFileCommandsTakeEffectAtStart()
 		{
-			File.WriteAllText(m_strConfigFile, "set nohlsearch\n");
+			File.WriteAllText(m_strConfigFile, "set nohlsearch\n\" a comment\nfrob\n");
 			Start();
 			Assert.True(Hub.Get().GetPreference(Preference.HLSearch));
 			Assert.Equal(0, Hub.Get().GetViCore()->hlsearch);
-			Assert.False(Hub.Get().HadConfigFileError());
+			Assert.True(Hub.Get().HadConfigFileError());
+			Assert.Equal(m_strConfigFile + "(3): E492: Not an editor command: frob\n", m_qHost.OutputText);
 		}
 
 		[Fact]

@@ -150,6 +150,7 @@ namespace VSHub
 				if (strError != null)
 				{
 					m_had_viemurc_error = true;
+					Log.Write(String.Format("{0}({1}): {2}", strPath, nLine, strError));
 					OutputString(String.Format("{0}({1}): {2}\n", strPath, nLine, strError), false);
 				}
 			}
