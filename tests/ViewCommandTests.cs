@@ -60,6 +60,30 @@ namespace Tests
 		}
 
 		[Fact]
+		public void SelectionReachesTheEditorsSelectionOrTheClassifierAsThePreferencesSay()
+		{
+			Start("abc\ndef\n");
+			VSActions.PackageCommands.SetPreference(Preference.UseVSSelection, true);
+			Keys("lvj");
+			Assert.Equal("bc\nde", m_qView.SelectionSpan.GetText());
+			Keys("<Esc>");
+			Assert.True(m_qView.SelectionSpan.IsEmpty);
+			VSActions.PackageCommands.SetPreference(Preference.UseVSSelection, false);
+			VSActions.PackageCommands.SetPreference(Preference.TextMarkers, false);
+			Keys("v");
+			Assert.Contains(m_qView.m_qClassifier.GetClassificationSpans(All[0]), c => c.Span.GetText() == "e");
+		}
+
+		[Fact]
+		public void SelectionMadeOutsideTheCoreBecomesTheVisualRange()
+		{
+			Start("abc def\n");
+			m_qView.SetSelection(0, 4, 0, 7);
+			Keys("d");
+			Assert.Equal("abc \n", Text);
+		}
+
+		[Fact]
 		public void SearchMovesToTheNextMatchAndHighlightsEveryMatch()
 		{
 			Start("foo x\nbar foo\nfoo\n");
