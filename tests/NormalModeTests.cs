@@ -77,6 +77,17 @@ namespace Tests
 		}
 
 		[Fact]
+		public void UndoStopsAtAChangeMadeOutsideTheCore()
+		{
+			Run("abc\ndef\n", "x");
+			m_qHost.InvokeMenuCommand(PkgCmdIDList.cmdidEnableDisable);
+			Keys("y");
+			m_qHost.InvokeMenuCommand(PkgCmdIDList.cmdidEnableDisable);
+			Keys("jddu");
+			Assert.Equal("ybc\ndef\n", Text);
+		}
+
+		[Fact]
 		public void DotRepeatsTheLastChangeWithItsCountOrANewOne()
 		{
 			Run("1\n2\n3\n4\n5\n6\n", "dd.2.");

@@ -197,11 +197,18 @@ namespace VSHub
 			return CommonFuncs.GetPreference(Preference.UseVSSelection);
 		}
 
-		// The editor's ITextEdit batches are available
+		// The editor's ITextEdit batches are available, unless they were turned off
 		[return: MarshalAs(UnmanagedType.U1)]
 		public bool IsEditSessionBatchingPossible()
 		{
-			return m_qEditorServices != null && m_qEditorServices.GetEdAdaptersFactorySvc() != null;
+			return !m_bBatchesOff && m_qEditorServices != null && m_qEditorServices.GetEdAdaptersFactorySvc() != null;
+		}
+
+		private bool m_bBatchesOff;
+
+		public void ToggleBatchesActive()
+		{
+			m_bBatchesOff = !m_bBatchesOff;
 		}
 
 		// Marks a-z are mirrored as IDE bookmarks ("Insert Visual Studio marks")
