@@ -54,6 +54,9 @@ namespace Tests
 			Assert.Equal(0, Hub.Get().GetViCore()->hlsearch);
 			Assert.True(Hub.Get().HadConfigFileError());
 			Assert.Equal(m_strConfigFile + "(3): E492: Not an editor command: frob\n", m_qHost.OutputText);
+			string strLog = Hub.Get().GetAppDataFolder() + @"\ViEmu.log";
+			Shutdown();
+			Assert.Contains(m_strConfigFile + "(3): E492: Not an editor command: frob", File.ReadAllText(strLog));
 		}
 
 		[Fact]
