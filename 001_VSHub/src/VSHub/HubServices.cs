@@ -79,14 +79,20 @@ namespace VSHub
 				HandleDeactivation();
 		}
 
-		private void RegisterTextManagerEvents()
+		// The text manager's source of IVsTextManagerEvents, or null
+		private IConnectionPoint TextManagerEventsSource()
 		{
 			IConnectionPointContainer qCPC = m_qEditorServices.GetTextManager() as IConnectionPointContainer;
-			if (qCPC == null)
-				return;
-			IConnectionPoint qCP;
+			IConnectionPoint qCP = null;
 			Guid guidEvents = typeof(IVsTextManagerEvents).GUID;
-			qCPC.FindConnectionPoint(ref guidEvents, out qCP);
+			if (qCPC != null)
+				qCPC.FindConnectionPoint(ref guidEvents, out qCP);
+			return qCP;
+		}
+
+		private void RegisterTextManagerEvents()
+		{
+			IConnectionPoint qCP = TextManagerEventsSource();
 			if (qCP != null)
 			{
 				qCP.Advise(this, out m_iTextManagerEventsCookie);
@@ -98,11 +104,7 @@ namespace VSHub
 		{
 			if (!m_bTextMgrEventsAdvised)
 				return;
-			IConnectionPointContainer qCPC = m_qEditorServices.GetTextManager() as IConnectionPointContainer;
-			IConnectionPoint qCP;
-			Guid guidEvents = typeof(IVsTextManagerEvents).GUID;
-			qCPC.FindConnectionPoint(ref guidEvents, out qCP);
-			qCP.Unadvise(m_iTextManagerEventsCookie);
+			TextManagerEventsSource().Unadvise(m_iTextManagerEventsCookie);
 			m_bTextMgrEventsAdvised = false;
 		}
 

@@ -134,12 +134,7 @@ namespace garvetia
                 m_qBA.BegUndoGroup();
             ApplyMotionOperator(c.op, c.reg, m_posCmdLineStart, pos, MotionKind.Exclusive);
             if (bChange)
-            {
-                if ((ViMode)m_pCore->mode == ViMode.VI_MODE_INSERT)
-                    m_bInsertGroupOpen = true;
-                else
-                    m_qBA.EndUndoGroup();
-            }
+                EndChange();
         }
 
         // n and N (bReverse)

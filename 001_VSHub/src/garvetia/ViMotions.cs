@@ -421,9 +421,7 @@ namespace garvetia
             uint uLen = Len(uLine);
             if (uCurswant == uint.MaxValue)
                 return Pos(uLine, uLen > 0 ? uLen - 1 : 0);
-            VI_TPos pos = m_qBA.GetPosCursorDown(uLine > 0 ? uLine - 1 : 0, uCurswant);
-            if (uLine == 0)
-                pos = m_qBA.GetPosCursorUp(0, uCurswant);
+            VI_TPos pos = (uLine > 0) ? m_qBA.GetPosCursorDown(uLine - 1, uCurswant) : m_qBA.GetPosCursorUp(0, uCurswant);
             pos.line = uLine;
             return pos;
         }
@@ -673,7 +671,7 @@ namespace garvetia
                 }
             }
             // Without blanks after the word, aw takes the blanks before it
-            if (bIncludeWhite && Cls(pos, bBig) != 0 && posBeg.col > 0 && m_pCore != null)
+            if (bIncludeWhite && Cls(pos, bBig) != 0 && posBeg.col > 0)
             {
                 VI_TPos posBlank = Pos(posBeg.line, posBeg.col - 1);
                 if (Cls(posBlank, bBig) == 0)

@@ -227,6 +227,15 @@ namespace garvetia
             }
         }
 
+        // A change ends here unless it went on into insert mode, which ends its undo group
+        private void EndChange()
+        {
+            if ((ViMode)m_pCore->mode == ViMode.VI_MODE_INSERT)
+                m_bInsertGroupOpen = true;
+            else
+                m_qBA.EndUndoGroup();
+        }
+
         private void FinishRecording()
         {
             if (m_sbRecording != null)

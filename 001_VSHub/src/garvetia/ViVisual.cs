@@ -206,12 +206,7 @@ namespace garvetia
                     break;
             }
             if (bChange)
-            {
-                if ((ViMode)m_pCore->mode == ViMode.VI_MODE_INSERT)
-                    m_bInsertGroupOpen = true;
-                else
-                    m_qBA.EndUndoGroup();
-            }
+                EndChange();
         }
 
         // y, d or c over a block; with bToEol every line is taken from the block's left edge to its end
