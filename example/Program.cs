@@ -1,19 +1,21 @@
 using System;
+using Microsoft.VisualStudio.TextManager.Interop;
 using VsHost;
 using VSHub;
 
 namespace Example
 {
 	// Plays Visual Studio for the extension: starts it, opens a view on FILE, then, in order, types each
-	// KEYS argument into the view and invokes each --cmd ID menu command; prints what came of it.
-	// Usage: Example.exe FILE [KEYS | --cmd ID]...
+	// KEYS argument into the view, invokes each --cmd ID menu command and sets each --prefs editor option
+	// (tab size, indent size, tabs or spaces) as the Options dialog does; prints what came of it.
+	// Usage: Example.exe FILE [KEYS | --cmd ID | --prefs TAB INDENT tabs|spaces]...
 	public static class Program
 	{
 		public static unsafe int Main(string[] args)
 		{
 			if (args.Length == 0)
 			{
-				Console.Error.WriteLine("Usage: Example.exe FILE [KEYS | --cmd ID]...");
+				Console.Error.WriteLine("Usage: Example.exe FILE [KEYS | --cmd ID | --prefs TAB INDENT tabs|spaces]...");
 				return 2;
 			}
 			Host qHost = new Host();
@@ -25,6 +27,12 @@ namespace Example
 					int nID = int.Parse(args[++i]);
 					if (!qHost.InvokeMenuCommand(nID))
 						Console.Error.WriteLine("No menu command " + nID);
+				}
+				else if (args[i] == "--prefs" && i + 3 < args.Length)
+				{
+					LANGPREFERENCES[] aLang = { new LANGPREFERENCES() { uTabSize = uint.Parse(args[i + 1]), uIndentSize = uint.Parse(args[i + 2]), fInsertTabs = (args[i + 3] == "tabs") ? 1u : 0u } };
+					qHost.m_qTextManager.SetUserPreferences(null, null, aLang, null);
+					i += 3;
 				}
 				else
 					qHost.SendKeys(v, args[i]);

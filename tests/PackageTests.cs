@@ -33,6 +33,16 @@ namespace Tests
 		}
 
 		[Fact]
+		public void EditorOptionChangesReachTheCoreFromTheStart()
+		{
+			Start();
+			LANGPREFERENCES[] aLang = { new LANGPREFERENCES() { uTabSize = 8, uIndentSize = 2 } };
+			m_qHost.m_qTextManager.SetUserPreferences(null, null, aLang, null);
+			m_qHost.SendKeys(m_qView, ">>");
+			Assert.Equal("  hello\n", m_qView.TextSnapshot.GetText());
+		}
+
+		[Fact]
 		public void EnableDisableCommandTurnsTheEmulationOffAndOn()
 		{
 			Start();

@@ -262,8 +262,8 @@ namespace VSHub
 		{
 			try
 			{
-				// User preference notices are ignored until EnableUserPreferencesChangedHandling
-				// is called.
+				// User preference notices are ignored between DisableUserPreferencesChangedHandling
+				// and EnableUserPreferencesChangedHandling.
 				if(m_handle_upc)
 				{
 					List<Interceptor>.Enumerator enumerator;

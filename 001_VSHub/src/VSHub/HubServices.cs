@@ -22,6 +22,7 @@ namespace VSHub
 			*m_pViCore = new cl();
 			*m_pClipboards = new cm();
 			*m_pNetSysClipboard = new DotNetSysClipboard();
+			m_handle_upc = true;
 		}
 
 		public unsafe DotNetSysClipboard* GetSysClipboard()
