@@ -60,6 +60,14 @@ namespace Tests
 		}
 
 		[Fact]
+		public void BlockSelectionKeepsItsScreenColumnsOnLinesWithTabs()
+		{
+			Start("x\tb\n1234ghi\n");
+			Keys("fb<C-v>j");
+			Assert.Equal(new[] { "b", "g" }, SelectionTags);
+		}
+
+		[Fact]
 		public void SelectionReachesTheEditorsSelectionOrTheClassifierAsThePreferencesSay()
 		{
 			Start("abc\ndef\n");

@@ -108,8 +108,7 @@ internal partial class Module1
    {
       // Resolves whether case is ignored and stores the result in byte 20, by precedence: a set
       // byte 16 forces ignore, then a set byte 17 forces exact case, then the options apply. With
-      // smart case, a set byte 18 turns ignoring off. With ignore_case on and smart case off, byte
-      // 20 keeps whatever value it already had.
+      // smart case, a set byte 18 turns ignoring off.
       if ((sbyte)*((byte*)self + 16) != 0)
          *((byte*)self + 20) = 1;
       else if ((sbyte)*((byte*)self + 17) != 0)
@@ -123,6 +122,8 @@ internal partial class Module1
             else
                *((byte*)self + 20) = 1;
          }
+         else
+            *((byte*)self + 20) = 1;
       }
       else
          *((byte*)self + 20) = 0;

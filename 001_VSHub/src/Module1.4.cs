@@ -460,12 +460,12 @@ internal partial class Module1 {
 
     /// <summary>
     /// The end is pos + n, capped at the string length. For example pos 5, n 10 on a 12-char string
-    /// gives 12. A very large n can wrap the sum below the length and escape the cap.
+    /// gives 12. A very large n that wraps the sum is capped too.
     /// </summary>
     internal static unsafe uint ClampEnd(garvetia.m* str, uint pos, uint n) {
         uint end = n + pos;
         uint length = (uint)(*(int*)((byte*)str + 4));
-        if (end > length) {
+        if (end > length || end < pos) {
             return length;
         }
         return end;

@@ -108,7 +108,7 @@ unsafe partial class Module1
 	/// </summary>
 	internal static void KeyMotions_SetCtrl(garvetia.gy* _this, uint k, garvetia.ViMotion* item)
 	{
-		if (k <= 256U)
+		if (k < 256U)
 			*(int*)((byte*)_this + 1024 + (int)(k * 4)) = *(int*)item;
 	}
 
@@ -118,7 +118,7 @@ unsafe partial class Module1
 	/// </summary>
 	internal static void KeyMotions_SetVk(garvetia.gy* _this, uint k, garvetia.ViMotion* item)
 	{
-		if (k <= 256U)
+		if (k < 256U)
 			*(int*)((byte*)_this + 2048 + (int)(k * 4)) = *(int*)item;
 	}
 
@@ -134,13 +134,13 @@ unsafe partial class Module1
 
 	internal static void KeyCommands_SetCtrl(garvetia.gz* _this, uint k, garvetia.ViCommand* item)
 	{
-		if (k <= 256U)
+		if (k < 256U)
 			*(int*)((byte*)_this + 1024 + (int)(k * 4)) = *(int*)item;
 	}
 
 	internal static void KeyCommands_SetVk(garvetia.gz* _this, uint k, garvetia.ViCommand* item)
 	{
-		if (k <= 256U)
+		if (k < 256U)
 			*(int*)((byte*)_this + 2048 + (int)(k * 4)) = *(int*)item;
 	}
 
@@ -266,7 +266,7 @@ unsafe partial class Module1
 		if (type == 1)
 		{
 			ushort ch = (ushort)*(int*)k;
-			if (ch <= 256)
+			if (ch < 256)
 				return (garvetia.ViMotion)(*(int*)((byte*)_this + ch * 4));
 			return garvetia.ViMotion.error;
 		}
@@ -274,14 +274,14 @@ unsafe partial class Module1
 		if ((type == 2) && (shift == 0))
 		{
 			uint code = (uint)*(int*)k;
-			if (code <= 256)
+			if (code < 256)
 				return (garvetia.ViMotion)(*(int*)((byte*)_this + 1024 + (int)(code * 4)));
 			return garvetia.ViMotion.error;
 		}
 		if ((type == 2) && (shift == 2))
 		{
 			uint code = (uint)*(int*)k;
-			if (code <= 256)
+			if (code < 256)
 				return (garvetia.ViMotion)(*(int*)((byte*)_this + 2048 + (int)(code * 4)));
 			return garvetia.ViMotion.error;
 		}
@@ -303,21 +303,21 @@ unsafe partial class Module1
 		if (type == 1)
 		{
 			ushort ch = (ushort)*(int*)k;
-			if (ch <= 256)
+			if (ch < 256)
 				return (garvetia.ViCommand)(*(int*)((byte*)_this + ch * 4));
 			return garvetia.ViCommand.error;
 		}
 		if ((type == 2) && (shift == 0))
 		{
 			uint code = (uint)*(int*)k;
-			if (code <= 256)
+			if (code < 256)
 				return (garvetia.ViCommand)(*(int*)((byte*)_this + 1024 + (int)(code * 4)));
 			return garvetia.ViCommand.error;
 		}
 		if ((type == 2) && (shift == 2))
 		{
 			uint code = (uint)*(int*)k;
-			if (code <= 256)
+			if (code < 256)
 				return (garvetia.ViCommand)(*(int*)((byte*)_this + 2048 + (int)(code * 4)));
 			return garvetia.ViCommand.error;
 		}
@@ -556,10 +556,10 @@ unsafe partial class Module1
 		*(int*)((byte*)pTrack + 8) = 0;
 		garvetia.gp* pRes;
 		string cmd;
-		cmd = "Edit.OpenFile";
+		cmd = "File.SaveSelectedItems";
 		VSHub.Hub.Get().ExecuteDTECommand(cmd, false);
 		pRes = (garvetia.gp*)*(int*)((byte*)pTrack + 4);
-		*(sbyte*)((byte*)pRes + 24) = 1;
+		*(sbyte*)((byte*)pRes + 24) = 0;
 		*(int*)((byte*)pRes + 28) = 0;
 	}
 
@@ -1048,7 +1048,7 @@ unsafe partial class Module1
 	[return: MarshalAs(UnmanagedType.U1)]
 	internal static bool garvetia_ed_eqic(ed* _this, garvetia.wide_char_t* ch_target, garvetia.wide_char_t* ch_check)
 	{
-		return *(ushort*)ch_target == *(ushort*)ch_check;
+		return char.ToLowerInvariant((char)*(ushort*)ch_target) == char.ToLowerInvariant((char)*(ushort*)ch_check);
 	}
 
 	/// <summary>

@@ -133,9 +133,15 @@ internal partial class Module1
 				{
 					num = 5u;
 				}
-				// The value is truncated to 16 bits. Code points above 0xFFFF are not split into
-				// surrogate pairs.
+				// Code points above 0xFFFF are split into a surrogate pair when there is room for both.
 				uint num2 = DecodeUtf8Char(pSrc);
+				if (num2 > 0xFFFF && lenDest > 1)
+				{
+					*(short*)pDest = (short)(0xD800 + ((num2 - 0x10000) >> 10));
+					lenDest--;
+					pDest++;
+					num2 = 0xDC00 + (num2 & 0x3FF);
+				}
 				*(short*)pDest = (short)num2;
 				lenDest--;
 				pDest++;

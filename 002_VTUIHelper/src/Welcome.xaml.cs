@@ -33,6 +33,7 @@ namespace VTUIHelper
                 // DWORD 1 when the box is unchecked, 0 when it is ticked. If the key cannot be
                 // opened or created, nothing is stored, but the window still closes.
                 subKey.SetValue("ShowWelcome", !(DontShowWelcome.IsChecked), RegistryValueKind.DWord);
+                subKey.Close();
             }
             Close();
         }

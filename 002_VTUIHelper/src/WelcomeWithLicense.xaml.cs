@@ -33,6 +33,7 @@ namespace VTUIHelper
             {
                 // Written as a DWORD: 1 when the box is left unchecked, 0 when it is ticked.
                 subKey.SetValue("ShowWelcome", !(DontShowWelcome.IsChecked), RegistryValueKind.DWord);
+                subKey.Close();
             }
             Close();
         }

@@ -628,10 +628,10 @@ namespace ObtaNix
 
                                 for (line = cameos[0].line; line <= cameos[1].line; line++)
                                 {
-                                    begcol = CalcVisualColumnFromG(cameos[0]);
-                                    cameos[0].col = begcol;
-                                    endcol = CalcVisualColumnFromG(cameos[1]);
-                                    cameos[1].col = endcol;
+                                    VI_TPos gbeg = cameos[0]; gbeg.line = line;
+                                    begcol = CalcVisualColumnFromG(gbeg);
+                                    VI_TPos gend = cameos[1]; gend.line = line;
+                                    endcol = CalcVisualColumnFromG(gend);
                                     VI_TPos visual_beg = new VI_TPos();
                                     visual_beg.line = line;
                                     visual_beg.col = begcol;
@@ -1648,13 +1648,14 @@ namespace ObtaNix
 
                 if (iqRedoTo != null)
                 {
+                    // An open edit session is applied before RedoTo, so the undo manager works
+                    // on a committed buffer. The session is then reopened, whether or not the
+                    // redo succeeds.
+                    bool b = IsInBatchedSession();
                     try
                     {
                         ltd = "";
                         iqRedoTo.GetDescription(out ltd);
-                        // An open edit session is applied before RedoTo, so the undo manager works
-                        // on a committed buffer. The session is then reopened.
-                        bool b = IsInBatchedSession();
                         if (b)
                         {
                             EndBatchedSession(true);
@@ -1679,13 +1680,17 @@ namespace ObtaNix
                             // If RedoTo fails for the chosen unit, RedoTo(null) redoes only the
                             // top unit. A second failure is ignored.
                             m_srpUndoManager.RedoTo(null);
-                            if (s)
+                            if (b)
                             {
                                 StartBatchedSession();
                             }
                         }
                         catch (Exception)
                         {
+                            if (b && !IsInBatchedSession())
+                            {
+                                StartBatchedSession();
+                            }
                         }
                     }
                 }
@@ -2193,6 +2198,10 @@ namespace ObtaNix
                         else if (c == '\t')
                         {
                             DeleteChar(delete_pos);
+                            if (m_qEditSession != null && !m_qEditSession.Canceled)
+                            {
+                                ++n;
+                            }
                             if (uTabSize > j)
                                 break;
                             j -= uTabSize;
@@ -2474,7 +2483,7 @@ namespace ObtaNix
 
         public uint GetNumScreenLines()
         {
-            int linecount = (int)(m_qView.ViewportHeight / m_qView.LineHeight);
+            int linecount = (m_qView != null) ? (int)(m_qView.ViewportHeight / m_qView.LineHeight) : 0;
             if (m_qView != null && m_qView.TextViewLines.Count > 0)
             {
                 uint first_line = CalcFirstFullyVisibleLine(m_qView.TextViewLines);
@@ -3121,10 +3130,10 @@ namespace ObtaNix
         public bool IsReadOnly()
         {
             uint statef = 0;
-            // The buffer counts as read-only when either the modified flag or the user read-only
+            // The buffer counts as read-only when either the file system or the user read-only
             // flag is set.
             if (Microsoft.VisualStudio.ErrorHandler.Succeeded(m_qLines.GetStateFlags(out statef))
-                && (statef & (uint)(BUFFERSTATEFLAGS.BSF_MODIFIED | BUFFERSTATEFLAGS.BSF_USER_READONLY)) != 0)
+                && (statef & (uint)(BUFFERSTATEFLAGS.BSF_FILESYS_READONLY | BUFFERSTATEFLAGS.BSF_USER_READONLY)) != 0)
                 { return true; }
             return false;
         }
@@ -3596,6 +3605,7 @@ namespace ObtaNix
                             // The width is half of the measured width of "X" and is used as the
                             // width of the block or underline caret.
                             m_uFontWidth = (uint)(textSize.Width * 0.5);
+                            font.Dispose();
                         }
                     }
                 }
@@ -3739,9 +3749,8 @@ namespace ObtaNix
             while (i < m_lIHLSRegions.Count)
             {
                 IHLSRegion region = m_lIHLSRegions[i];
-                // A region with end == start counts as empty and is removed here, even though it
-                // covers one line.
-                if (region.end <= region.start)
+                // A region with end below start is empty; end == start covers one line.
+                if (region.end < region.start)
                     m_lIHLSRegions.RemoveAt(i);
                 else
                     i++;

@@ -83,6 +83,7 @@ namespace ObtaNix {
       ITextDocumentFactoryService  pTextDFS;
 
       pTextBuffer = text_view.TextBuffer;
+      GetServices();
       pTextDFS =  m_TextDocFctSvc;
       if (pTextDFS == null) {
         status = false;
@@ -111,6 +112,7 @@ namespace ObtaNix {
     public bool  GetFilePath(ITextBuffer  text_buffer, ref string  filepath) {
       ITextDocumentFactoryService  dfs;
 
+      GetServices();
       dfs = m_TextDocFctSvc;
       if (dfs == null)
         return  false;
@@ -130,6 +132,7 @@ namespace ObtaNix {
      * Returns the ITextView instance that corresponds to the IVsTextView instance.
      */
     public IWpfTextView GetWpfTextView(Microsoft.VisualStudio.TextManager.Interop.IVsTextView viewAdapter) {
+      GetServices();
       IVsEditorAdaptersFactoryService adapters = m_EdAdaptersFctSvc;
       if (adapters == null)
         return null;
@@ -144,6 +147,7 @@ namespace ObtaNix {
      * GetViewAdapter
      */
     public Microsoft.VisualStudio.TextManager.Interop.IVsTextView GetViewAdapter(ITextView textView) {
+      GetServices();
       IVsEditorAdaptersFactoryService adapters = m_EdAdaptersFctSvc;
       if (adapters == null)
         return null;

@@ -241,12 +241,13 @@ namespace ObtaNix
 		{
 			try
 			{
-				// Each view created while the dialog is pending starts a new two-second timer;
-				// ShowWelcomeDialogs clears the pending flag on the first tick, so later ticks do
-				// nothing.
+				// Each view created while the dialog is pending starts the two seconds again; the
+				// timer of an earlier view is stopped first, so only one is ever running.
 				if (m_iPendingWelcomeDialog)
 				{
 					// Display the Welcome dialog if needed
+					if (m_qShowWelcomeTimer != null)
+						m_qShowWelcomeTimer.Stop();
 					m_qShowWelcomeTimer = new DispatcherTimer();
 					m_qShowWelcomeTimer.Tick += new EventHandler(OnShowWelcomeTimer);
 					TimeSpan qTs = TimeSpan.FromSeconds(2.0);
@@ -774,10 +775,9 @@ namespace ObtaNix
 		{
 			try
 			{
-				ShowWelcomeDialogs();
-				// The timer is stopped only after the dialogs return; if showing them throws, the
-				// timer keeps firing.
+				// Stopped first, so that it does not tick again while a dialog is open.
 				m_qShowWelcomeTimer.Stop();
+				ShowWelcomeDialogs();
 			}
 			catch (Exception qException)
 			{
@@ -829,7 +829,7 @@ namespace ObtaNix
 			if (qDTE != null)
 			{
 				Commands qCommands = qDTE.Commands; int iCmdCount = qCommands.Count;
-				for (int i = 1; i < iCmdCount; i++)
+				for (int i = 1; i <= iCmdCount; i++)
 				{
 					Command qCmd = qCommands.Item(i, 0);
 					if (qCmd != null)

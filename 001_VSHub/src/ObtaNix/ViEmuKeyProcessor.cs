@@ -24,9 +24,9 @@ namespace ObtaNix
 
             BuildInterceptedKeysList();
 
-            // The handler is never removed, so this processor stays reachable from the input
-            // language manager after its view closes.
+            // The handler is removed when the view closes, so the processor does not outlive it.
             InputLanguageManager.Current.InputLanguageChanged += OnInputLanguageChanged;
+            m_qView.Closed += (s, e) => InputLanguageManager.Current.InputLanguageChanged -= OnInputLanguageChanged;
         }       // ViEmuKeyProcessor
 
         /// <summary>

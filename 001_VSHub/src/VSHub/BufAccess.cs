@@ -666,10 +666,10 @@ namespace VSHub
                   {
                     // The tab-expanded columns are converted back per line, because tabs make the
                     // physical column differ between lines.
-                    uint uColInLine = CalcVisualColumnFromG( posBeg );
-                    posBeg.col = uColInLine;
-                    uint uEndLineCol = CalcVisualColumnFromG( posEnd );
-                    posEnd.col = uEndLineCol;
+                    VI_TPos posGBeg = posBeg; posGBeg.line = uLineIter;
+                    uint uColInLine = CalcVisualColumnFromG( posGBeg );
+                    VI_TPos posGEnd = posEnd; posGEnd.line = uLineIter;
+                    uint uEndLineCol = CalcVisualColumnFromG( posGEnd );
 
                     VI_TPos posBase = new VI_TPos();
                       posBase.line = uLineIter;
@@ -1697,13 +1697,13 @@ namespace VSHub
 
         if( pRedoable != null )
         {
+          // An open ITextEdit would conflict with the redo changing the buffer, so it is applied
+          // first and a new one is opened afterwards, whether or not the redo succeeds.
+          bWasOnHUB = IsInBatchedSession();
           try
           {
             pszDesc = "";
             pRedoable.GetDescription( out pszDesc );
-            bWasOnHUB = IsInBatchedSession();
-            // An open ITextEdit would conflict with the redo changing the buffer, so it is applied
-            // first and a new one is opened afterwards.
             if( bWasOnHUB ) EndBatchedSession( true );
             m_srpUndoManager.RedoTo( pRedoable );
             if( bWasOnHUB ) StartBatchedSession();
@@ -1715,15 +1715,16 @@ namespace VSHub
               // Try as if the last one was the topmost one
               pszDescLast = "";
               m_srpUndoManager.GetLastRedoDescription( out pszDescLast );
-              bWasOnHUB = IsInBatchedSession();
-              if( bWasOnHUB ) EndBatchedSession( true );
+              if( IsInBatchedSession() ) EndBatchedSession( true );
               // If redoing to the chosen unit throws, redoing to null is tried as a fallback. Any
               // error from that is ignored.
               m_srpUndoManager.RedoTo( null );
               if( bWasOnHUB ) StartBatchedSession();
             }
             catch( Exception )
-            { }
+            {
+              if( bWasOnHUB && !IsInBatchedSession() ) StartBatchedSession();
+            }
           }
         }
         GrabCursorPos();
@@ -2288,6 +2289,7 @@ namespace VSHub
             else if( ch == '\t' )
             {
               DeleteChar(new VI_TPos() { line = uLineIter, col = uCounter1 });
+              if (IsInBatchedSession()) ++uCounter1;
 
               if( uTabSize > uCounter2 ) break;
 
@@ -2537,7 +2539,7 @@ namespace VSHub
     public uint GetNumScreenLines()
     {
       // Page size is not going to be fractional in practice
-      int nPageSize = (int)(m_qView.ViewportHeight/m_qView.LineHeight);
+      int nPageSize = ( m_qView != null ) ? (int)(m_qView.ViewportHeight/m_qView.LineHeight) : 0;
 
       if( m_qView != null && m_qView.TextViewLines.Count > 0 )
       {
@@ -3730,6 +3732,7 @@ namespace VSHub
                 // The caret is half the measured width of an 'X', for example a 14-pixel glyph
                 // gives 7.
                 m_uFontWidth = (uint)( qFont_x_Size.Width * 0.5 );
+                qFont.Dispose();
               }
             }
           }
@@ -3866,7 +3869,6 @@ namespace VSHub
         while( iterList < m_lIHLSRegions.Count );
       }
 
-      // RemoveEmpty also drops regions where end equals start, so single-line regions are lost.
       IHLS_RemoveEmpty();
 
       // Insert the new region at the right place, then concatenate regions of the same type
@@ -3902,7 +3904,7 @@ namespace VSHub
       IHLS_RemoveEmpty();
     }
 
-    // Remove regions in the ihls region collection that have end<=start
+    // Remove regions in the ihls region collection that have end<start
     private void IHLS_RemoveEmpty()
     {
       int iterList = 0;
@@ -3911,7 +3913,7 @@ namespace VSHub
         do
         {
           IHLSRegion qr = m_lIHLSRegions[ iterList ];
-          if( qr.end <= qr.start )
+          if( qr.end < qr.start )
           {
             m_lIHLSRegions.RemoveAt( iterList );
           }

@@ -307,11 +307,12 @@ namespace VSHub
 		{
 			try
 			{
-				// Each call while a welcome notice is pending creates and starts another timer;
-				// only the last one is kept in m_qShowWelcomeTimer, so only that one is stopped
-				// after it fires.
+				// Each call while a welcome notice is pending starts the two seconds again; the
+				// timer of an earlier view is stopped first, so only one is ever running.
 				if ( m_iPendingWelcomeDialog ) 
 				{
+					if (m_qShowWelcomeTimer != null)
+						m_qShowWelcomeTimer.Stop();
 					m_qShowWelcomeTimer = new DispatcherTimer();
 					m_qShowWelcomeTimer.Tick += new EventHandler(OnShowWelcomeTimer);
 					TimeSpan ts = TimeSpan.FromSeconds(2);
@@ -899,8 +900,9 @@ namespace VSHub
 		{
 			try
 			{
-				ShowWelcomeDialogs();
+				// Stopped first, so that it does not tick again while the notice is open.
 				m_qShowWelcomeTimer.Stop();
+				ShowWelcomeDialogs();
 			}
 			catch (Exception ex)
 			{
