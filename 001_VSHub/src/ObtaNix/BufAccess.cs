@@ -1680,17 +1680,13 @@ namespace ObtaNix
                             // If RedoTo fails for the chosen unit, RedoTo(null) redoes only the
                             // top unit. A second failure is ignored.
                             m_srpUndoManager.RedoTo(null);
-                            if (b)
-                            {
-                                StartBatchedSession();
-                            }
                         }
                         catch (Exception)
                         {
-                            if (b && !IsInBatchedSession())
-                            {
-                                StartBatchedSession();
-                            }
+                        }
+                        if (b && !IsInBatchedSession())
+                        {
+                            StartBatchedSession();
                         }
                     }
                 }

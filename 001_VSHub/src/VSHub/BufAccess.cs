@@ -1719,12 +1719,10 @@ namespace VSHub
               // If redoing to the chosen unit throws, redoing to null is tried as a fallback. Any
               // error from that is ignored.
               m_srpUndoManager.RedoTo( null );
-              if( bWasOnHUB ) StartBatchedSession();
             }
             catch( Exception )
-            {
-              if( bWasOnHUB && !IsInBatchedSession() ) StartBatchedSession();
-            }
+            { }
+            if( bWasOnHUB && !IsInBatchedSession() ) StartBatchedSession();
           }
         }
         GrabCursorPos();
