@@ -152,14 +152,14 @@ namespace Tests
 		public unsafe void CaretShapeAndStatusFollowTheMode()
 		{
 			Run("abc\n", "2d");
-			Assert.Equal(ViCaretShape.CARET_HALFBLOCK, CommonFuncs.Hub_Get_Normal_State_Caret_Type(Hub.Get().GetViCore()));
+			Assert.Equal(ViCaretShape.CARET_HALFBLOCK, CommonFuncs.GetCaretShapeForMode(Hub.Get().GetViCore()));
 			Assert.Equal("2d", m_qHost.StatusText);
 			Keys("<Esc>i");
-			Assert.Equal(ViCaretShape.CARET_LINE, CommonFuncs.Hub_Get_Normal_State_Caret_Type(Hub.Get().GetViCore()));
+			Assert.Equal(ViCaretShape.CARET_LINE, CommonFuncs.GetCaretShapeForMode(Hub.Get().GetViCore()));
 			Assert.Equal("-- INSERT --", m_qHost.StatusText);
 			Assert.True(m_qView.Caret.IsHidden);
 			Keys("<Esc>");
-			Assert.Equal(ViCaretShape.CARET_BLOCK, CommonFuncs.Hub_Get_Normal_State_Caret_Type(Hub.Get().GetViCore()));
+			Assert.Equal(ViCaretShape.CARET_BLOCK, CommonFuncs.GetCaretShapeForMode(Hub.Get().GetViCore()));
 		}
 
 		[Fact]

@@ -35,7 +35,7 @@ internal partial class Module1
    /// Same as aov, but the length is counted in 2-byte characters of the stored pointer; a zero
    /// pointer gives length 0.
    /// </summary>
-   internal static unsafe m* aqk(bj* defined_str, m* new_str)
+   internal static unsafe ViString* aqk(bj* defined_str, ViString* new_str)
    {
       char* psz, ptr;
       uint cch = *(uint*)defined_str;
@@ -93,7 +93,7 @@ internal partial class Module1
          result = false;
       return result;
    }
-   internal static unsafe uint aqz(m* self, m.iterator* it)
+   internal static unsafe uint aqz(ViString* self, ViString.iterator* it)
    {
       return (uint)(*(int*)((byte*)it + 8));
    }
@@ -325,7 +325,7 @@ internal partial class Module1
       *(bool*)((byte*)self + 4) = ignore_case;
       return self;
    }
-   internal static unsafe m.iterator* asw(m.iterator* self)
+   internal static unsafe ViString.iterator* asw(ViString.iterator* self)
    {
       *(int*)((byte*)self + 8) = *(int*)((byte*)self + 8) + -1;
       return self;
@@ -679,11 +679,11 @@ internal partial class Module1
       avx((y*)(*(int*)self), pch, pos);
       return pch;
    }
-   internal static unsafe uint avu(m* self)
+   internal static unsafe uint avu(ViString* self)
    {
       return 0U;
    }
-   internal static unsafe uint avv(m* self)
+   internal static unsafe uint avv(ViString* self)
    {
       return (uint)(*(int*)((byte*)self + 4));
    }
@@ -743,7 +743,7 @@ internal partial class Module1
    /// Turns an iterator into a string view: the offset counts 2-byte characters, so offset 3 on a
    /// length-10 string moves the pointer 6 bytes and leaves length 7.
    /// </summary>
-   internal static unsafe m* awm(m.iterator* it, m* r)
+   internal static unsafe ViString* awm(ViString.iterator* it, ViString* r)
    {
       int ofs = *(int*)((byte*)it + 8);
       *(int*)r = ofs * 2 + *(int*)it;
@@ -873,7 +873,7 @@ internal partial class Module1
       return term;
    }
 
-   internal static unsafe m.v* any(m.v* self)
+   internal static unsafe ViString.v* any(ViString.v* self)
    {
       *(int*)self = 0;
       *(int*)((byte*)self + 4) = 0;

@@ -4,7 +4,7 @@ using System.Security;
 using NGBridge;
 using VSHub;
 using static garvetia.y;
-using m = garvetia.m;
+using ViString = garvetia.ViString;
 using vlineid_t = VSHub.TenCoreRTV.vlineid_t;
 using vcol_t = VSHub.TenCoreRTV.vcol_t;
 using gvcol_t = VSHub.TenCoreRTV.gvcol_t;
@@ -416,7 +416,7 @@ internal partial class Module1
 	/// Returns the line pointer at offset 0 and its length in characters at offset 4. A null
 	/// pointer gives length 0; the line must later be released with RtvUnlockLine.
 	/// </summary>
-	internal static unsafe m* RtvLockLine(TenCoreRTV* self, m* result, uint line)
+	internal static unsafe ViString* RtvLockLine(TenCoreRTV* self, ViString* result, uint line)
 	{
 		char* pLine = GetBufAccessRef(((bm*)self)).LockLine(line);
 		uint num;
@@ -740,14 +740,14 @@ internal partial class Module1
 		GCHandle gCHandle = (GCHandle)intPtr;
 		return ((BufAccess)(gCHandle.Target));
 	}
-	internal static unsafe bool CoreIsInsertMode(garvetia.cl* self)
+	internal static unsafe bool CoreIsInsertMode(garvetia.ViCore* self)
 	{
 		return *((int*)(((byte*)self) + 1068)) == 1;
 	}
 	/// <summary>
 	/// True in insert mode (1), or whenever the flag byte at offset 1136 is set.
 	/// </summary>
-	internal static unsafe bool CoreIsInsertLike(garvetia.cl* self)
+	internal static unsafe bool CoreIsInsertLike(garvetia.ViCore* self)
 	{
 		return !(*((int*)(((byte*)self) + 1068)) != 1 && *(((byte*)self) + 1136) == 0);
 	}
@@ -756,7 +756,7 @@ internal partial class Module1
 	/// when the byte at 1120 is set, otherwise a block only when the int at 1072 is 1. All other
 	/// modes give a block unless the byte at 1120 is set.
 	/// </summary>
-	internal static unsafe garvetia.ViCaretShape CoreGetCaretShape(garvetia.cl* self)
+	internal static unsafe garvetia.ViCaretShape CoreGetCaretShape(garvetia.ViCore* self)
 	{
 		int mode;
 		mode = *((int*)(((byte*)self) + 1068));
@@ -773,7 +773,7 @@ internal partial class Module1
 		}
 		return (*(((byte*)self) + 1120) == 0) ? garvetia.ViCaretShape.kVCS_BLOCK : garvetia.ViCaretShape.kVCS_LINE;
 	}
-	internal static unsafe void CoreResetCount(garvetia.cl* self)
+	internal static unsafe void CoreResetCount(garvetia.ViCore* self)
 	{
 		*((int*)(((byte*)self) + 4844)) = 0;
 	}

@@ -80,7 +80,7 @@ internal partial class Module1 {
     /// <summary>
     /// Only the count is reset. The buffer is kept for reuse and is not freed.
     /// </summary>
-    internal static unsafe void ClearKeyQueue(garvetia.cl.keyqueue_t* queue) {
+    internal static unsafe void ClearKeyQueue(garvetia.ViCore.keyqueue_t* queue) {
         *(int*)((byte*)queue + 8) = 0;
     }
 
@@ -95,7 +95,7 @@ internal partial class Module1 {
         return *(int*)((byte*)options + 16 + (int)opt * 4);
     }
 
-    internal static unsafe bool RunCoreStep(garvetia.cl* core, ed* OpControl, VSHub.fv* CaretOps) {
+    internal static unsafe bool RunCoreStep(garvetia.ViCore* core, ed* OpControl, VSHub.fv* CaretOps) {
         return bej(core, OpControl, CaretOps, true);
     }
 
@@ -103,7 +103,7 @@ internal partial class Module1 {
     /// Zeroing all three ints gives an empty vector with a null data pointer, so the indexed
     /// accessors return null until items are pushed.
     /// </summary>
-    internal static unsafe garvetia.cl.queuekey_t* InitQueueKey(garvetia.cl.queuekey_t* key) {
+    internal static unsafe garvetia.ViCore.queuekey_t* InitQueueKey(garvetia.ViCore.queuekey_t* key) {
         int* fields = (int*)key;
         fields[0] = 0;
         fields[1] = 0;
@@ -120,7 +120,7 @@ internal partial class Module1 {
     /// insert state at 2768 gets the overstrike mode and is marked valid (byte 4), and byte 2772 is
     /// set.
     /// </summary>
-    internal static unsafe void BeginInsert(garvetia.cl* core, bool overstrike) {
+    internal static unsafe void BeginInsert(garvetia.ViCore* core, bool overstrike) {
         byte* raw = (byte*)core;
         *(int*)(raw + 1068) = 1;
         *(int*)(raw + 2788 + 12) = 0;
@@ -140,7 +140,7 @@ internal partial class Module1 {
     /// The value at 4844 is zeroed only while the lock byte at 4848 is clear; while it is set the
     /// value survives.
     /// </summary>
-    internal static unsafe void ResetUnlessLocked(garvetia.cl* core) {
+    internal static unsafe void ResetUnlessLocked(garvetia.ViCore* core) {
         byte* raw = (byte*)core;
         if (raw[4848] == 0) {
             *(int*)(raw + 4844) = 0;
@@ -238,7 +238,7 @@ internal partial class Module1 {
         return (uint)(*(int*)((byte*)keys + 8));
     }
 
-    internal static unsafe bool IsKeyQueueEmpty(garvetia.cl.keyqueue_t* queue) {
+    internal static unsafe bool IsKeyQueueEmpty(garvetia.ViCore.keyqueue_t* queue) {
         return *(int*)((byte*)queue + 8) == 0;
     }
 
@@ -271,7 +271,7 @@ internal partial class Module1 {
     /// n is capped at the queue length, so asking for more keys than are queued removes all of them
     /// instead of overrunning.
     /// </summary>
-    internal static unsafe void RemoveLeadingKeys(garvetia.cl.keyqueue_t* queue, uint n) {
+    internal static unsafe void RemoveLeadingKeys(garvetia.ViCore.keyqueue_t* queue, uint n) {
         uint count = (uint)(*(int*)((byte*)queue + 8));
         if (n > count) {
             n = count;
@@ -281,7 +281,7 @@ internal partial class Module1 {
         bgu((garvetia.fy*)queue, 0u, n);
     }
 
-    internal static unsafe garvetia.cm* GetCountState(garvetia.cl* core) {
+    internal static unsafe garvetia.Clipboards* GetCountState(garvetia.ViCore* core) {
         return alg(*(int*)((byte*)core + 4));
     }
 
@@ -373,7 +373,7 @@ internal partial class Module1 {
         return null;
     }
 
-    internal static unsafe garvetia.fy* KeyQueueAsVector(garvetia.cl.keyqueue_t* queue) {
+    internal static unsafe garvetia.fy* KeyQueueAsVector(garvetia.ViCore.keyqueue_t* queue) {
         return (garvetia.fy*)queue;
     }
 
@@ -390,16 +390,16 @@ internal partial class Module1 {
         *(int*)keys = 0;
     }
 
-    internal static unsafe garvetia.cl.queuekey_t* KeyAt(garvetia.fy* keys, uint ix) {
+    internal static unsafe garvetia.ViCore.queuekey_t* KeyAt(garvetia.fy* keys, uint ix) {
         if (ix < (uint)(*(int*)((byte*)keys + 8))) {
-            return (garvetia.cl.queuekey_t*)(*(int*)keys + (int)(ix * 16u));
+            return (garvetia.ViCore.queuekey_t*)(*(int*)keys + (int)(ix * 16u));
         }
         return null;
     }
 
-    internal static unsafe garvetia.cl.queuekey_t* KeyAtConst(garvetia.fy* keys, uint ix) {
+    internal static unsafe garvetia.ViCore.queuekey_t* KeyAtConst(garvetia.fy* keys, uint ix) {
         if (ix < (uint)(*(int*)((byte*)keys + 8))) {
-            return (garvetia.cl.queuekey_t*)(*(int*)keys + (int)(ix * 16u));
+            return (garvetia.ViCore.queuekey_t*)(*(int*)keys + (int)(ix * 16u));
         }
         return null;
     }
@@ -416,7 +416,7 @@ internal partial class Module1 {
         return false;
     }
 
-    internal static unsafe garvetia.cj* GetPerViewMemory(ed* opControl) {
+    internal static unsafe garvetia.ViPerViewMemory* GetPerViewMemory(ed* opControl) {
         return bca(*(int*)((byte*)opControl + 4)).GetViPerViewMemory();
     }
 
@@ -462,7 +462,7 @@ internal partial class Module1 {
     /// The end is pos + n, capped at the string length. For example pos 5, n 10 on a 12-char string
     /// gives 12. A very large n that wraps the sum is capped too.
     /// </summary>
-    internal static unsafe uint ClampEnd(garvetia.m* str, uint pos, uint n) {
+    internal static unsafe uint ClampEnd(garvetia.ViString* str, uint pos, uint n) {
         uint end = n + pos;
         uint length = (uint)(*(int*)((byte*)str + 4));
         if (end > length || end < pos) {
@@ -622,7 +622,7 @@ internal partial class Module1 {
     /// Only the pointer fields and a few result fields are set here. The fields read back at 32, 36
     /// and 72 are left untouched and must be set before they are read.
     /// </summary>
-    internal static unsafe garvetia.gp* InitActionContext(garvetia.gp* context, garvetia.cl* Core, TenCoreControl* CoreControl, ed* OpControl, garvetia.gc* pMemory, garvetia.ga* pInputSession, garvetia.cl.keyqueue_t* pkq) {
+    internal static unsafe garvetia.gp* InitActionContext(garvetia.gp* context, garvetia.ViCore* Core, TenCoreControl* CoreControl, ed* OpControl, garvetia.gc* pMemory, garvetia.ga* pInputSession, garvetia.ViCore.keyqueue_t* pkq) {
         byte* raw = (byte*)context;
         *(int*)raw = (int)Core;
         *(int*)(raw + 4) = (int)CoreControl;
@@ -741,7 +741,7 @@ internal partial class Module1 {
     /// 'A'..'Z' share the lowercase slots but set *pbAppend. For example 'b' gives 98 - 86 = 12 and
     /// 'B' gives 66 - 54 = 12, the same slot in append mode.
     /// </summary>
-    internal static unsafe uint GetRegisterIndex(garvetia.cm* counts, sbyte c, bool* pbAppend) {
+    internal static unsafe uint GetRegisterIndex(garvetia.Clipboards* counts, sbyte c, bool* pbAppend) {
         byte* raw = (byte*)counts;
         if (pbAppend != null) {
             *pbAppend = false;
@@ -832,7 +832,7 @@ internal partial class Module1 {
     /// An adv of uint.MaxValue means "to end of string", so the length becomes length - pos. The
     /// result points into str's buffer without copying, so it must not outlive str.
     /// </summary>
-    internal static unsafe garvetia.m* Slice(garvetia.m* str, garvetia.m* result, uint pos, uint adv) {
+    internal static unsafe garvetia.ViString* Slice(garvetia.ViString* str, garvetia.ViString* result, uint pos, uint adv) {
         if (adv == uint.MaxValue) {
             adv = (uint)(*(int*)((byte*)str + 4)) - pos;
         }

@@ -198,7 +198,7 @@ unsafe partial class Module1
 	/// <summary>
 	/// The index is stored in one signed byte, so it only keeps values that fit in 8 bits.
 	/// </summary>
-	internal static garvetia.cm.clip_t* clip_t_clip_t(garvetia.cm.clip_t* _this, uint ix, garvetia.bj* phs)
+	internal static garvetia.Clipboards.clip_t* clip_t_clip_t(garvetia.Clipboards.clip_t* _this, uint ix, garvetia.bj* phs)
 	{
 		*(sbyte*)_this = (sbyte)ix;
 		*(int*)((byte*)_this + 4) = (int)phs;
@@ -672,7 +672,7 @@ unsafe partial class Module1
 		return b;
 	}
 
-	internal static garvetia.ck* MotionControl_GetIndent(garvetia.go* _this)
+	internal static garvetia.ViOptions* MotionControl_GetIndent(garvetia.go* _this)
 	{
 		return ed_GetIndent((ed*)*(int*)((byte*)_this + 4));
 	}
@@ -714,8 +714,8 @@ unsafe partial class Module1
 	/// </summary>
 	internal static void gp_SetRegChar(garvetia.gp* _this, sbyte ch)
 	{
-		garvetia.cl* regs;
-		regs = (garvetia.cl*)*(int*)_this;
+		garvetia.ViCore* regs;
+		regs = (garvetia.ViCore*)*(int*)_this;
 		*(sbyte*)((byte*)regs + 4613) = 1;
 		*(sbyte*)((byte*)regs + 4614) = ch;
 		fz_Set((garvetia.fz*)((byte*)regs + 4616), 0U);
@@ -723,7 +723,7 @@ unsafe partial class Module1
 
 	internal static void gp_Flush(garvetia.gp* _this)
 	{
-		cl_Flush((garvetia.cl*)*(int*)_this);
+		cl_Flush((garvetia.ViCore*)*(int*)_this);
 	}
 
 	internal static garvetia.gc* gp_GetHistoryStack(garvetia.gp* _this)
@@ -742,7 +742,7 @@ unsafe partial class Module1
 		return ed_GetMark((ed*)*(int*)((byte*)_this + 8), ch, ppos);
 	}
 
-	internal static garvetia.cm* gp_GetClipboard(garvetia.gp* _this)
+	internal static garvetia.Clipboards* gp_GetClipboard(garvetia.gp* _this)
 	{
 		return GetClipboard(*(int*)((byte*)_this + 4));
 	}
@@ -845,7 +845,7 @@ unsafe partial class Module1
 		return true;
 	}
 
-	internal static garvetia.ck* gp_GetIndent(garvetia.gp* _this)
+	internal static garvetia.ViOptions* gp_GetIndent(garvetia.gp* _this)
 	{
 		return ed_GetIndent((ed*)*(int*)((byte*)_this + 8));
 	}
@@ -961,7 +961,7 @@ unsafe partial class Module1
 	/// Returns pointer and length in units, not bytes. The terminator is not counted, so an empty
 	/// string gives length 0.
 	/// </summary>
-	internal static garvetia.m* garvetia_hg_psm_from_char16_type(garvetia.hg* _this, garvetia.m* b)
+	internal static garvetia.ViString* garvetia_hg_psm_from_char16_type(garvetia.hg* _this, garvetia.ViString* b)
 	{
 		garvetia.hg* i;
 		i = _this;
@@ -997,13 +997,13 @@ unsafe partial class Module1
 	}
 
 	[return: MarshalAs(UnmanagedType.U1)]
-	internal static bool garvetia_m_operator_lt(garvetia.m* m_this, uint pos)
+	internal static bool garvetia_m_operator_lt(garvetia.ViString* m_this, uint pos)
 	{
 		return pos < (uint)*(int*)((byte*)m_this + 4);
 	}
 
 	[return: MarshalAs(UnmanagedType.U1)]
-	internal static bool cl_HasRegChar(garvetia.cl* _this)
+	internal static bool cl_HasRegChar(garvetia.ViCore* _this)
 	{
 		return *((byte*)_this + 4613) != 0;
 	}
@@ -1011,7 +1011,7 @@ unsafe partial class Module1
 	/// <summary>
 	/// Same three writes as gp_SetRegChar but on the register set directly; keep the two in step.
 	/// </summary>
-	internal static void cl_SetRegCharByKey(garvetia.cl* _this, sbyte ch)
+	internal static void cl_SetRegCharByKey(garvetia.ViCore* _this, sbyte ch)
 	{
 		*(sbyte*)((byte*)_this + 4613) = 1;
 		*(sbyte*)((byte*)_this + 4614) = ch;

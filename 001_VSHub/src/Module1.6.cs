@@ -7,7 +7,7 @@ internal unsafe partial class Module1
 	/// Builds a slice between two iterators of the same string. Offsets count UTF-16 units, so the
 	/// start pointer advances two bytes per unit.
 	/// </summary>
-	internal unsafe static m* bml(m* self, m* result, m.iterator* it_beg, m.iterator* it_end)
+	internal unsafe static ViString* bml(ViString* self, ViString* result, ViString.iterator* it_beg, ViString.iterator* it_end)
 	{
 		uint length;
 		uint offset;
@@ -46,7 +46,7 @@ internal unsafe partial class Module1
 		bzc(ctl, (sbyte)']', *(y.pos_t*)((byte*)pNormalizedRange + 8L));
 	}
 
-	internal unsafe static void cfj(gp* self, m rstr)
+	internal unsafe static void cfj(gp* self, ViString rstr)
 	{
 		cju(*(int*)((byte*)self + 8L), rstr);
 	}
@@ -115,7 +115,7 @@ internal unsafe partial class Module1
 		return *(uint*)((byte*)self + 4L);
 	}
 
-	internal unsafe static uint cfw(m* self, uint right, uint left)
+	internal unsafe static uint cfw(ViString* self, uint right, uint left)
 	{
 		return right - left;
 	}
@@ -124,7 +124,7 @@ internal unsafe partial class Module1
 	/// Suffix of self starting at unit u, e.g. u=3 on a 10-unit string gives a 7-unit slice. A u
 	/// larger than the length wraps the unsigned length.
 	/// </summary>
-	internal unsafe static m* cfx(m* self, m* result, uint u)
+	internal unsafe static ViString* cfx(ViString* self, ViString* result, uint u)
 	{
 		*(uint*)result = u * 2 + *(uint*)self;
 		*(uint*)((byte*)result + 4L) = *(uint*)((byte*)self + 4L) - u;
@@ -145,7 +145,7 @@ internal unsafe partial class Module1
 	/// The column comes from the iterator only when the flag at offset 8 is set. Otherwise the
 	/// position is the line start, column 0.
 	/// </summary>
-	internal unsafe static y.pos_t* cgc(y.lineaccess_t* self, y.pos_t* result, m.iterator* it)
+	internal unsafe static y.pos_t* cgc(y.lineaccess_t* self, y.pos_t* result, ViString.iterator* it)
 	{
 		if (*(sbyte*)((byte*)self + 8L) != '\0')
 		{
@@ -220,9 +220,9 @@ internal unsafe partial class Module1
 		return false;
 	}
 
-	internal unsafe static cl* cgu(gp* self)
+	internal unsafe static ViCore* cgu(gp* self)
 	{
-		return *(cl**)self;
+		return *(ViCore**)self;
 	}
 
 	internal unsafe static TenCoreControl* cgv(gp* self)
@@ -348,12 +348,12 @@ internal unsafe partial class Module1
 		return (hi.EParseError)(*(int*)((byte*)self + 24L));
 	}
 
-	internal unsafe static hk* chx(hk* self, cl* Core, TenCoreControl* CoreControl, gc* pMemory, ck* Options, gp* NotifTarget)
+	internal unsafe static hk* chx(hk* self, ViCore* Core, TenCoreControl* CoreControl, gc* pMemory, ViOptions* Options, gp* NotifTarget)
 	{
-		*(cl**)self = Core;
+		*(ViCore**)self = Core;
 		*(TenCoreControl**)((byte*)self + 4L) = CoreControl;
 		*(gc**)((byte*)self + 8L) = pMemory;
-		*(ck**)((byte*)self + 12L) = Options;
+		*(ViOptions**)((byte*)self + 12L) = Options;
 		*(gp**)((byte*)self + 16L) = NotifTarget;
 		return self;
 	}
@@ -394,10 +394,10 @@ internal unsafe partial class Module1
 	/// <summary>
 	/// Returns null for an out-of-range index instead of reading past the count.
 	/// </summary>
-	internal unsafe static m* cii(hj* self, uint ix)
+	internal unsafe static ViString* cii(hj* self, uint ix)
 	{
 		if (ix < *(uint*)((byte*)self + 8L))
-			return (m*)(*(byte**)self + ix * 8);
+			return (ViString*)(*(byte**)self + ix * 8);
 		return null;
 	}
 
@@ -452,14 +452,14 @@ internal unsafe partial class Module1
 	/// <summary>
 	/// Saturating subtraction: returns 0 rather than wrapping when n exceeds pos.
 	/// </summary>
-	internal unsafe static uint ckd(m* self, uint pos, uint n)
+	internal unsafe static uint ckd(ViString* self, uint pos, uint n)
 	{
 		if (pos >= n)
 			return pos - n;
 		return 0;
 	}
 
-	internal unsafe static uint cke(m* self)
+	internal unsafe static uint cke(ViString* self)
 	{
 		return *(uint*)((byte*)self + 4L);
 	}
@@ -497,22 +497,22 @@ internal unsafe partial class Module1
 		return result;
 	}
 
-	internal unsafe static void cle(gp* ctl, m args, hi.range_t* prng, [MarshalAs(UnmanagedType.U1)] bool bang)
+	internal unsafe static void cle(gp* ctl, ViString args, hi.range_t* prng, [MarshalAs(UnmanagedType.U1)] bool bang)
 	{
 		cld(ctl, args, prng, true);
 	}
 
-	internal unsafe static void clo(gp* ctl, m args, hi.range_t* prng, [MarshalAs(UnmanagedType.U1)] bool bang)
+	internal unsafe static void clo(gp* ctl, ViString args, hi.range_t* prng, [MarshalAs(UnmanagedType.U1)] bool bang)
 	{
 		ccg(*(int*)((byte*)ctl + 8L));
 	}
 
-	internal unsafe static void clp(gp* ctl, m args, hi.range_t* prng, [MarshalAs(UnmanagedType.U1)] bool bang)
+	internal unsafe static void clp(gp* ctl, ViString args, hi.range_t* prng, [MarshalAs(UnmanagedType.U1)] bool bang)
 	{
 		cch(*(int*)((byte*)ctl + 8L));
 	}
 
-	internal unsafe static void clw(gp* ctl, m args, hi.range_t* prng, [MarshalAs(UnmanagedType.U1)] bool bang)
+	internal unsafe static void clw(gp* ctl, ViString args, hi.range_t* prng, [MarshalAs(UnmanagedType.U1)] bool bang)
 	{
 		VSHub.Hub.Get().ToggleBatchesActive();
 	}
@@ -533,7 +533,7 @@ internal unsafe partial class Module1
 		return id + 1;
 	}
 
-	internal unsafe static void cmc(cl* self, uint ix)
+	internal unsafe static void cmc(ViCore* self, uint ix)
 	{
 		cnk((gc*)((byte*)self + 2808L), ix);
 	}
@@ -571,7 +571,7 @@ internal unsafe partial class Module1
 	/// Wraps a zero-terminated wide string as a slice without copying. The length is in units, not
 	/// bytes.
 	/// </summary>
-	internal unsafe static m* cmt(hn* self, m* result)
+	internal unsafe static ViString* cmt(hn* self, ViString* result)
 	{
 		hn* end = self;
 		if (*(ushort*)self != 0)
@@ -589,7 +589,7 @@ internal unsafe partial class Module1
 	/// A null pointer and a zero length both count as empty.
 	/// </summary>
 	[return: MarshalAs(UnmanagedType.U1)]
-	internal unsafe static bool cmw(m* self)
+	internal unsafe static bool cmw(ViString* self)
 	{
 		int isEmpty;
 		if (*(hn**)self != null && *(uint*)((byte*)self + 4L) != 0)
@@ -616,7 +616,7 @@ internal unsafe partial class Module1
 		return (uint)(((long)end - (long)self) >> 1);
 	}
 
-	internal unsafe static void cnf(gp* self, m rstr)
+	internal unsafe static void cnf(gp* self, ViString rstr)
 	{
 		cot(*(TenCoreControl**)((byte*)self + 4L), rstr);
 	}
@@ -636,7 +636,7 @@ internal unsafe partial class Module1
 	/// The bang form uses mask 24 in place of 7. Each handler differs only in the mask passed to
 	/// cou and in the trailing flag.
 	/// </summary>
-	internal unsafe static void cnm(hk* ctl, m args, [MarshalAs(UnmanagedType.U1)] bool bang)
+	internal unsafe static void cnm(hk* ctl, ViString args, [MarshalAs(UnmanagedType.U1)] bool bang)
 	{
 		if (!bang)
 			cou(ctl, args, 7U, true);
@@ -644,32 +644,32 @@ internal unsafe partial class Module1
 			cou(ctl, args, 24U, true);
 	}
 
-	internal unsafe static void cnn(hk* ctl, m args, [MarshalAs(UnmanagedType.U1)] bool bang)
+	internal unsafe static void cnn(hk* ctl, ViString args, [MarshalAs(UnmanagedType.U1)] bool bang)
 	{
 		cou(ctl, args, 1U, true);
 	}
 
-	internal unsafe static void cno(hk* ctl, m args, [MarshalAs(UnmanagedType.U1)] bool bang)
+	internal unsafe static void cno(hk* ctl, ViString args, [MarshalAs(UnmanagedType.U1)] bool bang)
 	{
 		cou(ctl, args, 2U, true);
 	}
 
-	internal unsafe static void cnp(hk* ctl, m args, [MarshalAs(UnmanagedType.U1)] bool bang)
+	internal unsafe static void cnp(hk* ctl, ViString args, [MarshalAs(UnmanagedType.U1)] bool bang)
 	{
 		cou(ctl, args, 4U, true);
 	}
 
-	internal unsafe static void cnq(hk* ctl, m args, [MarshalAs(UnmanagedType.U1)] bool bang)
+	internal unsafe static void cnq(hk* ctl, ViString args, [MarshalAs(UnmanagedType.U1)] bool bang)
 	{
 		cou(ctl, args, 8U, true);
 	}
 
-	internal unsafe static void cnr(hk* ctl, m args, [MarshalAs(UnmanagedType.U1)] bool bang)
+	internal unsafe static void cnr(hk* ctl, ViString args, [MarshalAs(UnmanagedType.U1)] bool bang)
 	{
 		cou(ctl, args, 56U, true);
 	}
 
-	internal unsafe static void cns(hk* ctl, m args, [MarshalAs(UnmanagedType.U1)] bool bang)
+	internal unsafe static void cns(hk* ctl, ViString args, [MarshalAs(UnmanagedType.U1)] bool bang)
 	{
 		cou(ctl, args, 16U, true);
 	}
@@ -677,7 +677,7 @@ internal unsafe partial class Module1
 	/// <summary>
 	/// Same masks as cnm, but cou receives false.
 	/// </summary>
-	internal unsafe static void cnt(hk* ctl, m args, [MarshalAs(UnmanagedType.U1)] bool bang)
+	internal unsafe static void cnt(hk* ctl, ViString args, [MarshalAs(UnmanagedType.U1)] bool bang)
 	{
 		if (!bang)
 			cou(ctl, args, 7U, false);
@@ -685,32 +685,32 @@ internal unsafe partial class Module1
 			cou(ctl, args, 24U, false);
 	}
 
-	internal unsafe static void cnu(hk* ctl, m args, [MarshalAs(UnmanagedType.U1)] bool bang)
+	internal unsafe static void cnu(hk* ctl, ViString args, [MarshalAs(UnmanagedType.U1)] bool bang)
 	{
 		cou(ctl, args, 1U, false);
 	}
 
-	internal unsafe static void cnv(hk* ctl, m args, [MarshalAs(UnmanagedType.U1)] bool bang)
+	internal unsafe static void cnv(hk* ctl, ViString args, [MarshalAs(UnmanagedType.U1)] bool bang)
 	{
 		cou(ctl, args, 2U, false);
 	}
 
-	internal unsafe static void cnw(hk* ctl, m args, [MarshalAs(UnmanagedType.U1)] bool bang)
+	internal unsafe static void cnw(hk* ctl, ViString args, [MarshalAs(UnmanagedType.U1)] bool bang)
 	{
 		cou(ctl, args, 4U, false);
 	}
 
-	internal unsafe static void cnx(hk* ctl, m args, [MarshalAs(UnmanagedType.U1)] bool bang)
+	internal unsafe static void cnx(hk* ctl, ViString args, [MarshalAs(UnmanagedType.U1)] bool bang)
 	{
 		cou(ctl, args, 8U, false);
 	}
 
-	internal unsafe static void cny(hk* ctl, m args, [MarshalAs(UnmanagedType.U1)] bool bang)
+	internal unsafe static void cny(hk* ctl, ViString args, [MarshalAs(UnmanagedType.U1)] bool bang)
 	{
 		cou(ctl, args, 56U, false);
 	}
 
-	internal unsafe static void cnz(hk* ctl, m args, [MarshalAs(UnmanagedType.U1)] bool bang)
+	internal unsafe static void cnz(hk* ctl, ViString args, [MarshalAs(UnmanagedType.U1)] bool bang)
 	{
 		cou(ctl, args, 16U, false);
 	}
@@ -718,7 +718,7 @@ internal unsafe partial class Module1
 	/// <summary>
 	/// Same mask selection as cnm, routed to cov instead.
 	/// </summary>
-	internal unsafe static void coa(hk* ctl, m args, [MarshalAs(UnmanagedType.U1)] bool bang)
+	internal unsafe static void coa(hk* ctl, ViString args, [MarshalAs(UnmanagedType.U1)] bool bang)
 	{
 		if (!bang)
 			cov(ctl, args, 7U);
@@ -726,37 +726,37 @@ internal unsafe partial class Module1
 			cov(ctl, args, 24U);
 	}
 
-	internal unsafe static void cob(hk* ctl, m args, [MarshalAs(UnmanagedType.U1)] bool bang)
+	internal unsafe static void cob(hk* ctl, ViString args, [MarshalAs(UnmanagedType.U1)] bool bang)
 	{
 		cov(ctl, args, 1U);
 	}
 
-	internal unsafe static void coc(hk* ctl, m args, [MarshalAs(UnmanagedType.U1)] bool bang)
+	internal unsafe static void coc(hk* ctl, ViString args, [MarshalAs(UnmanagedType.U1)] bool bang)
 	{
 		cov(ctl, args, 2U);
 	}
 
-	internal unsafe static void cod(hk* ctl, m args, [MarshalAs(UnmanagedType.U1)] bool bang)
+	internal unsafe static void cod(hk* ctl, ViString args, [MarshalAs(UnmanagedType.U1)] bool bang)
 	{
 		cov(ctl, args, 4U);
 	}
 
-	internal unsafe static void coe(hk* ctl, m args, [MarshalAs(UnmanagedType.U1)] bool bang)
+	internal unsafe static void coe(hk* ctl, ViString args, [MarshalAs(UnmanagedType.U1)] bool bang)
 	{
 		cov(ctl, args, 8U);
 	}
 
-	internal unsafe static void cof(hk* ctl, m args, [MarshalAs(UnmanagedType.U1)] bool bang)
+	internal unsafe static void cof(hk* ctl, ViString args, [MarshalAs(UnmanagedType.U1)] bool bang)
 	{
 		cov(ctl, args, 56U);
 	}
 
-	internal unsafe static void cog(hk* ctl, m args, [MarshalAs(UnmanagedType.U1)] bool bang)
+	internal unsafe static void cog(hk* ctl, ViString args, [MarshalAs(UnmanagedType.U1)] bool bang)
 	{
 		cov(ctl, args, 16U);
 	}
 
-	internal unsafe static void coh(hk* ctl, m args, [MarshalAs(UnmanagedType.U1)] bool bang)
+	internal unsafe static void coh(hk* ctl, ViString args, [MarshalAs(UnmanagedType.U1)] bool bang)
 	{
 	}
 
@@ -765,19 +765,19 @@ internal unsafe partial class Module1
 		return (sbyte*)self;
 	}
 
-	internal unsafe static ck* cop(hk* self)
+	internal unsafe static ViOptions* cop(hk* self)
 	{
-		return *(ck**)((byte*)self + 12L);
+		return *(ViOptions**)((byte*)self + 12L);
 	}
 
-	internal unsafe static cl* coq(hk* self)
+	internal unsafe static ViCore* coq(hk* self)
 	{
-		return *(cl**)self;
+		return *(ViCore**)self;
 	}
 
-	internal unsafe static void cot(TenCoreControl* self, m rstr)
+	internal unsafe static void cot(TenCoreControl* self, ViString rstr)
 	{
-		m text = rstr;
+		ViString text = rstr;
 		VSHub.Hub.Get().OutputString(text, true);
 	}
 
@@ -803,7 +803,7 @@ internal unsafe partial class Module1
 	/// returns true if any matching mapping had at least one of those bits set.
 	/// </summary>
 	[return: MarshalAs(UnmanagedType.U1)]
-	internal unsafe static bool cpe(cl* self, fz* vk, uint contexts)
+	internal unsafe static bool cpe(ViCore* self, fz* vk, uint contexts)
 	{
 		uint index;
 		gh* entry;

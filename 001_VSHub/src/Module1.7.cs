@@ -186,7 +186,7 @@ internal partial class Module1
 	{
 	}
 
-	internal unsafe static void* DestroyCore(cl* core, uint flags)
+	internal unsafe static void* DestroyCore(ViCore* core, uint flags)
 	{
 		crc(core);
 		// Bit 0 of flags decides whether the core's storage is also released. Without it, only crc
@@ -206,30 +206,30 @@ internal partial class Module1
 		*(int*)ptr = 0;
 	}
 
-	internal unsafe static void SetCoreFlag(cl* core, [MarshalAs(UnmanagedType.U1)] bool value)
+	internal unsafe static void SetCoreFlag(ViCore* core, [MarshalAs(UnmanagedType.U1)] bool value)
 	{
 		*(sbyte*)((int)core + 4824) = (sbyte)(value ? 1 : 0);
 	}
 
-	internal unsafe static ViMode GetCoreMode(cl* core)
+	internal unsafe static ViMode GetCoreMode(ViCore* core)
 	{
 		return (ViMode)(*(int*)((int)core + 1068));
 	}
 
 	[return: MarshalAs(UnmanagedType.U1)]
-	internal unsafe static bool IsCoreInDefaultMode(cl* core)
+	internal unsafe static bool IsCoreInDefaultMode(ViCore* core)
 	{
 		return *(int*)((int)core + 1068) == 0;
 	}
 
-	internal unsafe static void ResetCoreMode(cl* core)
+	internal unsafe static void ResetCoreMode(ViCore* core)
 	{
 		*(int*)((int)core + 1068) = 0;
 		// The mode field and the related state at offset 1076 are reset together.
 		bel((fw*)((int)core + 1076), false);
 	}
 
-	internal unsafe static void SetControllerFlag(cm* controller, [MarshalAs(UnmanagedType.U1)] bool value)
+	internal unsafe static void SetControllerFlag(Clipboards* controller, [MarshalAs(UnmanagedType.U1)] bool value)
 	{
 		*(sbyte*)((int)controller + 1336) = (sbyte)(value ? 1 : 0);
 	}
@@ -263,7 +263,7 @@ internal partial class Module1
 		*(int*)list = 0;
 	}
 
-	internal unsafe static cl.keyqueue_t* InitKeyQueue(cl.keyqueue_t* queue)
+	internal unsafe static ViCore.keyqueue_t* InitKeyQueue(ViCore.keyqueue_t* queue)
 	{
 		*(int*)queue = 0;
 		*(int*)((int)queue + 4) = 0;
@@ -271,7 +271,7 @@ internal partial class Module1
 		return queue;
 	}
 
-	internal unsafe static void FreeKeyQueue(cl.keyqueue_t* queue)
+	internal unsafe static void FreeKeyQueue(ViCore.keyqueue_t* queue)
 	{
 		cwt((void*)(*(int*)queue));
 		*(int*)queue = 0;
@@ -385,7 +385,7 @@ internal partial class Module1
 		return list;
 	}
 
-	internal unsafe static m* InitStringView(m* view, az* source)
+	internal unsafe static ViString* InitStringView(ViString* view, az* source)
 	{
 		int num3 = *(int*)source;
 		*(int*)view = num3;
@@ -417,7 +417,7 @@ internal partial class Module1
 	/// <summary>
 	/// The field offsets here (0, 4, 8, 12, 16) must match GetCore and GetOptions below.
 	/// </summary>
-	internal unsafe static js* InitCommandContext(js* context, cl* Core, TenCoreControl* CoreControl, gc* pMemory, dq* Options, NullNotifTarget* NotifTarget)
+	internal unsafe static js* InitCommandContext(js* context, ViCore* Core, TenCoreControl* CoreControl, gc* pMemory, dq* Options, NullNotifTarget* NotifTarget)
 	{
 		*(int*)context = (int)Core;
 		*(int*)((int)context + 4) = (int)CoreControl;
@@ -427,13 +427,13 @@ internal partial class Module1
 		return context;
 	}
 
-	internal unsafe static jr* AssignJr(jr* target, m* other)
+	internal unsafe static jr* AssignJr(jr* target, ViString* other)
 	{
 		arg((dv*)target, other);
 		return target;
 	}
 
-	internal unsafe static jr* AppendJr(jr* target, m* other)
+	internal unsafe static jr* AppendJr(jr* target, ViString* other)
 	{
 		csv((dv*)target, other);
 		return target;
@@ -444,7 +444,7 @@ internal partial class Module1
 		return 24u;
 	}
 
-	internal unsafe static void ExecCountedDefault(js* ctl, m args, [MarshalAs(UnmanagedType.U1)] bool bang)
+	internal unsafe static void ExecCountedDefault(js* ctl, ViString args, [MarshalAs(UnmanagedType.U1)] bool bang)
 	{
 		// Without bang, the flag set 7 is used (1|2|4). With bang, 24 is used (8|16). The other
 		// handlers pass one fixed set and ignore bang.
@@ -458,37 +458,37 @@ internal partial class Module1
 		}
 	}
 
-	internal unsafe static void ExecCountedFlag1(js* ctl, m args, [MarshalAs(UnmanagedType.U1)] bool bang)
+	internal unsafe static void ExecCountedFlag1(js* ctl, ViString args, [MarshalAs(UnmanagedType.U1)] bool bang)
 	{
 		cuc(ctl, args, 1u, has_count: true);
 	}
 
-	internal unsafe static void ExecCountedFlag2(js* ctl, m args, [MarshalAs(UnmanagedType.U1)] bool bang)
+	internal unsafe static void ExecCountedFlag2(js* ctl, ViString args, [MarshalAs(UnmanagedType.U1)] bool bang)
 	{
 		cuc(ctl, args, 2u, has_count: true);
 	}
 
-	internal unsafe static void ExecCountedFlag4(js* ctl, m args, [MarshalAs(UnmanagedType.U1)] bool bang)
+	internal unsafe static void ExecCountedFlag4(js* ctl, ViString args, [MarshalAs(UnmanagedType.U1)] bool bang)
 	{
 		cuc(ctl, args, 4u, has_count: true);
 	}
 
-	internal unsafe static void ExecCountedFlag8(js* ctl, m args, [MarshalAs(UnmanagedType.U1)] bool bang)
+	internal unsafe static void ExecCountedFlag8(js* ctl, ViString args, [MarshalAs(UnmanagedType.U1)] bool bang)
 	{
 		cuc(ctl, args, 8u, has_count: true);
 	}
 
-	internal unsafe static void ExecCountedFlag56(js* ctl, m args, [MarshalAs(UnmanagedType.U1)] bool bang)
+	internal unsafe static void ExecCountedFlag56(js* ctl, ViString args, [MarshalAs(UnmanagedType.U1)] bool bang)
 	{
 		cuc(ctl, args, 56u, has_count: true);
 	}
 
-	internal unsafe static void ExecCountedFlag16(js* ctl, m args, [MarshalAs(UnmanagedType.U1)] bool bang)
+	internal unsafe static void ExecCountedFlag16(js* ctl, ViString args, [MarshalAs(UnmanagedType.U1)] bool bang)
 	{
 		cuc(ctl, args, 16u, has_count: true);
 	}
 
-	internal unsafe static void ExecUncountedDefault(js* ctl, m args, [MarshalAs(UnmanagedType.U1)] bool bang)
+	internal unsafe static void ExecUncountedDefault(js* ctl, ViString args, [MarshalAs(UnmanagedType.U1)] bool bang)
 	{
 		if (!bang)
 		{
@@ -500,37 +500,37 @@ internal partial class Module1
 		}
 	}
 
-	internal unsafe static void ExecUncountedFlag1(js* ctl, m args, [MarshalAs(UnmanagedType.U1)] bool bang)
+	internal unsafe static void ExecUncountedFlag1(js* ctl, ViString args, [MarshalAs(UnmanagedType.U1)] bool bang)
 	{
 		cuc(ctl, args, 1u, has_count: false);
 	}
 
-	internal unsafe static void ExecUncountedFlag2(js* ctl, m args, [MarshalAs(UnmanagedType.U1)] bool bang)
+	internal unsafe static void ExecUncountedFlag2(js* ctl, ViString args, [MarshalAs(UnmanagedType.U1)] bool bang)
 	{
 		cuc(ctl, args, 2u, has_count: false);
 	}
 
-	internal unsafe static void ExecUncountedFlag4(js* ctl, m args, [MarshalAs(UnmanagedType.U1)] bool bang)
+	internal unsafe static void ExecUncountedFlag4(js* ctl, ViString args, [MarshalAs(UnmanagedType.U1)] bool bang)
 	{
 		cuc(ctl, args, 4u, has_count: false);
 	}
 
-	internal unsafe static void ExecUncountedFlag8(js* ctl, m args, [MarshalAs(UnmanagedType.U1)] bool bang)
+	internal unsafe static void ExecUncountedFlag8(js* ctl, ViString args, [MarshalAs(UnmanagedType.U1)] bool bang)
 	{
 		cuc(ctl, args, 8u, has_count: false);
 	}
 
-	internal unsafe static void ExecUncountedFlag56(js* ctl, m args, [MarshalAs(UnmanagedType.U1)] bool bang)
+	internal unsafe static void ExecUncountedFlag56(js* ctl, ViString args, [MarshalAs(UnmanagedType.U1)] bool bang)
 	{
 		cuc(ctl, args, 56u, has_count: false);
 	}
 
-	internal unsafe static void ExecUncountedFlag16(js* ctl, m args, [MarshalAs(UnmanagedType.U1)] bool bang)
+	internal unsafe static void ExecUncountedFlag16(js* ctl, ViString args, [MarshalAs(UnmanagedType.U1)] bool bang)
 	{
 		cuc(ctl, args, 16u, has_count: false);
 	}
 
-	internal unsafe static void ExecPlainDefault(js* ctl, m args, [MarshalAs(UnmanagedType.U1)] bool bang)
+	internal unsafe static void ExecPlainDefault(js* ctl, ViString args, [MarshalAs(UnmanagedType.U1)] bool bang)
 	{
 		if (!bang)
 		{
@@ -542,37 +542,37 @@ internal partial class Module1
 		}
 	}
 
-	internal unsafe static void ExecPlainFlag1(js* ctl, m args, [MarshalAs(UnmanagedType.U1)] bool bang)
+	internal unsafe static void ExecPlainFlag1(js* ctl, ViString args, [MarshalAs(UnmanagedType.U1)] bool bang)
 	{
 		cud(ctl, args, 1u);
 	}
 
-	internal unsafe static void ExecPlainFlag2(js* ctl, m args, [MarshalAs(UnmanagedType.U1)] bool bang)
+	internal unsafe static void ExecPlainFlag2(js* ctl, ViString args, [MarshalAs(UnmanagedType.U1)] bool bang)
 	{
 		cud(ctl, args, 2u);
 	}
 
-	internal unsafe static void ExecPlainFlag4(js* ctl, m args, [MarshalAs(UnmanagedType.U1)] bool bang)
+	internal unsafe static void ExecPlainFlag4(js* ctl, ViString args, [MarshalAs(UnmanagedType.U1)] bool bang)
 	{
 		cud(ctl, args, 4u);
 	}
 
-	internal unsafe static void ExecPlainFlag8(js* ctl, m args, [MarshalAs(UnmanagedType.U1)] bool bang)
+	internal unsafe static void ExecPlainFlag8(js* ctl, ViString args, [MarshalAs(UnmanagedType.U1)] bool bang)
 	{
 		cud(ctl, args, 8u);
 	}
 
-	internal unsafe static void ExecPlainFlag56(js* ctl, m args, [MarshalAs(UnmanagedType.U1)] bool bang)
+	internal unsafe static void ExecPlainFlag56(js* ctl, ViString args, [MarshalAs(UnmanagedType.U1)] bool bang)
 	{
 		cud(ctl, args, 56u);
 	}
 
-	internal unsafe static void ExecPlainFlag16(js* ctl, m args, [MarshalAs(UnmanagedType.U1)] bool bang)
+	internal unsafe static void ExecPlainFlag16(js* ctl, ViString args, [MarshalAs(UnmanagedType.U1)] bool bang)
 	{
 		cud(ctl, args, 16u);
 	}
 
-	internal unsafe static void ExecNothing(js* ctl, m args, [MarshalAs(UnmanagedType.U1)] bool bang)
+	internal unsafe static void ExecNothing(js* ctl, ViString args, [MarshalAs(UnmanagedType.U1)] bool bang)
 	{
 	}
 
@@ -581,8 +581,8 @@ internal partial class Module1
 		return (dq*)(*(int*)((int)context + 12));
 	}
 
-	internal unsafe static cl* GetCore(js* context)
+	internal unsafe static ViCore* GetCore(js* context)
 	{
-		return (cl*)(*(int*)context);
+		return (ViCore*)(*(int*)context);
 	}
 }

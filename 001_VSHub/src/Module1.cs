@@ -189,7 +189,7 @@ internal partial class Module1
 		return pos;
 	}
 
-	internal static unsafe garvetia.cm* GetClipboards(TenCoreControl* control)
+	internal static unsafe garvetia.Clipboards* GetClipboards(TenCoreControl* control)
 	{
 		return VSHub.Hub.Get().GetClipboards();
 	}
@@ -263,7 +263,7 @@ internal partial class Module1
 	/// A null buffer yields a view with a null pointer and length zero, so callers can treat an
 	/// empty string and an unallocated one alike.
 	/// </summary>
-	internal static unsafe garvetia.m* GetStringView(garvetia.heap_wstring* source, garvetia.m* result)
+	internal static unsafe garvetia.ViString* GetStringView(garvetia.heap_wstring* source, garvetia.ViString* result)
 	{
 		char* chars = *(char**)source;
 		// The length is counted up to the terminator each call, so the cost grows with the string.

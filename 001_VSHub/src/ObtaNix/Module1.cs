@@ -97,7 +97,7 @@ namespace ObtaNix
             return (void*)self;
         }
 
-        internal static unsafe garvetia.m* ami(garvetia.m* self)
+        internal static unsafe garvetia.ViString* ami(garvetia.ViString* self)
         {
             ((int*)self)[0] = 0;
             ((int*)self)[1] = 0;
@@ -108,7 +108,7 @@ namespace ObtaNix
         /// Builds a view over a zero-terminated string; a null pointer gives a length of 0 rather
         /// than being scanned.
         /// </summary>
-        internal static unsafe garvetia.m* ami(garvetia.m* self, char* pch)
+        internal static unsafe garvetia.ViString* ami(garvetia.ViString* self, char* pch)
         {
             *(char**)self = pch;
             uint length = 0;
@@ -129,14 +129,14 @@ namespace ObtaNix
         /// The count is stored as given and the text is not scanned, so it may cover embedded zeros
         /// or lack a terminator.
         /// </summary>
-        internal static unsafe garvetia.m* ami(garvetia.m* self, char* pch, uint count)
+        internal static unsafe garvetia.ViString* ami(garvetia.ViString* self, char* pch, uint count)
         {
             *(char**)self = pch;
             ((uint*)self)[1] = count;
             return self;
         }
 
-        internal static unsafe uint amj(garvetia.m* self)
+        internal static unsafe uint amj(garvetia.ViString* self)
         {
             return ((uint*)self)[1];
         }
@@ -144,7 +144,7 @@ namespace ObtaNix
         /// <summary>
         /// No bounds check is made here; apv tests whether a position is within the view.
         /// </summary>
-        internal static unsafe char* amk(garvetia.m* self, uint pos)
+        internal static unsafe char* amk(garvetia.ViString* self, uint pos)
         {
             return *(char**)self + pos;
         }
@@ -206,20 +206,20 @@ namespace ObtaNix
             return ((uint*)self)[2];
         }
 
-        internal static unsafe garvetia.m.iterator* amv(garvetia.m.iterator* self)
+        internal static unsafe garvetia.ViString.iterator* amv(garvetia.ViString.iterator* self)
         {
             ((int*)self)[2]++;
             return self;
         }
 
-        internal static unsafe bool amw(garvetia.m.iterator* self, garvetia.m.iterator* other)
+        internal static unsafe bool amw(garvetia.ViString.iterator* self, garvetia.ViString.iterator* other)
         {
             // Two iterators are equal when they refer to the same base and the same index; the
             // second word plays no part in the comparison.
             return ((int*)self)[0] == ((int*)other)[0] && ((int*)self)[2] == ((int*)other)[2];
         }
 
-        internal static unsafe garvetia.heap_wstring* amy(garvetia.heap_wstring* self, garvetia.m* other)
+        internal static unsafe garvetia.heap_wstring* amy(garvetia.heap_wstring* self, garvetia.ViString* other)
         {
             ani((garvetia.bj*)self, other);
             return self;
@@ -230,7 +230,7 @@ namespace ObtaNix
             cwt(*(void**)self);
         }
 
-        internal static unsafe garvetia.m.iterator* anc(garvetia.m.iterator* self)
+        internal static unsafe garvetia.ViString.iterator* anc(garvetia.ViString.iterator* self)
         {
             ((int*)self)[0] = 0;
             ((int*)self)[1] = 0;
@@ -238,7 +238,7 @@ namespace ObtaNix
             return self;
         }
 
-        internal static unsafe bool ang(garvetia.m.iterator* self, garvetia.m.iterator* other)
+        internal static unsafe bool ang(garvetia.ViString.iterator* self, garvetia.ViString.iterator* other)
         {
             bool equal = ((int*)self)[0] == ((int*)other)[0] && ((int*)self)[2] == ((int*)other)[2];
             // This is the exact negation of amw, so the two must stay in step if the compared
@@ -618,7 +618,7 @@ namespace ObtaNix
             return lhs[0] < rhs[0] || (lhs[0] == rhs[0] && lhs[1] <= rhs[1]);
         }
 
-        internal static unsafe garvetia.dq* apl(garvetia.cl* self)
+        internal static unsafe garvetia.dq* apl(garvetia.ViCore* self)
         {
             return (garvetia.dq*)((byte*)self + 4628);
         }
@@ -632,7 +632,7 @@ namespace ObtaNix
             return (uint)(end - start);
         }
 
-        internal static unsafe garvetia.cj* apn(garvetia.cj* self)
+        internal static unsafe garvetia.ViPerViewMemory* apn(garvetia.ViPerViewMemory* self)
         {
             *(int*)self = 0;
             return self;
@@ -659,14 +659,14 @@ namespace ObtaNix
             return self;
         }
 
-        internal static unsafe bool apu(garvetia.m* self)
+        internal static unsafe bool apu(garvetia.ViString* self)
         {
             // A view is valid unless it claims characters but has a null pointer; an empty view
             // with a null pointer is valid.
             return !(((uint*)self)[1] != 0 && *(void**)self == null);
         }
 
-        internal static unsafe bool apv(garvetia.m* self, uint pos)
+        internal static unsafe bool apv(garvetia.ViString* self, uint pos)
         {
             // The end position, equal to the length, is accepted so that one-past-the-end can be
             // addressed.
@@ -697,7 +697,7 @@ namespace ObtaNix
             return self;
         }
 
-        internal static unsafe garvetia.m* aqb(garvetia.dv* self, garvetia.m* view)
+        internal static unsafe garvetia.ViString* aqb(garvetia.dv* self, garvetia.ViString* view)
         {
             char* start = (char*)self;
             char* end = start;
@@ -735,7 +735,7 @@ namespace ObtaNix
             return (char*)self;
         }
 
-        internal static unsafe void aqj(garvetia.m.dk* self)
+        internal static unsafe void aqj(garvetia.ViString.dk* self)
         {
             cwt(*(void**)self);
         }

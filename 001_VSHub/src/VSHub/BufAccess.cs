@@ -106,8 +106,8 @@ namespace VSHub
     private unsafe char* m_pszFileName;
     private bool m_splitting_line;
     private bool m_bReadOnlySession;
-    private unsafe garvetia.cj* m_pViPerViewMemory;
-    private unsafe garvetia.ck* m_pLocalViOptions;
+    private unsafe garvetia.ViPerViewMemory* m_pViPerViewMemory;
+    private unsafe garvetia.ViOptions* m_pLocalViOptions;
     private bool m_X_bLineAccess;
     private uint m_X_uLine;
     private LINEDATA[] m_X_LineData;
@@ -2929,12 +2929,12 @@ namespace VSHub
     // End of helper handler functions
 
     // Accessor to obtain the per-view memory of the vi core
-    public unsafe garvetia.cj* GetViPerViewMemory()
+    public unsafe garvetia.ViPerViewMemory* GetViPerViewMemory()
     {
       return m_pViPerViewMemory;
     }
 
-    public unsafe garvetia.ck* GetViOptions()
+    public unsafe garvetia.ViOptions* GetViOptions()
     {
       return m_pLocalViOptions;
     }

@@ -31,10 +31,10 @@ namespace VSHub
 
       m_pHLSearch = (cg.ci.search_t*)Marshal.AllocCoTaskMem( sizeof( cg.ci.search_t ) );
       *m_pHLSearch = new cg.ci.search_t();
-      m_pViPerViewMemory = (cj*)Marshal.AllocCoTaskMem( sizeof( cj ) );
-      *m_pViPerViewMemory = new cj();
-      m_pLocalViOptions = (ck*)Marshal.AllocCoTaskMem( sizeof( ck ) );
-      *m_pLocalViOptions = new ck();
+      m_pViPerViewMemory = (ViPerViewMemory*)Marshal.AllocCoTaskMem( sizeof( ViPerViewMemory ) );
+      *m_pViPerViewMemory = new ViPerViewMemory();
+      m_pLocalViOptions = (ViOptions*)Marshal.AllocCoTaskMem( sizeof( ViOptions ) );
+      *m_pLocalViOptions = new ViOptions();
 
       string strPath = null;
       if( m_qView != null )

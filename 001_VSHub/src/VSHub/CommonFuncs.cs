@@ -8,7 +8,7 @@ namespace VSHub
     public static class CommonFuncs
     {
         public static bool PendingSetKeybindings;
-        public static bool FirstRun;
+        public static bool ShowWelcome;
         public static bool ViEmuEnabled;
         public static bool SupportExpired;
         public static bool WrongLicense;
@@ -23,7 +23,7 @@ namespace VSHub
         public static bool ShowCmdLine;
         public static bool ShowModeString;
         // Views are intercepted only once the low level setup is done
-        public static bool ClipboardModeAlwaysVisual;
+        public static bool InterceptionEnabled;
 
         public const string c_strPreferencesKey = "Software\\Dranoto\\ViEmuVS\\Preferences";
 
@@ -81,25 +81,25 @@ namespace VSHub
             qKey.Close();
         }
 
-        public static unsafe void ProcessKey(cl* pCore, BufAccess qBA, char chKey)
+        public static unsafe void ProcessKey(ViCore* pCore, BufAccess qBA, char chKey)
         {
             ViInterpreter.Get().ProcessKey(pCore, qBA, chKey);
         }
 
         // Starts characterwise visual mode on the view at its cursor
-        public static unsafe void EnterVisualMode(cl* pCore, BufAccess qBA)
+        public static unsafe void EnterVisualMode(ViCore* pCore, BufAccess qBA)
         {
             ViInterpreter.Get().EnterVisualMode(pCore, qBA);
         }
 
         // The mode as the status bar shows it ("-- INSERT --"), empty in normal mode
-        public static unsafe string GetModeString(cl* pCore)
+        public static unsafe string GetModeString(ViCore* pCore)
         {
             return ViInterpreter.Get().GetModeString(pCore);
         }
 
         // Runs one ex command line; returns the error message, or null
-        public static unsafe string ExecuteExLine(cl* pCore, BufAccess qBA, string strLine)
+        public static unsafe string ExecuteExLine(ViCore* pCore, BufAccess qBA, string strLine)
         {
             return ViInterpreter.Get().ExecuteExLine(pCore, qBA, strLine);
         }
@@ -107,11 +107,11 @@ namespace VSHub
         public static void Bridge_SetupLowLevelThings()
         {
             ViInterpreter.Reset();
-            ClipboardModeAlwaysVisual = true;
+            InterceptionEnabled = true;
         }
 
         // The caret for the core's current mode
-        public static unsafe ViCaretShape Hub_Get_Normal_State_Caret_Type(cl* pCore)
+        public static unsafe ViCaretShape GetCaretShapeForMode(ViCore* pCore)
         {
             switch ((ViMode)pCore->mode)
             {
@@ -125,7 +125,7 @@ namespace VSHub
         }
 
         // Puts the core in insert (or replace) mode
-        public static unsafe void SetInsertCursor(cl* pCore, bool bOverstrike)
+        public static unsafe void EnterInsertMode(ViCore* pCore, bool bOverstrike)
         {
             pCore->mode = (int)ViMode.VI_MODE_INSERT;
             pCore->overstrike = bOverstrike;
@@ -135,12 +135,12 @@ namespace VSHub
         }
 
         // Leaves visual mode; with bRemember the selection is kept for gv
-        public static unsafe void visual_setup_idle(fw* pVisual, bool bRemember)
+        public static unsafe void EnterNormalModeMoves(fw* pVisual, bool bRemember)
         {
             Interceptor qInt = Hub.Get().GetActiveInterceptor();
             if (qInt != null && qInt.GetBufAccess() != null)
             {
-                cj* pMem = qInt.GetBufAccess().GetViPerViewMemory();
+                ViPerViewMemory* pMem = qInt.GetBufAccess().GetViPerViewMemory();
                 if (bRemember && pVisual->vmode != 0)
                 {
                     pMem->lastVMode = pVisual->vmode;

@@ -36,8 +36,8 @@ namespace VSHub
 		private string m_strInstallationPath;
 		private string m_strAppDataFolder;
 		private EditorServices m_qEditorServices;
-		private unsafe cl* m_pViCore;
-		private unsafe cm* m_pClipboards;
+		private unsafe ViCore* m_pViCore;
+		private unsafe Clipboards* m_pClipboards;
 		private unsafe DotNetSysClipboard* m_pNetSysClipboard;
 		private FileStream m_TraceLog;
 		private TextWriterTraceListener m_TraceListener;
@@ -133,7 +133,7 @@ namespace VSHub
 			try
 			{
 				CommonFuncs.ReadPreferences();
-				CommonFuncs.FirstRun = GetPreference(Preference.ViEmu_FirstRun);
+				CommonFuncs.ShowWelcome = GetPreference(Preference.ViEmu_FirstRun);
 				// The pending keybinding flag is restored from the preference saved as
 				// LastShutdown, the same one SetPendingSetKeybindings writes.
 				CommonFuncs.PendingSetKeybindings = GetPreference(Preference.ViEmu_LastShutdown);
@@ -177,7 +177,7 @@ namespace VSHub
 					wnd = new VTUIHelper.TrialAboutToExpire();
 				}
 				else 
-				if (CommonFuncs.FirstRun)
+				if (CommonFuncs.ShowWelcome)
 				{
 					if (LicenseTools.LK_valid_license)
 						wnd = new VTUIHelper.WelcomeWithLicense();
@@ -191,7 +191,7 @@ namespace VSHub
 					// pending request, even when several conditions hold.
 					CommonFuncs.TrialAboutToExpire = false;
 					CommonFuncs.TrialExpired = false;
-					CommonFuncs.FirstRun = false;
+					CommonFuncs.ShowWelcome = false;
 					CommonFuncs.SupportExpired = false;
 					CommonFuncs.WrongLicense = false;
 					System.Windows.Window mainwnd = System.Windows.Application.Current.MainWindow;
@@ -274,7 +274,7 @@ namespace VSHub
 					// leaves the core's whitespace setting as it was.
 					if (pViewPrefs != null)
 					{
-						*(bool*)((byte*)m_pViCore + 4639) = pViewPrefs[0].fVisibleWhitespace != 0;
+						m_pViCore->list = pViewPrefs[0].fVisibleWhitespace != 0;
 					}
 				}
 			}
@@ -458,47 +458,45 @@ namespace VSHub
 		{
 		}
 
-		public unsafe cl* GetViCore()
+		public unsafe ViCore* GetViCore()
 		{
 			return m_pViCore;
 		}
 
-		public unsafe cm* GetClipboards()
+		public unsafe Clipboards* GetClipboards()
 		{
 			return m_pClipboards;
 		}
 
 		public unsafe void EnterInsertMode()
 		{
-			cl* pViCore = m_pViCore;
-			// Mode 1 counts as insert mode here; the caret and cursor are switched only when the
+			ViCore* pViCore = m_pViCore;
+			// The caret and cursor are switched only when the
 			// core is not already in that mode, so repeated calls are no-ops.
-			if ((int)*(int*)((byte*)pViCore + 1068) != 1)
+			if (pViCore->mode != (int)ViMode.VI_MODE_INSERT)
 			{
-			    CommonFuncs.SetInsertCursor(pViCore, false);
+			    CommonFuncs.EnterInsertMode(pViCore, false);
 				Interceptor activeInterceptor = GetActiveInterceptor();
 				if (activeInterceptor != null)
 				{
-                    cl* pViCore2 = Hub.Get().m_pViCore;
-					activeInterceptor.GetBufAccess().SetCaretType(CommonFuncs.Hub_Get_Normal_State_Caret_Type(pViCore2)); 
+					activeInterceptor.GetBufAccess().SetCaretType(CommonFuncs.GetCaretShapeForMode(pViCore));
 				}
 			}
 		}
 
 		public unsafe void EnterNormalMode()
 		{
-			cl* pViCore = m_pViCore;
-			// Normal mode is value 0 in the core's mode field. The mode is written before the
+			ViCore* pViCore = m_pViCore;
+			// The mode is written before the
 			// visual state is reset and the caret type is refreshed.
-			if ((int)*(int*)((byte*)pViCore + 1068) != 0)
+			if (pViCore->mode != (int)ViMode.VI_MODE_NORMAL)
 			{
-				*(int*)((byte*)pViCore + 1068) = 0;
-				CommonFuncs.visual_setup_idle((fw*)((byte*)pViCore + 1076), false);
+				pViCore->mode = (int)ViMode.VI_MODE_NORMAL;
+				CommonFuncs.EnterNormalModeMoves(&pViCore->visual, false);
 				Interceptor activeInterceptor = GetActiveInterceptor();
                 if (activeInterceptor != null)
                 {
-                    cl* pViCore2 = Hub.Get().m_pViCore;
-                    activeInterceptor.GetBufAccess().SetCaretType(CommonFuncs.Hub_Get_Normal_State_Caret_Type(pViCore2)); 
+                    activeInterceptor.GetBufAccess().SetCaretType(CommonFuncs.GetCaretShapeForMode(pViCore));
                 }
 			}
 		}
@@ -507,7 +505,7 @@ namespace VSHub
 		{
 			// The raw int from the core is cast directly; values without a matching ViMode member
 			// still come through unchanged.
-			return (ViMode)(*(int*)((byte*)m_pViCore + 1068));
+			return (ViMode)m_pViCore->mode;
 		}
 		public void EnableUserPreferencesChangedHandling()
 		{
@@ -551,7 +549,7 @@ namespace VSHub
 			}
 		}
 
-		public void OutputString(m s)
+		public void OutputString(ViString s)
 		{
 			OutputString(s, true);
 		}
@@ -645,20 +643,20 @@ namespace VSHub
                 case Preference.AlwaysFocusWpfTextView: CommonFuncs.AlwaysFocusWpfTextView = b; break;
                 // This preference is kept in two places, the managed flag and the clipboards
                 // object, and both must be set together.
-                case Preference.XorIncSearchHighlighting: CommonFuncs.XorIncSearchHighlighting = b; *(bool*)((byte*)m_pClipboards + 1336) = b; break;
+                case Preference.XorIncSearchHighlighting: CommonFuncs.XorIncSearchHighlighting = b; m_pClipboards->syncwrite = b; break;
                 case Preference.CriticalStartupDone: CommonFuncs.CriticalStartupDone = b; break;
                 case Preference.EscapeExitCparenBlockIDay: CommonFuncs.EscapeExitCparenBlockIDay = b; break;
                 case Preference.EscapeExitCparenBlockIDayAfterBoundary: break;
                 case Preference.HandleShiftPagingAndLineMotionKey: CommonFuncs.HandleShiftPagingAndLineMotionKey = b; break;
                 // The managed flag and the core's copy are updated together so both sides see the
                 // same setting.
-                case Preference.InputModeEscape_Switch2NormalMode: CommonFuncs.InputModeEscapeSwitchToNormalMode = b; *(bool*)((byte*)m_pViCore + 4824) = b; break;
+                case Preference.InputModeEscape_Switch2NormalMode: CommonFuncs.InputModeEscapeSwitchToNormalMode = b; m_pViCore->escnormal = b; break;
                 case Preference.ShowCmdLine: CommonFuncs.ShowCmdLine = b; break;
                 case Preference.ShowModeString: CommonFuncs.ShowModeString = b; break;
-                case Preference.WrapScanForTextBuffers: *(bool*)((byte*)m_pViCore + 4629) = b; break;
-                case Preference.WrapScanForNonTextBuffers: *(bool*)((byte*)m_pViCore + 4630) = b; break;
-                case Preference.Use_Quick_YIW: *(bool*)((byte*)m_pViCore + 4636) = b; break;
-                case Preference.Use_C_PP_Auto_indent: *(bool*)((byte*)m_pViCore + 4633) = b; break;
+                case Preference.WrapScanForTextBuffers: m_pViCore->wrapscan_text = b; break;
+                case Preference.WrapScanForNonTextBuffers: m_pViCore->wrapscan_other = b; break;
+                case Preference.Use_Quick_YIW: m_pViCore->quickyiw = b; break;
+                case Preference.Use_C_PP_Auto_indent: m_pViCore->cindent = b; break;
                 case Preference.IgnoreCapsLock: m_pViCore->ignorecapslock = b; break;
                 case Preference.BeepOnErrors: m_pViCore->errorbells = b; break;
                 case Preference.IgnoreCase: m_pViCore->ignorecase = b; break;
@@ -732,9 +730,9 @@ namespace VSHub
 
 		private void InterceptView(IVsTextView qView)
 		{
-			// Views are intercepted only when ClipboardModeAlwaysVisual is set; otherwise only the
+			// Views are intercepted only when InterceptionEnabled is set; otherwise only the
 			// stale cleanup runs.
-			if (CommonFuncs.ClipboardModeAlwaysVisual)
+			if (CommonFuncs.InterceptionEnabled)
 			{
 				try
 				{

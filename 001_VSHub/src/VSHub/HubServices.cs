@@ -16,11 +16,11 @@ namespace VSHub
 		private unsafe Hub()
 		{
 			s_qHub = this;
-			m_pViCore = (cl*)Marshal.AllocHGlobal(sizeof(cl));
-			m_pClipboards = (cm*)Marshal.AllocHGlobal(sizeof(cm));
+			m_pViCore = (ViCore*)Marshal.AllocHGlobal(sizeof(ViCore));
+			m_pClipboards = (Clipboards*)Marshal.AllocHGlobal(sizeof(Clipboards));
 			m_pNetSysClipboard = (DotNetSysClipboard*)Marshal.AllocHGlobal(sizeof(DotNetSysClipboard));
-			*m_pViCore = new cl();
-			*m_pClipboards = new cm();
+			*m_pViCore = new ViCore();
+			*m_pClipboards = new Clipboards();
 			*m_pNetSysClipboard = new DotNetSysClipboard();
 			m_handle_upc = true;
 		}
@@ -166,7 +166,7 @@ namespace VSHub
 			string strKey = NGBridge.LicenseTools.GetStoredKey("ViEmuVS");
 			// A stored key that does not validate is a wrong licence
 			CommonFuncs.WrongLicense = strKey != null && !NGBridge.LicenseTools.IsValidKey(strKey, "ViEmu for Visual Studio");
-			m_iPendingWelcomeDialog = CommonFuncs.FirstRun || CommonFuncs.TrialAboutToExpire || CommonFuncs.TrialExpired
+			m_iPendingWelcomeDialog = CommonFuncs.ShowWelcome || CommonFuncs.TrialAboutToExpire || CommonFuncs.TrialExpired
 				|| CommonFuncs.SupportExpired || CommonFuncs.WrongLicense;
 		}
 

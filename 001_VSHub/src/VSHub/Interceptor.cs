@@ -44,7 +44,7 @@ namespace VSHub
 			m_qBufAccess.EnableViEmuCaret(CommonFuncs.ViEmuEnabled);
 			unsafe
 			{
-				m_qBufAccess.SetCaretType(CommonFuncs.Hub_Get_Normal_State_Caret_Type(Hub.Get().GetViCore()));
+				m_qBufAccess.SetCaretType(CommonFuncs.GetCaretShapeForMode(Hub.Get().GetViCore()));
 			}
 		}
 

@@ -254,7 +254,7 @@ namespace garvetia
         // Ex commands
         //
 
-        public string ExecuteExLine(cl* pCore, BufAccess qBA, string strLine)
+        public string ExecuteExLine(ViCore* pCore, BufAccess qBA, string strLine)
         {
             m_pCore = pCore;
             m_qBA = qBA;

@@ -50,7 +50,7 @@ namespace garvetia
         private void StartInsertAt(VI_TPos pos, int nCount)
         {
             Cursor = pos;
-            CommonFuncs.SetInsertCursor(m_pCore, false);
+            CommonFuncs.EnterInsertMode(m_pCore, false);
             m_nInsertRepeat = nCount;
             m_bInsertOpensLines = false;
             m_bInsertCtrlR = false;

@@ -7,8 +7,8 @@ using VSHub;
 namespace garvetia
 {
     // The vi core. Interprets the keys of the intercepted views through their BufAccess, keeps the
-    // registers, the last change (for '.') and the last search. Its global state is the cl struct
-    // that the Hub allocates; the per-view state is the BufAccess's cj and ck.
+    // registers, the last change (for '.') and the last search. Its global state is the ViCore struct
+    // that the Hub allocates; the per-view state is the BufAccess's ViPerViewMemory and ViOptions.
     public sealed unsafe partial class ViInterpreter
     {
         public const char CTRL_B = (char)2, CTRL_D = (char)4, CTRL_E = (char)5, CTRL_F = (char)6,
@@ -28,7 +28,7 @@ namespace garvetia
             public TextRangeType type;
         }
 
-        private cl* m_pCore;
+        private ViCore* m_pCore;
         private BufAccess m_qBA;
 
         private readonly Dictionary<char, Register> m_dRegisters = new Dictionary<char, Register>();
@@ -59,7 +59,7 @@ namespace garvetia
         // Entry points
         //
 
-        public void ProcessKey(cl* pCore, BufAccess qBA, char chKey)
+        public void ProcessKey(ViCore* pCore, BufAccess qBA, char chKey)
         {
             Begin(pCore, qBA);
             if (m_bInsertGroupOpen && (ViMode)pCore->mode != ViMode.VI_MODE_INSERT)
@@ -79,7 +79,7 @@ namespace garvetia
             Finish();
         }
 
-        public void EnterVisualMode(cl* pCore, BufAccess qBA)
+        public void EnterVisualMode(ViCore* pCore, BufAccess qBA)
         {
             Begin(pCore, qBA);
             if ((ViMode)pCore->mode == ViMode.VI_MODE_INSERT)
@@ -89,7 +89,7 @@ namespace garvetia
             Finish();
         }
 
-        public string GetModeString(cl* pCore)
+        public string GetModeString(ViCore* pCore)
         {
             switch ((ViMode)pCore->mode)
             {
@@ -107,7 +107,7 @@ namespace garvetia
             return "";
         }
 
-        private void Begin(cl* pCore, BufAccess qBA)
+        private void Begin(ViCore* pCore, BufAccess qBA)
         {
             m_pCore = pCore;
             m_qBA = qBA;
@@ -165,7 +165,7 @@ namespace garvetia
             else
                 m_qBA.ResetSel();
             m_qBA.UpdateCursorAndSel();
-            m_qBA.SetCaretType(CommonFuncs.Hub_Get_Normal_State_Caret_Type(m_pCore));
+            m_qBA.SetCaretType(CommonFuncs.GetCaretShapeForMode(m_pCore));
             UpdateStatusBar();
             m_qBA.CleanUp();
         }

@@ -163,7 +163,7 @@ namespace garvetia
             bKeepCurswant = false;
             uint uLen = Len(pos.line);
             uint uLastLine = NumLines - 1;
-            cj* pMem = m_qBA.GetViPerViewMemory();
+            ViPerViewMemory* pMem = m_qBA.GetViPerViewMemory();
             switch (m[0])
             {
                 case 'h':
@@ -398,7 +398,7 @@ namespace garvetia
                 case 'k':
                     {
                         bKeepCurswant = true;
-                        cj* pMem = m_qBA.GetViPerViewMemory();
+                        ViPerViewMemory* pMem = m_qBA.GetViPerViewMemory();
                         VI_TPos posVisual = m_qBA.CalcVisualPosition(pos);
                         if (ch == 'j' ? posVisual.line + 1 >= m_qBA.GetVisualNumLines() : posVisual.line == 0)
                             return false;

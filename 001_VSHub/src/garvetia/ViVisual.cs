@@ -17,7 +17,7 @@ namespace garvetia
         // Leaves visual mode; the selection is kept for gv
         private void ExitVisual()
         {
-            CommonFuncs.visual_setup_idle(&m_pCore->visual, true);
+            CommonFuncs.EnterNormalModeMoves(&m_pCore->visual, true);
         }
 
         private TextRangeType VisualType { get { return (TextRangeType)(m_pCore->visual.vmode - 1); } }
@@ -46,7 +46,7 @@ namespace garvetia
 
         private bool ReselectVisual()
         {
-            cj* pMem = m_qBA.GetViPerViewMemory();
+            ViPerViewMemory* pMem = m_qBA.GetViPerViewMemory();
             if (pMem->lastVMode == 0)
                 return Fail();
             uint uLast = NumLines - 1;

@@ -10,7 +10,7 @@ namespace garvetia
 
     public enum ViCaretShape { CARET_LINE = 0, CARET_BLOCK = 1, CARET_UNDERLINE = 2, CARET_HALFBLOCK = 3 }
 
-    // The core's mode field (cl+1068). VI_MODE_MAP is the command line, where keys build an ex or
+    // The core's mode field (ViCore+1068). VI_MODE_MAP is the command line, where keys build an ex or
     // search command instead of editing.
     public enum ViMode { VI_MODE_NORMAL = 0, VI_MODE_INSERT = 1, VI_MODE_MAP = 2 }
 
@@ -21,7 +21,7 @@ namespace garvetia
     /// fixed byte offsets, so every field keeps its offset.
     /// </summary>
     [StructLayout(LayoutKind.Explicit, Size = 4848)]
-    public struct cl
+    public struct ViCore
     {
         [FieldOffset(0)] public int count;                  // count typed before a command
         [FieldOffset(4)] public int opcount;                // count typed before the operator
@@ -48,7 +48,7 @@ namespace garvetia
     /// The registers' shared state. Register contents live in the managed core; this holds the flags.
     /// </summary>
     [StructLayout(LayoutKind.Explicit, Size = 1340)]
-    public struct cm
+    public struct Clipboards
     {
         [FieldOffset(1336)] public bool syncwrite;          // the default register is the clipboard
     }
@@ -68,7 +68,7 @@ namespace garvetia
     /// the last visual selection (for gv).
     /// </summary>
     [StructLayout(LayoutKind.Sequential)]
-    public struct cj
+    public struct ViPerViewMemory
     {
         public uint curswant;                               // uint.MaxValue: end of line
         public char ftChar;
@@ -82,7 +82,7 @@ namespace garvetia
     /// Per-view options of the core.
     /// </summary>
     [StructLayout(LayoutKind.Sequential)]
-    public struct ck
+    public struct ViOptions
     {
         public bool textbuffer;                             // plain text buffer: wrapscan_text applies
     }
@@ -100,11 +100,11 @@ namespace garvetia
     }
 
     // A string handed out by the core
-    public struct m
+    public struct ViString
     {
         public string str;
 
-        public static implicit operator string(m s) { return s.str; }
+        public static implicit operator string(ViString s) { return s.str; }
     }
 
     public class cg
