@@ -62,11 +62,11 @@ internal partial class Module1 {
         bcb(view).UpdateCursorAndSel();
     }
 
-    internal static unsafe bool InputFlag44(garvetia.fw* state) {
+    internal static unsafe bool InputFlag44(garvetia.ViMoves* state) {
         return ((byte*)state)[44] != 0;
     }
 
-    internal static unsafe bool InputFlag60(garvetia.fw* state) {
+    internal static unsafe bool InputFlag60(garvetia.ViMoves* state) {
         return ((byte*)state)[60] != 0;
     }
 
@@ -285,15 +285,15 @@ internal partial class Module1 {
         return alg(*(int*)((byte*)core + 4));
     }
 
-    internal static unsafe void SetInputFlag96(garvetia.fw* state, bool value) {
+    internal static unsafe void SetInputFlag96(garvetia.ViMoves* state, bool value) {
         *(bool*)((byte*)state + 96) = value;
     }
 
-    internal static unsafe bool InputFlag13(garvetia.fw* state) {
+    internal static unsafe bool InputFlag13(garvetia.ViMoves* state) {
         return ((byte*)state)[13] != 0;
     }
 
-    internal static unsafe bool InputFlag93(garvetia.fw* state) {
+    internal static unsafe bool InputFlag93(garvetia.ViMoves* state) {
         return ((byte*)state)[93] != 0;
     }
 
@@ -302,7 +302,7 @@ internal partial class Module1 {
     /// other slot is zeroed. The returned pointer aliases the state itself, so it stays valid only
     /// as long as the state does.
     /// </summary>
-    internal static unsafe garvetia.gd* BuildInputPosition(garvetia.fw* state) {
+    internal static unsafe garvetia.gd* BuildInputPosition(garvetia.ViMoves* state) {
         byte* raw = (byte*)state;
         int* result = (int*)(raw + 100);
         if (*(int*)(raw + 116) != 0) {
@@ -315,27 +315,27 @@ internal partial class Module1 {
         return (garvetia.gd*)result;
     }
 
-    internal static unsafe bool InputFlag94(garvetia.fw* state) {
+    internal static unsafe bool InputFlag94(garvetia.ViMoves* state) {
         return ((byte*)state)[94] != 0;
     }
 
-    internal static unsafe bool ActionIsFlaggedKind(garvetia.fw* state) {
+    internal static unsafe bool ActionIsFlaggedKind(garvetia.ViMoves* state) {
         byte* raw = (byte*)state;
         // Matches only when both the flag at 95 is set and the action id equals aed.
         return raw[95] != 0 && *(int*)(raw + 24) == aed;
     }
 
-    internal static unsafe bool ActionIsFirstKindPair(garvetia.fw* state) {
+    internal static unsafe bool ActionIsFirstKindPair(garvetia.ViMoves* state) {
         int action = *(int*)((byte*)state + 24);
         return action == aek || action == aey;
     }
 
-    internal static unsafe bool ActionIsSecondKindPair(garvetia.fw* state) {
+    internal static unsafe bool ActionIsSecondKindPair(garvetia.ViMoves* state) {
         int action = *(int*)((byte*)state + 24);
         return action == aei || action == aez;
     }
 
-    internal static unsafe bool ActionIsSingleKind(garvetia.fw* state) {
+    internal static unsafe bool ActionIsSingleKind(garvetia.ViMoves* state) {
         return *(int*)((byte*)state + 24) == aej;
     }
 
@@ -420,7 +420,7 @@ internal partial class Module1 {
         return bca(*(int*)((byte*)opControl + 4)).GetViPerViewMemory();
     }
 
-    internal static unsafe bool SearchFlag1054(garvetia.cg.ci.search_t* search) {
+    internal static unsafe bool SearchFlag1054(garvetia.search_t* search) {
         return ((byte*)search)[1054] != 0;
     }
 
@@ -428,7 +428,7 @@ internal partial class Module1 {
         *(bool*)((byte*)caretOps + 93) = suspended;
     }
 
-    internal static unsafe void ForwardKey(garvetia.fw* state, NGBridge.key_dotnet k) {
+    internal static unsafe void ForwardKey(garvetia.ViMoves* state, NGBridge.key_dotnet k) {
         bel(state, ((byte*)state)[12] != 0);
     }
 

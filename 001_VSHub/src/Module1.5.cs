@@ -7,7 +7,7 @@ using System.Media;
 
 unsafe partial class Module1
 {
-	internal static garvetia.fw.HistoryEntry* HistoryEntry_HistoryEntry(garvetia.fw.HistoryEntry* _this)
+	internal static garvetia.ViMoves.HistoryEntry* HistoryEntry_HistoryEntry(garvetia.ViMoves.HistoryEntry* _this)
 	{
 		*(short*)_this = 0;
 		return _this;
@@ -76,9 +76,9 @@ unsafe partial class Module1
 	/// History entries are 512 bytes each, so entry 2 starts 1024 bytes in; out-of-range indexes
 	/// give null instead of reading past the count at offset 8.
 	/// </summary>
-	internal static garvetia.fw.HistoryEntry* g_HistoryStack_operator_subscript(garvetia.gw* _this, uint ix)
+	internal static garvetia.ViMoves.HistoryEntry* g_HistoryStack_operator_subscript(garvetia.gw* _this, uint ix)
 	{
-		return ix < (uint)*(int*)((byte*)_this + 8) ? (garvetia.fw.HistoryEntry*)((int)(ix * 512) + *(int*)_this) : null;
+		return ix < (uint)*(int*)((byte*)_this + 8) ? (garvetia.ViMoves.HistoryEntry*)((int)(ix * 512) + *(int*)_this) : null;
 	}
 
 	internal static uint g_HistoryStack_GetCount(garvetia.gw* _this)
@@ -360,7 +360,7 @@ unsafe partial class Module1
 	/// Otherwise the flag at 44 is set for a count of 2 or more and the flag at 93 only for a count
 	/// of 0. A count of 1 sets neither.
 	/// </summary>
-	internal static void garvetia_fw_UpdateFrameMode(garvetia.fw* _this)
+	internal static void garvetia_fw_UpdateFrameMode(garvetia.ViMoves* _this)
 	{
 		if (*((byte*)_this + 96) != 0)
 		{

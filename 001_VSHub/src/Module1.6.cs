@@ -159,7 +159,7 @@ internal unsafe partial class Module1
 	}
 
 	[return: MarshalAs(UnmanagedType.U1)]
-	internal unsafe static bool cgd(cg.ci.search_t* self)
+	internal unsafe static bool cgd(search_t* self)
 	{
 		return *(sbyte*)((byte*)self + 1054L) != '\0';
 	}

@@ -226,7 +226,7 @@ internal partial class Module1
 	{
 		*(int*)((int)core + 1068) = 0;
 		// The mode field and the related state at offset 1076 are reset together.
-		bel((fw*)((int)core + 1076), false);
+		bel((ViMoves*)((int)core + 1076), false);
 	}
 
 	internal unsafe static void SetControllerFlag(Clipboards* controller, [MarshalAs(UnmanagedType.U1)] bool value)

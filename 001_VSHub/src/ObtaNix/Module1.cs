@@ -494,7 +494,7 @@ namespace ObtaNix
             return self;
         }
 
-        internal static unsafe void* aoo(garvetia.cg.ci.search_t* self, uint flags)
+        internal static unsafe void* aoo(garvetia.search_t* self, uint flags)
         {
             // The buffer sits 4 bytes into the search object; only that buffer is freed, and the
             // object itself is deleted only when bit 0 of flags is set.
@@ -506,7 +506,7 @@ namespace ObtaNix
             return (void*)self;
         }
 
-        internal static unsafe void aoq(garvetia.cg.ci.search_t* self)
+        internal static unsafe void aoq(garvetia.search_t* self)
         {
             garvetia.dt* buffer = (garvetia.dt*)((byte*)self + 4);
             cwt(*(void**)buffer);

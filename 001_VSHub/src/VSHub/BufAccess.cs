@@ -131,7 +131,7 @@ namespace VSHub
     private bool m_bHaveVSSel;
     private bool m_highlighting;
     private bool m_has_HLSearch;
-    private unsafe garvetia.cg.ci.search_t* m_pHLSearch;
+    private unsafe garvetia.search_t* m_pHLSearch;
     private bool m_HLSearch_ignorecase;
     private bool m_HLSearch_smartcase;
     private bool m_HLSearch_batched_update;
@@ -1279,7 +1279,7 @@ namespace VSHub
     }
 
 
-    public unsafe void HighlightSearch( garvetia.cg.ci.search_t* pSearch, [MarshalAs(UnmanagedType.U1)] bool ignorecase, [MarshalAs(UnmanagedType.U1)] bool smartcase )
+    public unsafe void HighlightSearch( garvetia.search_t* pSearch, [MarshalAs(UnmanagedType.U1)] bool ignorecase, [MarshalAs(UnmanagedType.U1)] bool smartcase )
     {
       // Searching and redrawing is skipped when the same search with the same case options is
       // already being highlighted.

@@ -29,8 +29,8 @@ namespace VSHub
       m_uLockedLine = uint.MaxValue;
       m_first_change = true;
 
-      m_pHLSearch = (cg.ci.search_t*)Marshal.AllocCoTaskMem( sizeof( cg.ci.search_t ) );
-      *m_pHLSearch = new cg.ci.search_t();
+      m_pHLSearch = (search_t*)Marshal.AllocCoTaskMem( sizeof( search_t ) );
+      *m_pHLSearch = new search_t();
       m_pViPerViewMemory = (ViPerViewMemory*)Marshal.AllocCoTaskMem( sizeof( ViPerViewMemory ) );
       *m_pViPerViewMemory = new ViPerViewMemory();
       m_pLocalViOptions = (ViOptions*)Marshal.AllocCoTaskMem( sizeof( ViOptions ) );

@@ -135,7 +135,7 @@ namespace VSHub
         }
 
         // Leaves visual mode; with bRemember the selection is kept for gv
-        public static unsafe void EnterNormalModeMoves(fw* pVisual, bool bRemember)
+        public static unsafe void EnterNormalModeMoves(ViMoves* pVisual, bool bRemember)
         {
             Interceptor qInt = Hub.Get().GetActiveInterceptor();
             if (qInt != null && qInt.GetBufAccess() != null)

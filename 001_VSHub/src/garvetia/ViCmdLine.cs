@@ -14,7 +14,7 @@ namespace garvetia
         private VI_TPos m_posCmdLineStart;
         private Cmd m_cmdLinePending;
 
-        private cg.ci.search_t* m_pLastSearch;
+        private search_t* m_pLastSearch;
         private string m_strLastSearch;
         private bool m_bLastSearchBackward;
 

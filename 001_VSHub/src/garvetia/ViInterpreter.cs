@@ -51,8 +51,8 @@ namespace garvetia
 
         private ViInterpreter()
         {
-            m_pLastSearch = (cg.ci.search_t*)System.Runtime.InteropServices.Marshal.AllocCoTaskMem(sizeof(cg.ci.search_t));
-            *m_pLastSearch = new cg.ci.search_t();
+            m_pLastSearch = (search_t*)System.Runtime.InteropServices.Marshal.AllocCoTaskMem(sizeof(search_t));
+            *m_pLastSearch = new search_t();
         }
 
         //

@@ -29,7 +29,7 @@ namespace garvetia
         [FieldOffset(10)] public char register;             // register named with "
         [FieldOffset(1068)] public int mode;                // ViMode
         [FieldOffset(1072)] public bool overstrike;         // insert mode replaces (R)
-        [FieldOffset(1076)] public fw visual;               // visual mode state
+        [FieldOffset(1076)] public ViMoves visual;               // visual mode state
         [FieldOffset(4629)] public bool wrapscan_text;      // wrapscan for text buffers
         [FieldOffset(4630)] public bool wrapscan_other;     // wrapscan for other buffers
         [FieldOffset(4631)] public bool incsearch;
@@ -57,7 +57,7 @@ namespace garvetia
     /// Visual mode state: the kind of selection (0 none) and its anchor.
     /// </summary>
     [StructLayout(LayoutKind.Sequential)]
-    public struct fw
+    public struct ViMoves
     {
         public int vmode;                                   // 0 none, else TextRangeType + 1
         public VI_TPos anchor;
@@ -107,45 +107,39 @@ namespace garvetia
         public static implicit operator string(ViString s) { return s.str; }
     }
 
-    public class cg
+    /// <summary>
+    /// A search: its pattern, direction and whether it is highlighted.
+    /// </summary>
+    [StructLayout(LayoutKind.Explicit, Size = 1056)]
+    public unsafe struct search_t
     {
-        public class ci
-        {
-            /// <summary>
-            /// A search: its pattern, direction and whether it is highlighted.
-            /// </summary>
-            [StructLayout(LayoutKind.Explicit, Size = 1056)]
-            public unsafe struct search_t
-            {
-                public const int c_nMaxPattern = 510;
-                [FieldOffset(0)] public int len;
-                [FieldOffset(4)] public fixed char pattern[c_nMaxPattern];
-                [FieldOffset(1024)] public int backward;
-                [FieldOffset(1049)] public byte is_on;
-            }
-        }
+        public const int c_nMaxPattern = 510;
+        [FieldOffset(0)] public int len;
+        [FieldOffset(4)] public fixed char pattern[c_nMaxPattern];
+        [FieldOffset(1024)] public int backward;
+        [FieldOffset(1049)] public byte is_on;
     }
 
     public static class ci_search
     {
-        public static unsafe void ci_search_copy_search(cg.ci.search_t* pDest, cg.ci.search_t* pSrc)
+        public static unsafe void ci_search_copy_search(search_t* pDest, search_t* pSrc)
         {
             *pDest = *pSrc;
         }
 
-        public static unsafe bool ci_search_equal_search(cg.ci.search_t* pA, cg.ci.search_t* pB)
+        public static unsafe bool ci_search_equal_search(search_t* pA, search_t* pB)
         {
             return GetPattern(pA) == GetPattern(pB) && pA->backward == pB->backward;
         }
 
-        public static unsafe string GetPattern(cg.ci.search_t* pSearch)
+        public static unsafe string GetPattern(search_t* pSearch)
         {
             return new string(pSearch->pattern, 0, pSearch->len);
         }
 
-        public static unsafe void SetPattern(cg.ci.search_t* pSearch, string strPattern)
+        public static unsafe void SetPattern(search_t* pSearch, string strPattern)
         {
-            int n = Math.Min(strPattern.Length, cg.ci.search_t.c_nMaxPattern);
+            int n = Math.Min(strPattern.Length, search_t.c_nMaxPattern);
             for (int i = 0; i < n; ++i)
                 pSearch->pattern[i] = strPattern[i];
             pSearch->len = n;
