@@ -60,7 +60,7 @@ namespace VTUIHelper
         /// </summary>
         public void SetPrefValues(bool enable, bool ignore_capslock, bool defaultwinclipboard, bool beep,
                                   bool ins_vs_mark, bool prevent_readonly, bool use_vs_sel, bool winwordwrap,
-                                  bool _text_markers, bool _auto_visual_mode_from_vs_sel,
+                                  bool text_markers, bool auto_visual_mode_from_vs_sel,
                                   bool ignorecase, bool smartcase, bool hlsearch, bool incsearch)
         {
             cbEnableViEmu.IsChecked = enable;
@@ -71,8 +71,8 @@ namespace VTUIHelper
             cbPreventROWarning.IsChecked = prevent_readonly;
             cbUseVSSelection.IsChecked = use_vs_sel;
             cbWindowsWordwrap.IsChecked = winwordwrap;
-            cbTextMarkers.IsChecked = _text_markers;
-            cbAutoVRangeFromVSSel.IsChecked = _auto_visual_mode_from_vs_sel;
+            cbTextMarkers.IsChecked = text_markers;
+            cbAutoVRangeFromVSSel.IsChecked = auto_visual_mode_from_vs_sel;
             cbIgnoreCase.IsChecked = ignorecase;
             cbSmartCase.IsChecked = smartcase;
             cbHLSearch.IsChecked = hlsearch;
