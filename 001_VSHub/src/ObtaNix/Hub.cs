@@ -28,7 +28,7 @@ namespace ObtaNix
 		private readonly List<Interceptor> m_lStaleInterceptors;
 		private readonly List<Listener> m_lListeners;
 		private readonly List<string> m_RejectedContentTypes;
-		private bool m_iPendingWelcomeDialog;
+		private bool m_bPendingWelcomeDialog;
 		private string m_strInstallationPath;
 		private static Hub s_qHub = null;
 		private EditorServices m_qEditorServices;
@@ -109,7 +109,7 @@ namespace ObtaNix
         }
 		public void ShowWelcomeDialogs()
 		{
-			if (m_iPendingWelcomeDialog)
+			if (m_bPendingWelcomeDialog)
 			{
 				System.Windows.Window qWelcomeWindow = null;
                 if (ViEmuGlobals.ShowSupportExpired)
@@ -155,7 +155,7 @@ namespace ObtaNix
 					qWelcomeWindow.ShowDialog();
 				}
 				// Prevent further calls to this
-				m_iPendingWelcomeDialog = false;
+				m_bPendingWelcomeDialog = false;
 				// If 'Set Visual Studio 2010 Keybindings' is pending, invoke the command
 				if (ViEmuGlobals.ViEmuEnabled && ViEmuGlobals.PendingSetKeybindings)
 				{
@@ -243,7 +243,7 @@ namespace ObtaNix
 			{
 				// Each view created while the dialog is pending starts the two seconds again; the
 				// timer of an earlier view is stopped first, so only one is ever running.
-				if (m_iPendingWelcomeDialog)
+				if (m_bPendingWelcomeDialog)
 				{
 					// Display the Welcome dialog if needed
 					if (m_qShowWelcomeTimer != null)

@@ -60,7 +60,7 @@ namespace VSHub
         // True only when the block covers at least one physical character on this line. It is
         // false when both visual edges land on the same character, for example inside one tab, or
         // past the end of a short line.
-        return ( uEffFirstVisualCol != uEffLastVisualCol ? true : false );
+        return uEffFirstVisualCol != uEffLastVisualCol;
       }
 
       // The block with corners posA and posB, up to and including posB's column
@@ -454,7 +454,7 @@ namespace VSHub
     public bool IsInBatchedSession()
     {
       // An edit that was cancelled from elsewhere still counts as outside a session.
-      return ( m_qEditSession != null && !m_qEditSession.Canceled ) ? true : false;
+      return m_qEditSession != null && !m_qEditSession.Canceled;
     }
 
     // Read-only session?
@@ -608,7 +608,7 @@ namespace VSHub
           m_posSavedSelBeg = ap[0];
           m_posSavedSelEnd = ap[1];
 
-          m_bHaveVSSel = ( !( ap[0] == ap[1] ) ? true : false );
+          m_bHaveVSSel = ap[0] != ap[1];
         }
         else
         {
@@ -3434,7 +3434,7 @@ namespace VSHub
     bool IsVisualColBeyondEOL( uint uVisualColumn, uint uCurLine )
     {
       VI_TPos posEOL = GetPosEOL( uCurLine );
-      return ( CalcVisualCol( posEOL ) < uVisualColumn ? true : false );
+      return CalcVisualCol( posEOL ) < uVisualColumn;
     }
 
     // Index of the first fully visible line, or of the first visible line if none is fully visible
@@ -3546,7 +3546,7 @@ namespace VSHub
         }
       }
 
-      return ( m_qLines != null ) ? true : false;
+      return m_qLines != null;
     }
 
     [return: MarshalAs(UnmanagedType.U1)]
@@ -3563,7 +3563,7 @@ namespace VSHub
       }
       else m_srpUndoManager = null;
 
-      return ( m_srpUndoManager != null ) ? true : false;
+      return m_srpUndoManager != null;
     }
 
     private unsafe uint vi_ut_Indent( uint uLine )
@@ -3672,7 +3672,7 @@ namespace VSHub
       }
       else m_srpCompoundAction = null;
 
-      return ( m_srpCompoundAction != null ) ? true : false;
+      return m_srpCompoundAction != null;
     }
 
     // Undo group towards the internal stack
@@ -3749,7 +3749,7 @@ namespace VSHub
             pLangPrefs[ 0 ].guidLang = guidLang;
             if( ErrorHandler.Succeeded( Hub.Get().GetEditorServices().GetTextManager().GetUserPreferences( null, null, pLangPrefs, null ) ) )
             {
-              bool bInsertTabs = ( pLangPrefs[ 0 ].fInsertTabs != 0 ) ? true : false;
+              bool bInsertTabs = pLangPrefs[ 0 ].fInsertTabs != 0;
               m_bInsertTabs = bInsertTabs;
 
               m_uTabSize = pLangPrefs[ 0 ].uTabSize;
@@ -3762,7 +3762,7 @@ namespace VSHub
 
               BuildIndentString();
             }
-            bool bWordWrap = ( pLangPrefs[ 0 ].fWordWrap != 0 ) ? true : false;
+            bool bWordWrap = pLangPrefs[ 0 ].fWordWrap != 0;
             m_bWordWrap = bWordWrap;
           }
 

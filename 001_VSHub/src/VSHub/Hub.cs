@@ -31,7 +31,7 @@ namespace VSHub
 		private readonly List<string> m_RejectedContentTypes = new List<string>();
 		private bool m_bTextMgrEventsAdvised;
 		private uint m_iTextManagerEventsCookie;
-		private bool m_iPendingWelcomeDialog;
+		private bool m_bPendingWelcomeDialog;
 		private ExtensionCompatibilitySystem m_qExtCompSys;
 		private string m_strInstallationPath;
 		private string m_strAppDataFolder;
@@ -155,7 +155,7 @@ namespace VSHub
 		{
 			// 1. check expired support
 			// 2. check wrong renewal license
-			if (m_iPendingWelcomeDialog)
+			if (m_bPendingWelcomeDialog)
 			{
 				System.Windows.Window wnd = null;
 				if (CommonFuncs.SupportExpired) 
@@ -202,7 +202,7 @@ namespace VSHub
     
 				// The pending flag is cleared even when no window was shown, so the checks above
 				// run at most once per pending request.
-				m_iPendingWelcomeDialog = false;
+				m_bPendingWelcomeDialog = false;
 
 				// Keybindings are reapplied only after the modal notice closes, and only when the
 				// emulation is enabled and a previous run left the request pending.
@@ -309,7 +309,7 @@ namespace VSHub
 			{
 				// Each call while a welcome notice is pending starts the two seconds again; the
 				// timer of an earlier view is stopped first, so only one is ever running.
-				if ( m_iPendingWelcomeDialog ) 
+				if ( m_bPendingWelcomeDialog ) 
 				{
 					if (m_qShowWelcomeTimer != null)
 						m_qShowWelcomeTimer.Stop();

@@ -166,7 +166,7 @@ namespace VSHub
 			string strKey = NGBridge.LicenseTools.GetStoredKey("ViEmuVS");
 			// A stored key that does not validate is a wrong licence
 			CommonFuncs.WrongLicense = strKey != null && !NGBridge.LicenseTools.IsValidKey(strKey, "ViEmu for Visual Studio");
-			m_iPendingWelcomeDialog = CommonFuncs.ShowWelcome || CommonFuncs.TrialAboutToExpire || CommonFuncs.TrialExpired
+			m_bPendingWelcomeDialog = CommonFuncs.ShowWelcome || CommonFuncs.TrialAboutToExpire || CommonFuncs.TrialExpired
 				|| CommonFuncs.SupportExpired || CommonFuncs.WrongLicense;
 		}
 
