@@ -7,7 +7,7 @@ internal unsafe partial class Module1
 	/// Builds a slice between two iterators of the same string. Offsets count UTF-16 units, so the
 	/// start pointer advances two bytes per unit.
 	/// </summary>
-	internal unsafe static ViString* bml(ViString* self, ViString* result, ViString.iterator* it_beg, ViString.iterator* it_end)
+	internal unsafe static ViString* SliceBetween(ViString* self, ViString* result, ViString.iterator* it_beg, ViString.iterator* it_end)
 	{
 		uint length;
 		uint offset;
@@ -26,7 +26,7 @@ internal unsafe partial class Module1
 	/// <summary>
 	/// Returns the pointer to the smaller value. When the two are equal, _Left is returned.
 	/// </summary>
-	internal unsafe static VSHub.TenCoreRTV.vcol_t* cek(VSHub.TenCoreRTV.vcol_t* _Left, VSHub.TenCoreRTV.vcol_t* _Right)
+	internal unsafe static VSHub.TenCoreRTV.vcol_t* VColMin(VSHub.TenCoreRTV.vcol_t* _Left, VSHub.TenCoreRTV.vcol_t* _Right)
 	{
 		VSHub.TenCoreRTV.vcol_t* smaller;
 		if (!(*(uint*)_Right < *(uint*)_Left))
@@ -40,7 +40,7 @@ internal unsafe partial class Module1
 	/// Sets the '[' and ']' marks to the start and end of the range; the end position is stored 8
 	/// bytes after the start.
 	/// </summary>
-	internal unsafe static void cet(gp* ctl, ee* pNormalizedRange)
+	internal unsafe static void SetBracketMarks(gp* ctl, ee* pNormalizedRange)
 	{
 		bzc(ctl, (sbyte)'[', *(y.pos_t*)pNormalizedRange);
 		bzc(ctl, (sbyte)']', *(y.pos_t*)((byte*)pNormalizedRange + 8L));
@@ -54,7 +54,7 @@ internal unsafe partial class Module1
 	/// <summary>
 	/// Returns the pointer to the larger value. When the two are equal, _Left is returned.
 	/// </summary>
-	internal unsafe static uint* cfn(uint* _Left, uint* _Right)
+	internal unsafe static uint* UIntMax(uint* _Left, uint* _Right)
 	{
 		uint* larger;
 		if (*(uint*)_Left >= *(uint*)_Right)
@@ -64,7 +64,7 @@ internal unsafe partial class Module1
 		return larger;
 	}
 
-	internal unsafe static void cfp(dq* self, ViOption opt, [MarshalAs(UnmanagedType.U1)] bool val)
+	internal unsafe static void SetBoolOption(dq* self, ViOption opt, [MarshalAs(UnmanagedType.U1)] bool val)
 	{
 		*(bool*)((byte*)self + (int)opt) = val;
 	}
@@ -78,7 +78,7 @@ internal unsafe partial class Module1
 	/// Frees the buffer and clears the pointer, so a second call does not free the same memory
 	/// again.
 	/// </summary>
-	internal unsafe static void cfr(hh* self)
+	internal unsafe static void FreeHhBuffer(hh* self)
 	{
 		cwt(*(void**)self);
 		*(sbyte**)self = null;
@@ -90,7 +90,7 @@ internal unsafe partial class Module1
 		aky((bm*)buffer);
 	}
 
-	internal unsafe static char* cft(bf* self)
+	internal unsafe static char* BfChars(bf* self)
 	{
 		return (char*)self;
 	}
@@ -98,7 +98,7 @@ internal unsafe partial class Module1
 	/// <summary>
 	/// Counts UTF-16 units up to the zero terminator. An empty string gives 0.
 	/// </summary>
-	internal unsafe static uint cfu(bf* self)
+	internal unsafe static uint BfLength(bf* self)
 	{
 		bf* end = self;
 		if (*(ushort*)self != 0)
@@ -110,12 +110,12 @@ internal unsafe partial class Module1
 		return (uint)(((byte*)end - (byte*)self) >> 1);
 	}
 
-	internal unsafe static uint cfv(au* self)
+	internal unsafe static uint AuLength(au* self)
 	{
 		return *(uint*)((byte*)self + 4L);
 	}
 
-	internal unsafe static uint cfw(ViString* self, uint right, uint left)
+	internal unsafe static uint ViStringDistance(ViString* self, uint right, uint left)
 	{
 		return right - left;
 	}
@@ -124,19 +124,19 @@ internal unsafe partial class Module1
 	/// Suffix of self starting at unit u, e.g. u=3 on a 10-unit string gives a 7-unit slice. A u
 	/// larger than the length wraps the unsigned length.
 	/// </summary>
-	internal unsafe static ViString* cfx(ViString* self, ViString* result, uint u)
+	internal unsafe static ViString* SuffixFrom(ViString* self, ViString* result, uint u)
 	{
 		*(uint*)result = u * 2 + *(uint*)self;
 		*(uint*)((byte*)result + 4L) = *(uint*)((byte*)self + 4L) - u;
 		return result;
 	}
 
-	internal unsafe static void cga(y.lineaccess_t* self)
+	internal unsafe static void LineAccessRelease(y.lineaccess_t* self)
 	{
-		asg(self);
+		ReleaseRtvLineAccess(self);
 	}
 
-	internal unsafe static uint cgb(y.lineaccess_t* self)
+	internal unsafe static uint LineAccessLine(y.lineaccess_t* self)
 	{
 		return *(uint*)((byte*)self + 4L);
 	}
@@ -145,7 +145,7 @@ internal unsafe partial class Module1
 	/// The column comes from the iterator only when the flag at offset 8 is set. Otherwise the
 	/// position is the line start, column 0.
 	/// </summary>
-	internal unsafe static y.pos_t* cgc(y.lineaccess_t* self, y.pos_t* result, ViString.iterator* it)
+	internal unsafe static y.pos_t* LineAccessPos(y.lineaccess_t* self, y.pos_t* result, ViString.iterator* it)
 	{
 		if (*(sbyte*)((byte*)self + 8L) != '\0')
 		{
@@ -159,7 +159,7 @@ internal unsafe partial class Module1
 	}
 
 	[return: MarshalAs(UnmanagedType.U1)]
-	internal unsafe static bool cgd(search_t* self)
+	internal unsafe static bool HasSearchFlag1054(search_t* self)
 	{
 		return *(sbyte*)((byte*)self + 1054L) != '\0';
 	}
@@ -220,45 +220,45 @@ internal unsafe partial class Module1
 		return false;
 	}
 
-	internal unsafe static ViCore* cgu(gp* self)
+	internal unsafe static ViCore* GpGetCore(gp* self)
 	{
 		return *(ViCore**)self;
 	}
 
-	internal unsafe static TenCoreControl* cgv(gp* self)
+	internal unsafe static TenCoreControl* GpGetControl(gp* self)
 	{
 		return *(TenCoreControl**)((byte*)self + 4L);
 	}
 
 	[return: MarshalAs(UnmanagedType.U1)]
-	internal unsafe static bool cgy(bn.vis_strip_t.iterator* self, bn.vis_strip_t.iterator* other)
+	internal unsafe static bool VisStripIterNotEquals(bn.vis_strip_t.iterator* self, bn.vis_strip_t.iterator* other)
 	{
-		// Negation of cif: true when any of the three iterator fields differ.
-		return (byte)(!cif(self, other) ? 1 : 0) != 0;
+		// Negation of VisStripIterEquals: true when any of the three iterator fields differ.
+		return (byte)(!VisStripIterEquals(self, other) ? 1 : 0) != 0;
 	}
 
 	/// <summary>
 	/// Releases the line access, then sets the flag at offset 42 to 1.
 	/// </summary>
-	internal unsafe static void cgz(bn.char_streamer_t* self)
+	internal unsafe static void CharStreamerReleaseLine(bn.char_streamer_t* self)
 	{
-		asg((y.lineaccess_t*)((byte*)self + 4L));
+		ReleaseRtvLineAccess((y.lineaccess_t*)((byte*)self + 4L));
 		*(sbyte*)((byte*)self + 42L) = 1;
 	}
 
-	internal unsafe static wide_char_t* chb(hf* self, wide_char_t* result, wide_char_t* ignored)
+	internal unsafe static wide_char_t* TransformToFixedChar(hf* self, wide_char_t* result, wide_char_t* ignored)
 	{
 		*(ushort*)result = *(ushort*)self;
 		return result;
 	}
 
-	internal unsafe static wide_char_t* chc(ej* self, wide_char_t* result, wide_char_t* ch)
+	internal unsafe static wide_char_t* TransformToUpper(ej* self, wide_char_t* result, wide_char_t* ch)
 	{
 		*(ushort*)result = towupper(*(ushort*)ch);
 		return result;
 	}
 
-	internal unsafe static wide_char_t* chd(ek* self, wide_char_t* result, wide_char_t* ch)
+	internal unsafe static wide_char_t* TransformToLower(ek* self, wide_char_t* result, wide_char_t* ch)
 	{
 		*(ushort*)result = towlower(*(ushort*)ch);
 		return result;
@@ -276,7 +276,7 @@ internal unsafe partial class Module1
 		return false;
 	}
 
-	internal unsafe static wide_char_t* chg(wide_char_t* self, wide_char_t* ch)
+	internal unsafe static wide_char_t* WideCharAssign(wide_char_t* self, wide_char_t* ch)
 	{
 		*(ushort*)self = *(ushort*)ch;
 		return self;
@@ -294,13 +294,13 @@ internal unsafe partial class Module1
 		return false;
 	}
 
-	internal unsafe static wide_char_t* chj(wide_char_t* self, wide_char_t* ch)
+	internal unsafe static wide_char_t* WideCharSet(wide_char_t* self, wide_char_t* ch)
 	{
 		*(ushort*)self = *(ushort*)ch;
 		return self;
 	}
 
-	internal unsafe static TextRangeType chk(bn.rangeiter_t* self)
+	internal unsafe static TextRangeType RangeIterGetType(bn.rangeiter_t* self)
 	{
 		return (TextRangeType)(*(int*)((byte*)self + 20L));
 	}
@@ -310,7 +310,7 @@ internal unsafe partial class Module1
 	/// follows any change to the list during cil.
 	/// </summary>
 	[return: MarshalAs(UnmanagedType.U1)]
-	internal unsafe static bool chs(hh* self, sbyte* psz)
+	internal unsafe static bool HhContains(hh* self, sbyte* psz)
 	{
 		uint index = 0U;
 		uint count = *(uint*)((byte*)self + 8L);
@@ -331,24 +331,24 @@ internal unsafe partial class Module1
 		return false;
 	}
 
-	internal unsafe static void cht(hj* self)
+	internal unsafe static void StringArrayFree(hj* self)
 	{
 		cwt(*(void**)self);
 		*(sbyte**)self = null;
 	}
 
 	[return: MarshalAs(UnmanagedType.U1)]
-	internal unsafe static bool chv(hi* self)
+	internal unsafe static bool HasParseError(hi* self)
 	{
 		return *(sbyte*)((byte*)self + 20L) != '\0';
 	}
 
-	internal unsafe static hi.EParseError chw(hi* self)
+	internal unsafe static hi.EParseError GetParseError(hi* self)
 	{
 		return (hi.EParseError)(*(int*)((byte*)self + 24L));
 	}
 
-	internal unsafe static hk* chx(hk* self, ViCore* Core, TenCoreControl* CoreControl, gc* pMemory, ViOptions* Options, gp* NotifTarget)
+	internal unsafe static hk* InitHkContext(hk* self, ViCore* Core, TenCoreControl* CoreControl, gc* pMemory, ViOptions* Options, gp* NotifTarget)
 	{
 		*(ViCore**)self = Core;
 		*(TenCoreControl**)((byte*)self + 4L) = CoreControl;
@@ -371,7 +371,7 @@ internal unsafe partial class Module1
 	}
 
 	[return: MarshalAs(UnmanagedType.U1)]
-	internal unsafe static bool cif(bn.vis_strip_t.iterator* self, bn.vis_strip_t.iterator* other)
+	internal unsafe static bool VisStripIterEquals(bn.vis_strip_t.iterator* self, bn.vis_strip_t.iterator* other)
 	{
 		if (*(uint*)self == *(uint*)other
 			&& *(uint*)((byte*)self + 4L) == *(uint*)((byte*)other + 4L)
@@ -383,7 +383,7 @@ internal unsafe partial class Module1
 	/// <summary>
 	/// Starts empty, with no buffer and zero count and capacity.
 	/// </summary>
-	internal unsafe static hj* cig(hj* self)
+	internal unsafe static hj* StringArrayInit(hj* self)
 	{
 		*(sbyte**)self = null;
 		*(uint*)((byte*)self + 4L) = 0;
@@ -394,14 +394,14 @@ internal unsafe partial class Module1
 	/// <summary>
 	/// Returns null for an out-of-range index instead of reading past the count.
 	/// </summary>
-	internal unsafe static ViString* cii(hj* self, uint ix)
+	internal unsafe static ViString* StringArrayAt(hj* self, uint ix)
 	{
 		if (ix < *(uint*)((byte*)self + 8L))
 			return (ViString*)(*(byte**)self + ix * 8);
 		return null;
 	}
 
-	internal unsafe static uint cij(hj* self)
+	internal unsafe static uint StringArrayCount(hj* self)
 	{
 		return *(uint*)((byte*)self + 8L);
 	}
@@ -417,7 +417,7 @@ internal unsafe partial class Module1
 		return cls(*(int*)((byte*)self + 8L), rstr);
 	}
 
-	internal unsafe static void cjy(az.fj* self)
+	internal unsafe static void FreeFj(az.fj* self)
 	{
 		cwt(*(void**)self);
 	}
@@ -427,7 +427,7 @@ internal unsafe partial class Module1
 		return 0U;
 	}
 
-	internal unsafe static uint cka(au* self)
+	internal unsafe static uint AuSize(au* self)
 	{
 		return *(uint*)((byte*)self + 4L);
 	}
@@ -436,7 +436,7 @@ internal unsafe partial class Module1
 	/// Clamps pos+n to the string length, e.g. pos 5, n 10, length 8 gives 8. A very large n can
 	/// wrap the sum before the comparison.
 	/// </summary>
-	internal unsafe static uint ckb(au* self, uint pos, uint n)
+	internal unsafe static uint AuClampEnd(au* self, uint pos, uint n)
 	{
 		uint length;
 		uint end = n + pos;
@@ -452,19 +452,19 @@ internal unsafe partial class Module1
 	/// <summary>
 	/// Saturating subtraction: returns 0 rather than wrapping when n exceeds pos.
 	/// </summary>
-	internal unsafe static uint ckd(ViString* self, uint pos, uint n)
+	internal unsafe static uint SubtractOrZero(ViString* self, uint pos, uint n)
 	{
 		if (pos >= n)
 			return pos - n;
 		return 0;
 	}
 
-	internal unsafe static uint cke(ViString* self)
+	internal unsafe static uint ViStringSize(ViString* self)
 	{
 		return *(uint*)((byte*)self + 4L);
 	}
 
-	internal unsafe static void ckf(y* self)
+	internal unsafe static void YCleanUp(y* self)
 	{
 		bcb((bm*)self).CleanUp();
 	}
@@ -482,10 +482,10 @@ internal unsafe partial class Module1
 	}
 
 	/// <summary>
-	/// Setting the error marks the parse as failed via the flag at offset 20, which chv reports.
-	/// The error code itself is read back by chw.
+	/// Setting the error marks the parse as failed via the flag at offset 20, which HasParseError reports.
+	/// The error code itself is read back by GetParseError.
 	/// </summary>
-	internal unsafe static void cki(hi* self, hi.EParseError e)
+	internal unsafe static void SetParseError(hi* self, hi.EParseError e)
 	{
 		*(sbyte*)((byte*)self + 20L) = 1;
 		*(int*)((byte*)self + 24L) = (int)e;
@@ -512,23 +512,23 @@ internal unsafe partial class Module1
 		cch(*(int*)((byte*)ctl + 8L));
 	}
 
-	internal unsafe static void clw(gp* ctl, ViString args, hi.range_t* prng, [MarshalAs(UnmanagedType.U1)] bool bang)
+	internal unsafe static void ExecToggleBatches(gp* ctl, ViString args, hi.range_t* prng, [MarshalAs(UnmanagedType.U1)] bool bang)
 	{
 		VSHub.Hub.Get().ToggleBatchesActive();
 	}
 
-	internal unsafe static void cly(MarkBank* self)
+	internal unsafe static void FreeMarkBank(MarkBank* self)
 	{
 		cwt(*(void**)self);
 		*(sbyte**)self = null;
 	}
 
-	internal unsafe static void clz(az.fk* self)
+	internal unsafe static void FreeFk(az.fk* self)
 	{
 		cwt(*(void**)self);
 	}
 
-	internal unsafe static uint cma(y* self, uint id)
+	internal unsafe static uint NextId(y* self, uint id)
 	{
 		return id + 1;
 	}
@@ -544,7 +544,7 @@ internal unsafe partial class Module1
 		return cjt(*(int*)((byte*)self + 12L), ch, ppos);
 	}
 
-	internal unsafe static void cmg(gp* self)
+	internal unsafe static void GpCloseFile(gp* self)
 	{
 		// Closing runs through the editor's own File.Close command.
 		string command = "File.Close";
@@ -561,7 +561,7 @@ internal unsafe partial class Module1
 		return *(uint*)((byte*)self + 12L);
 	}
 
-	internal unsafe static hn* cms(hn* self)
+	internal unsafe static hn* InitHn(hn* self)
 	{
 		*(ushort*)self = 0;
 		return self;
@@ -571,7 +571,7 @@ internal unsafe partial class Module1
 	/// Wraps a zero-terminated wide string as a slice without copying. The length is in units, not
 	/// bytes.
 	/// </summary>
-	internal unsafe static ViString* cmt(hn* self, ViString* result)
+	internal unsafe static ViString* HnToViString(hn* self, ViString* result)
 	{
 		hn* end = self;
 		if (*(ushort*)self != 0)
@@ -589,7 +589,7 @@ internal unsafe partial class Module1
 	/// A null pointer and a zero length both count as empty.
 	/// </summary>
 	[return: MarshalAs(UnmanagedType.U1)]
-	internal unsafe static bool cmw(ViString* self)
+	internal unsafe static bool ViStringIsEmpty(ViString* self)
 	{
 		int isEmpty;
 		if (*(hn**)self != null && *(uint*)((byte*)self + 4L) != 0)
@@ -599,12 +599,12 @@ internal unsafe partial class Module1
 		return (byte)isEmpty != 0;
 	}
 
-	internal unsafe static char* cna(hn* self)
+	internal unsafe static char* HnChars(hn* self)
 	{
 		return (char*)self;
 	}
 
-	internal unsafe static uint cnb(hn* self)
+	internal unsafe static uint HnLength(hn* self)
 	{
 		hn* end = self;
 		if (*(ushort*)self != 0)
@@ -616,9 +616,9 @@ internal unsafe partial class Module1
 		return (uint)(((long)end - (long)self) >> 1);
 	}
 
-	internal unsafe static void cnf(gp* self, ViString rstr)
+	internal unsafe static void GpOutputString(gp* self, ViString rstr)
 	{
-		cot(*(TenCoreControl**)((byte*)self + 4L), rstr);
+		ControlOutputString(*(TenCoreControl**)((byte*)self + 4L), rstr);
 	}
 
 	/// <summary>
@@ -627,7 +627,7 @@ internal unsafe partial class Module1
 	/// </summary>
 	internal unsafe static void cnj(gc* self, sbyte ch)
 	{
-		uint index = axs(ch);
+		uint index = UpperOrDigitIndex(ch);
 		if (index != uint.MaxValue)
 			*(sbyte*)((byte*)self + index + 1644L) = 0;
 	}
@@ -636,7 +636,7 @@ internal unsafe partial class Module1
 	/// The bang form uses mask 24 in place of 7. Each handler differs only in the mask passed to
 	/// cou and in the trailing flag.
 	/// </summary>
-	internal unsafe static void cnm(hk* ctl, ViString args, [MarshalAs(UnmanagedType.U1)] bool bang)
+	internal unsafe static void HkExecCountedDefault(hk* ctl, ViString args, [MarshalAs(UnmanagedType.U1)] bool bang)
 	{
 		if (!bang)
 			cou(ctl, args, 7U, true);
@@ -644,40 +644,40 @@ internal unsafe partial class Module1
 			cou(ctl, args, 24U, true);
 	}
 
-	internal unsafe static void cnn(hk* ctl, ViString args, [MarshalAs(UnmanagedType.U1)] bool bang)
+	internal unsafe static void HkExecCountedFlag1(hk* ctl, ViString args, [MarshalAs(UnmanagedType.U1)] bool bang)
 	{
 		cou(ctl, args, 1U, true);
 	}
 
-	internal unsafe static void cno(hk* ctl, ViString args, [MarshalAs(UnmanagedType.U1)] bool bang)
+	internal unsafe static void HkExecCountedFlag2(hk* ctl, ViString args, [MarshalAs(UnmanagedType.U1)] bool bang)
 	{
 		cou(ctl, args, 2U, true);
 	}
 
-	internal unsafe static void cnp(hk* ctl, ViString args, [MarshalAs(UnmanagedType.U1)] bool bang)
+	internal unsafe static void HkExecCountedFlag4(hk* ctl, ViString args, [MarshalAs(UnmanagedType.U1)] bool bang)
 	{
 		cou(ctl, args, 4U, true);
 	}
 
-	internal unsafe static void cnq(hk* ctl, ViString args, [MarshalAs(UnmanagedType.U1)] bool bang)
+	internal unsafe static void HkExecCountedFlag8(hk* ctl, ViString args, [MarshalAs(UnmanagedType.U1)] bool bang)
 	{
 		cou(ctl, args, 8U, true);
 	}
 
-	internal unsafe static void cnr(hk* ctl, ViString args, [MarshalAs(UnmanagedType.U1)] bool bang)
+	internal unsafe static void HkExecCountedFlag56(hk* ctl, ViString args, [MarshalAs(UnmanagedType.U1)] bool bang)
 	{
 		cou(ctl, args, 56U, true);
 	}
 
-	internal unsafe static void cns(hk* ctl, ViString args, [MarshalAs(UnmanagedType.U1)] bool bang)
+	internal unsafe static void HkExecCountedFlag16(hk* ctl, ViString args, [MarshalAs(UnmanagedType.U1)] bool bang)
 	{
 		cou(ctl, args, 16U, true);
 	}
 
 	/// <summary>
-	/// Same masks as cnm, but cou receives false.
+	/// Same masks as HkExecCountedDefault, but cou receives false.
 	/// </summary>
-	internal unsafe static void cnt(hk* ctl, ViString args, [MarshalAs(UnmanagedType.U1)] bool bang)
+	internal unsafe static void HkExecUncountedDefault(hk* ctl, ViString args, [MarshalAs(UnmanagedType.U1)] bool bang)
 	{
 		if (!bang)
 			cou(ctl, args, 7U, false);
@@ -685,40 +685,40 @@ internal unsafe partial class Module1
 			cou(ctl, args, 24U, false);
 	}
 
-	internal unsafe static void cnu(hk* ctl, ViString args, [MarshalAs(UnmanagedType.U1)] bool bang)
+	internal unsafe static void HkExecUncountedFlag1(hk* ctl, ViString args, [MarshalAs(UnmanagedType.U1)] bool bang)
 	{
 		cou(ctl, args, 1U, false);
 	}
 
-	internal unsafe static void cnv(hk* ctl, ViString args, [MarshalAs(UnmanagedType.U1)] bool bang)
+	internal unsafe static void HkExecUncountedFlag2(hk* ctl, ViString args, [MarshalAs(UnmanagedType.U1)] bool bang)
 	{
 		cou(ctl, args, 2U, false);
 	}
 
-	internal unsafe static void cnw(hk* ctl, ViString args, [MarshalAs(UnmanagedType.U1)] bool bang)
+	internal unsafe static void HkExecUncountedFlag4(hk* ctl, ViString args, [MarshalAs(UnmanagedType.U1)] bool bang)
 	{
 		cou(ctl, args, 4U, false);
 	}
 
-	internal unsafe static void cnx(hk* ctl, ViString args, [MarshalAs(UnmanagedType.U1)] bool bang)
+	internal unsafe static void HkExecUncountedFlag8(hk* ctl, ViString args, [MarshalAs(UnmanagedType.U1)] bool bang)
 	{
 		cou(ctl, args, 8U, false);
 	}
 
-	internal unsafe static void cny(hk* ctl, ViString args, [MarshalAs(UnmanagedType.U1)] bool bang)
+	internal unsafe static void HkExecUncountedFlag56(hk* ctl, ViString args, [MarshalAs(UnmanagedType.U1)] bool bang)
 	{
 		cou(ctl, args, 56U, false);
 	}
 
-	internal unsafe static void cnz(hk* ctl, ViString args, [MarshalAs(UnmanagedType.U1)] bool bang)
+	internal unsafe static void HkExecUncountedFlag16(hk* ctl, ViString args, [MarshalAs(UnmanagedType.U1)] bool bang)
 	{
 		cou(ctl, args, 16U, false);
 	}
 
 	/// <summary>
-	/// Same mask selection as cnm, routed to cov instead.
+	/// Same mask selection as HkExecCountedDefault, routed to cov instead.
 	/// </summary>
-	internal unsafe static void coa(hk* ctl, ViString args, [MarshalAs(UnmanagedType.U1)] bool bang)
+	internal unsafe static void HkExecPlainDefault(hk* ctl, ViString args, [MarshalAs(UnmanagedType.U1)] bool bang)
 	{
 		if (!bang)
 			cov(ctl, args, 7U);
@@ -726,56 +726,56 @@ internal unsafe partial class Module1
 			cov(ctl, args, 24U);
 	}
 
-	internal unsafe static void cob(hk* ctl, ViString args, [MarshalAs(UnmanagedType.U1)] bool bang)
+	internal unsafe static void HkExecPlainFlag1(hk* ctl, ViString args, [MarshalAs(UnmanagedType.U1)] bool bang)
 	{
 		cov(ctl, args, 1U);
 	}
 
-	internal unsafe static void coc(hk* ctl, ViString args, [MarshalAs(UnmanagedType.U1)] bool bang)
+	internal unsafe static void HkExecPlainFlag2(hk* ctl, ViString args, [MarshalAs(UnmanagedType.U1)] bool bang)
 	{
 		cov(ctl, args, 2U);
 	}
 
-	internal unsafe static void cod(hk* ctl, ViString args, [MarshalAs(UnmanagedType.U1)] bool bang)
+	internal unsafe static void HkExecPlainFlag4(hk* ctl, ViString args, [MarshalAs(UnmanagedType.U1)] bool bang)
 	{
 		cov(ctl, args, 4U);
 	}
 
-	internal unsafe static void coe(hk* ctl, ViString args, [MarshalAs(UnmanagedType.U1)] bool bang)
+	internal unsafe static void HkExecPlainFlag8(hk* ctl, ViString args, [MarshalAs(UnmanagedType.U1)] bool bang)
 	{
 		cov(ctl, args, 8U);
 	}
 
-	internal unsafe static void cof(hk* ctl, ViString args, [MarshalAs(UnmanagedType.U1)] bool bang)
+	internal unsafe static void HkExecPlainFlag56(hk* ctl, ViString args, [MarshalAs(UnmanagedType.U1)] bool bang)
 	{
 		cov(ctl, args, 56U);
 	}
 
-	internal unsafe static void cog(hk* ctl, ViString args, [MarshalAs(UnmanagedType.U1)] bool bang)
+	internal unsafe static void HkExecPlainFlag16(hk* ctl, ViString args, [MarshalAs(UnmanagedType.U1)] bool bang)
 	{
 		cov(ctl, args, 16U);
 	}
 
-	internal unsafe static void coh(hk* ctl, ViString args, [MarshalAs(UnmanagedType.U1)] bool bang)
+	internal unsafe static void HkExecNothing(hk* ctl, ViString args, [MarshalAs(UnmanagedType.U1)] bool bang)
 	{
 	}
 
-	internal unsafe static sbyte* coj(be* self)
+	internal unsafe static sbyte* BeChars(be* self)
 	{
 		return (sbyte*)self;
 	}
 
-	internal unsafe static ViOptions* cop(hk* self)
+	internal unsafe static ViOptions* HkGetOptions(hk* self)
 	{
 		return *(ViOptions**)((byte*)self + 12L);
 	}
 
-	internal unsafe static ViCore* coq(hk* self)
+	internal unsafe static ViCore* HkGetCore(hk* self)
 	{
 		return *(ViCore**)self;
 	}
 
-	internal unsafe static void cot(TenCoreControl* self, ViString rstr)
+	internal unsafe static void ControlOutputString(TenCoreControl* self, ViString rstr)
 	{
 		ViString text = rstr;
 		VSHub.Hub.Get().OutputString(text, true);
@@ -785,12 +785,12 @@ internal unsafe partial class Module1
 	/// Integer options live in 4-byte slots starting 16 bytes in, indexed by the option value.
 	/// Boolean options use one byte at the option value itself.
 	/// </summary>
-	internal unsafe static void cpa(dq* self, ViOption opt, int val)
+	internal unsafe static void SetIntOption(dq* self, ViOption opt, int val)
 	{
 		*(int*)((byte*)self + ((long)(int)opt) * 4L + 16L) = val;
 	}
 
-	internal unsafe static au.iterator* arl(au.iterator* self)
+	internal unsafe static au.iterator* InitAuIterator(au.iterator* self)
 	{
 		*(uint*)self = 0;
 		*(uint*)((byte*)self + 4L) = 0;
@@ -803,7 +803,7 @@ internal unsafe partial class Module1
 	/// returns true if any matching mapping had at least one of those bits set.
 	/// </summary>
 	[return: MarshalAs(UnmanagedType.U1)]
-	internal unsafe static bool cpe(ViCore* self, fz* vk, uint contexts)
+	internal unsafe static bool RemoveMappingContexts(ViCore* self, fz* vk, uint contexts)
 	{
 		uint index;
 		gh* entry;
@@ -821,7 +821,7 @@ internal unsafe partial class Module1
 			entryOffset = 0;
 			do
 			{
-				// The bound is re-read from the array on every pass because cpi shrinks it during
+				// The bound is re-read from the array on every pass because MappingArrayRemoveAt shrinks it during
 				// the loop.
 				if (index < *(uint*)((byte*)self + 4544L))
 					entry = (gh*)(*(byte**)((byte*)self + 4536L) + entryOffset);
@@ -873,7 +873,7 @@ internal unsafe partial class Module1
 						{
 							// Removing shifts later entries down one slot, so index and offset
 							// step back to re-examine the element that now sits at this position.
-							cpi((gg*)((byte*)self + 4536L), index);
+							MappingArrayRemoveAt((gg*)((byte*)self + 4536L), index);
 							index = index - 1;
 							entryOffset = entryOffset - 28;
 						}
@@ -891,12 +891,12 @@ internal unsafe partial class Module1
 	/// Appends by copying el into a fresh slot. The count grows only when a slot was obtained,
 	/// otherwise ret_no_memory is returned.
 	/// </summary>
-	internal unsafe static ret_t cph(gg* self, gh* el)
+	internal unsafe static ret_t MappingArrayAdd(gg* self, gh* el)
 	{
 		gh* slot = cpl(self);
 		if (slot != null)
 		{
-			cpk(slot, el);
+			CopyMapping(slot, el);
 			*(uint*)((byte*)self + 8L) = *(uint*)((byte*)self + 8L) + 1;
 			return ret_t.ret_ok;
 		}
@@ -907,7 +907,7 @@ internal unsafe partial class Module1
 	/// Deletes element ix by copying each later 28-byte element one slot down, then reducing the
 	/// count. An out-of-range ix leaves the array unchanged.
 	/// </summary>
-	internal unsafe static void cpi(gg* self, uint ix)
+	internal unsafe static void MappingArrayRemoveAt(gg* self, uint ix)
 	{
 		int offset;
 		uint current;
@@ -922,7 +922,7 @@ internal unsafe partial class Module1
 				do
 				{
 					gh* element = (gh*)(*(byte**)self + offset);
-					cpk(element, (gh*)((byte*)element + 28));
+					CopyMapping(element, (gh*)((byte*)element + 28));
 					current = current + 1;
 					offset = offset + 28;
 				}
@@ -936,7 +936,7 @@ internal unsafe partial class Module1
 	/// Copies a 28-byte mapping element field by field, so the nested key array and the member at
 	/// offset 16 are copied through their own helpers.
 	/// </summary>
-	internal unsafe static gh* cpk(gh* self, gh* source)
+	internal unsafe static gh* CopyMapping(gh* self, gh* source)
 	{
 		*(int*)self = *(int*)source;
 		cpj((fz*)((byte*)self + 4L), (fz*)((byte*)source + 4L));
@@ -950,7 +950,7 @@ internal unsafe partial class Module1
 	/// True only for the character, clause, line and sentence motions in either direction.
 	/// </summary>
 	[return: MarshalAs(UnmanagedType.U1)]
-	internal static bool cpn(VSHub.VSSense.hint_t hint)
+	internal static bool IsCharClauseLineSentenceMotion(VSHub.VSSense.hint_t hint)
 	{
 		switch (hint)
 		{
@@ -972,7 +972,7 @@ internal unsafe partial class Module1
 	/// listener points at a different instance. The flag at offset 4 records that registration
 	/// happened.
 	/// </summary>
-	internal unsafe static void cpr(VSHub.VSSense* self)
+	internal unsafe static void SenseRegisterListener(VSHub.VSSense* self)
 	{
 		if (null != bca((bm*)self) && bcb((bm*)self).GetListener() != null)
 		{

@@ -9,7 +9,7 @@ internal partial class Module1
    /// Fills a pointer/length pair from a NUL-terminated byte string; a null or empty string gives
    /// length 0.
    /// </summary>
-   internal static unsafe au* aov(au* defined_str, sbyte* new_str)
+   internal static unsafe au* InitStringFromBytes(au* defined_str, sbyte* new_str)
    {
       *(int*)defined_str = (int)new_str;
       sbyte* pch;
@@ -32,10 +32,10 @@ internal partial class Module1
    }
 
    /// <summary>
-   /// Same as aov, but the length is counted in 2-byte characters of the stored pointer; a zero
+   /// Same as InitStringFromBytes, but the length is counted in 2-byte characters of the stored pointer; a zero
    /// pointer gives length 0.
    /// </summary>
-   internal static unsafe ViString* aqk(bj* defined_str, ViString* new_str)
+   internal static unsafe ViString* GetWideBufferView(bj* defined_str, ViString* new_str)
    {
       char* psz, ptr;
       uint cch = *(uint*)defined_str;
@@ -58,12 +58,12 @@ internal partial class Module1
    }
 
 
-   internal static unsafe uint aqo(au* self)
+   internal static unsafe uint AnsiStrLength(au* self)
    {
       return (uint)(*(int*)((byte*)self + 4));
    }
 
-   internal static unsafe au.iterator* aqt(au.iterator* self)
+   internal static unsafe au.iterator* AnsiIterIncrement(au.iterator* self)
    {
       *(int*)((byte*)self + 8) = *(int*)((byte*)self + 8) + 1;
       return self;
@@ -71,10 +71,10 @@ internal partial class Module1
 
    /// <summary>
    /// Iterators are compared on the base word and the offset at byte 8; this returns true when they
-   /// differ, and aqv is its exact negation.
+   /// differ, and AnsiIterEquals is its exact negation.
    /// </summary>
    [return: MarshalAs(UnmanagedType.U1)]
-   internal static unsafe bool aqu(au.iterator* self, au.iterator* other)
+   internal static unsafe bool AnsiIterNotEquals(au.iterator* self, au.iterator* other)
    {
       bool result;
       if (*(int*)self == *(int*)other && *(int*)((byte*)self + 8) == *(int*)((byte*)other + 8))
@@ -84,7 +84,7 @@ internal partial class Module1
       return !result;
    }
    [return: MarshalAs(UnmanagedType.U1)]
-   internal static unsafe bool aqv(au.iterator* self, au.iterator* other)
+   internal static unsafe bool AnsiIterEquals(au.iterator* self, au.iterator* other)
    {
       bool result;
       if (*(int*)self == *(int*)other && *(int*)((byte*)self + 8) == *(int*)((byte*)other + 8))
@@ -93,16 +93,16 @@ internal partial class Module1
          result = false;
       return result;
    }
-   internal static unsafe uint aqz(ViString* self, ViString.iterator* it)
+   internal static unsafe uint ViStringIterIndex(ViString* self, ViString.iterator* it)
    {
       return (uint)(*(int*)((byte*)it + 8));
    }
    [return: MarshalAs(UnmanagedType.U1)]
-   internal static unsafe bool ara(dq* self, ViOption opt)
+   internal static unsafe bool IsOptionSet(dq* self, ViOption opt)
    {
       return (sbyte)*((byte*)self + (int)opt) != 0;
    }
-   internal static unsafe void ard(dr* self,
+   internal static unsafe void ResolveIgnoreCase(dr* self,
       [MarshalAs(UnmanagedType.U1)] bool option_ignore_case,
       [MarshalAs(UnmanagedType.U1)] bool option_smart_case)
    {
@@ -137,7 +137,7 @@ internal partial class Module1
    /// <summary>
    /// Frees the compiled buffer and clears its pointer, so a second call passes 0 to cwt.
    /// </summary>
-   internal static unsafe void ari(dr.compiler_t* self)
+   internal static unsafe void FreeCompiledBuffer(dr.compiler_t* self)
    {
       dt* pBuffer = (dt*)((byte*)self + 76);
       cwt((void*)(*(int*)pBuffer));
@@ -147,7 +147,7 @@ internal partial class Module1
    /// Returns true when either word of the two positions differs.
    /// </summary>
    [return: MarshalAs(UnmanagedType.U1)]
-   internal static unsafe bool arj(y.pos_t* self, y.pos_t* o)
+   internal static unsafe bool PosNotEquals(y.pos_t* self, y.pos_t* o)
    {
       bool result;
       if (*(int*)self == *(int*)o && *(int*)((byte*)self + 4) == *(int*)((byte*)o + 4))
@@ -157,22 +157,22 @@ internal partial class Module1
       return !result;
    }
    [return: MarshalAs(UnmanagedType.U1)]
-   internal static unsafe bool arn(dr.compiler_t* self)
+   internal static unsafe bool CompilerFlag52(dr.compiler_t* self)
    {
       return (sbyte)*((byte*)self + 52) != 0;
    }
    [return: MarshalAs(UnmanagedType.U1)]
-   internal static unsafe bool aro(dr.compiler_t* self)
+   internal static unsafe bool CompilerFlag53(dr.compiler_t* self)
    {
       return (sbyte)*((byte*)self + 53) != 0;
    }
    [return: MarshalAs(UnmanagedType.U1)]
-   internal static unsafe bool arp(dr.compiler_t* self)
+   internal static unsafe bool CompilerFlag54(dr.compiler_t* self)
    {
       return (sbyte)*((byte*)self + 54) != 0;
    }
    /// <summary>
-   /// True only when byte 96, set by asl, is on and byte 55 is off.
+   /// True only when byte 96, set by ResetCompilerState, is on and byte 55 is off.
    /// </summary>
    [return: MarshalAs(UnmanagedType.U1)]
    internal static unsafe bool arq(dr.compiler_t* self)
@@ -184,7 +184,7 @@ internal partial class Module1
          result = false;
       return result;
    }
-   internal static unsafe uint arr(dr.compiler_t* self)
+   internal static unsafe uint CompilerValue16(dr.compiler_t* self)
    {
       return (uint)(*(int*)((byte*)self + 16));
    }
@@ -194,26 +194,26 @@ internal partial class Module1
    }
 
    [return: MarshalAs(UnmanagedType.U1)]
-   internal static unsafe bool arv(dr.compiler_t.TTokenizer* self)
+   internal static unsafe bool TokenizerFlag52(dr.compiler_t.TTokenizer* self)
    {
       return (sbyte)*((byte*)self + 52) != 0;
    }
    [return: MarshalAs(UnmanagedType.U1)]
-   internal static unsafe bool arw(dr.compiler_t.TTokenizer* self)
+   internal static unsafe bool TokenizerFlag53(dr.compiler_t.TTokenizer* self)
    {
       return (sbyte)*((byte*)self + 53) != 0;
    }
    [return: MarshalAs(UnmanagedType.U1)]
-   internal static unsafe bool arx(dr.compiler_t.TTokenizer* self)
+   internal static unsafe bool TokenizerFlag54(dr.compiler_t.TTokenizer* self)
    {
       return (sbyte)*((byte*)self + 54) != 0;
    }
    [return: MarshalAs(UnmanagedType.U1)]
-   internal static unsafe bool ary(dr.compiler_t.TTokenizer* self)
+   internal static unsafe bool TokenizerFlag55(dr.compiler_t.TTokenizer* self)
    {
       return (sbyte)*((byte*)self + 55) != 0;
    }
-   internal static unsafe uint arz(dr.compiler_t.TTokenizer* self)
+   internal static unsafe uint TokenizerValue16(dr.compiler_t.TTokenizer* self)
    {
       return (uint)(*(int*)((byte*)self + 16));
    }
@@ -224,7 +224,7 @@ internal partial class Module1
       return self;
    }
 
-   internal static unsafe dr.compiler_t.TToken* ase(dr.compiler_t.TToken* self)
+   internal static unsafe dr.compiler_t.TToken* ConstructToken(dr.compiler_t.TToken* self)
    {
       return self;
    }
@@ -233,7 +233,7 @@ internal partial class Module1
    /// Hands the held line back through bak only when byte 8 says one is held, then clears that
    /// flag.
    /// </summary>
-   internal static unsafe void asg(y.lineaccess_t* self)
+   internal static unsafe void ReleaseRtvLineAccess(y.lineaccess_t* self)
    {
       if ((sbyte)*((byte*)self + 8) != 0)
          bak(
@@ -246,7 +246,7 @@ internal partial class Module1
    /// Resets compiler state before a pass: clears the error flag at 56 and the counters, and sets
    /// byte 96, which arq later tests.
    /// </summary>
-   internal static unsafe void asl(dr.compiler_t* self)
+   internal static unsafe void ResetCompilerState(dr.compiler_t* self)
    {
       *((byte*)self + 56) = 0;
       *(int*)((byte*)self + 84) = 0;
@@ -257,7 +257,7 @@ internal partial class Module1
       *((byte*)self + 96) = 1;
    }
 
-   internal static unsafe bj* asn(bj* defined_str, bj* new_str)
+   internal static unsafe bj* AssignWideBuffer(bj* defined_str, bj* new_str)
    {
       return asy(defined_str, new_str);
    }
@@ -266,7 +266,7 @@ internal partial class Module1
    /// Appends one byte into the slot given by asv and raises the count; when no slot is available,
    /// the count stays as it was and ERROR_MEMORY is returned.
    /// </summary>
-   internal static unsafe ret_t aso(dt* self, byte* cb)
+   internal static unsafe ret_t ByteArrayAdd(dt* self, byte* cb)
    {
       byte* preferred_last = asv(self);
       if (preferred_last != null)
@@ -278,7 +278,7 @@ internal partial class Module1
       return ret_t.ERROR_MEMORY;
    }
 
-   internal static unsafe void asp(dt* self)
+   internal static unsafe void ByteArrayClear(dt* self)
    {
       *(int*)((byte*)self + 8) = 0;
    }
@@ -294,7 +294,7 @@ internal partial class Module1
    /// self, i.e. o &lt;= self; equal positions give true.
    /// </summary>
    [return: MarshalAs(UnmanagedType.U1)]
-   internal static unsafe bool ass(y.pos_t* self, y.pos_t* o)
+   internal static unsafe bool PosGreaterOrEqual(y.pos_t* self, y.pos_t* o)
    {
       bool result;
       uint _right;
@@ -311,12 +311,12 @@ internal partial class Module1
    /// <summary>
    /// Marks that an error occurred and records which one.
    /// </summary>
-   internal static unsafe void ast(dr.compiler_t* self, dr.error_type_t e)
+   internal static unsafe void SetCompilerError(dr.compiler_t* self, dr.error_type_t e)
    {
       *((byte*)self + 56) = 1;
       *(int*)((byte*)self + 88) = (int)e;
    }
-   internal static unsafe dr.ds* asu(
+   internal static unsafe dr.ds* InitRegexMatcher(
       dr.ds* self,
       dt* pvCompiledRegEx,
       [MarshalAs(UnmanagedType.U1)] bool ignore_case)
@@ -325,29 +325,29 @@ internal partial class Module1
       *(bool*)((byte*)self + 4) = ignore_case;
       return self;
    }
-   internal static unsafe ViString.iterator* asw(ViString.iterator* self)
+   internal static unsafe ViString.iterator* ViStringIterDecrement(ViString.iterator* self)
    {
       *(int*)((byte*)self + 8) = *(int*)((byte*)self + 8) + -1;
       return self;
    }
-   internal static unsafe uint atd(dt* self)
+   internal static unsafe uint ByteArrayCount(dt* self)
    {
       return (uint)(*(int*)((byte*)self + 8));
    }
-   internal static unsafe void ate(dy* self)
+   internal static unsafe void UShortArrayFree(dy* self)
    {
       cwt((void*)(*(int*)self));
       *(int*)self = 0;
    }
 
-   internal static unsafe dr.ds.input_t* ati(dr.ds.input_t* self, y* rtv)
+   internal static unsafe dr.ds.input_t* InitMatchInput(dr.ds.input_t* self, y* rtv)
    {
       *(int*)self = (int)rtv;
       *(int*)((byte*)self + 4) = 0;
       return self;
    }
 
-   internal static unsafe dz* atj(dz* self)
+   internal static unsafe dz* StateArrayInit(dz* self)
    {
       *(int*)self = 0;
       *(int*)((byte*)self + 4) = 0;
@@ -359,7 +359,7 @@ internal partial class Module1
    /// Releases the state array through aup and clears the pointer so a repeated call does nothing;
    /// the count at offset 8 is left unchanged.
    /// </summary>
-   internal static unsafe void atk(dz* self)
+   internal static unsafe void StateArrayFree(dz* self)
    {
       dr.ds.TState* has = (dr.ds.TState*)(*(int*)self);
       if (has != null)
@@ -370,7 +370,7 @@ internal partial class Module1
    /// <summary>
    /// Same append pattern for 72-byte states, copied in through atc.
    /// </summary>
-   internal static unsafe ret_t atl(dz* self, dr.ds.TState* stacked_value)
+   internal static unsafe ret_t StateArrayAdd(dz* self, dr.ds.TState* stacked_value)
    {
       dr.ds.TState* preferred_last = ava(self);
       if (preferred_last != null)
@@ -381,7 +381,7 @@ internal partial class Module1
       }
       return ret_t.ERROR_MEMORY;
    }
-   internal static unsafe dr.ds.TState* atm(dz* self, uint ix)
+   internal static unsafe dr.ds.TState* StateArrayAt(dz* self, uint ix)
    {
       dr.ds.TState* retval;
       if (ix < (uint)(*(int*)((byte*)self + 8)))
@@ -390,7 +390,7 @@ internal partial class Module1
          retval = null;
       return retval;
    }
-   internal static unsafe uint atn(dz* self)
+   internal static unsafe uint StateArrayCount(dz* self)
    {
       return (uint)(*(int*)((byte*)self + 8));
    }
@@ -400,7 +400,7 @@ internal partial class Module1
    /// shrinking the count by one; an ix at or past the count does nothing. The last entry needs no
    /// copy.
    /// </summary>
-   internal static unsafe void ato(dz* self, uint ix)
+   internal static unsafe void StateArrayRemoveAt(dz* self, uint ix)
    {
       int ptr;
       uint _x;
@@ -423,26 +423,26 @@ internal partial class Module1
          *(int*)((byte*)self + 8) = *(int*)((byte*)self + 8) + -1;
       }
    }
-   internal static unsafe uint atp(dr.ds.TState* self)
+   internal static unsafe uint StateGetPos(dr.ds.TState* self)
    {
       return (uint)(*(int*)((byte*)self + 4));
    }
 
-   internal static unsafe void atq(dr.ds.TState* self, uint pos)
+   internal static unsafe void StateSetPos(dr.ds.TState* self, uint pos)
    {
       *(int*)((byte*)self + 4) = (int)pos;
    }
 
-   internal static unsafe dx* ats(dr.ds.TState* self)
+   internal static unsafe dx* StateSubmatches(dr.ds.TState* self)
    {
       return (dx*)((byte*)self + 36);
    }
 
    /// <summary>
    /// Points node at the compiled byte at the state's position; a position past the end gives a
-   /// null byte pointer, which ave reads through.
+   /// null byte pointer, which NodeAssign reads through.
    /// </summary>
-   internal static unsafe dr.ds.TNode* aub(
+   internal static unsafe dr.ds.TNode* StateGetNode(
       dr.ds.TState* self,
       dr.ds.TNode* node,
       dt* pvCompiledExpr)
@@ -453,22 +453,22 @@ internal partial class Module1
          cb = (byte*)(*(int*)pvCompiledExpr + (int)ix);
       else
          cb = null;
-      ave(node, cb);
+      NodeAssign(node, cb);
       return node;
    }
 
-   internal static unsafe void aue(ea* self)
+   internal static unsafe void PosArrayFree(ea* self)
    {
       cwt((void*)(*(int*)self));
       *(int*)self = 0;
    }
 
 
-   internal static unsafe uint aui(dr.ds.TNode* self)
+   internal static unsafe uint NodeSize(dr.ds.TNode* self)
    {
       return (uint)(*(int*)((byte*)self + 4));
    }
-   internal static unsafe byte* auq(dt* self, uint ix)
+   internal static unsafe byte* ByteArrayAt(dt* self, uint ix)
    {
       byte* retval;
       if (ix < (uint)(*(int*)((byte*)self + 8)))
@@ -477,7 +477,7 @@ internal partial class Module1
          retval = null;
       return retval;
    }
-   internal static unsafe dy* atf(dy* self)
+   internal static unsafe dy* UShortArrayInit(dy* self)
    {
       *(int*)self = 0;
       *(int*)((byte*)self + 4) = 0;
@@ -485,7 +485,7 @@ internal partial class Module1
       return self;
    }
 
-   internal static unsafe ushort* aus(dy* self, uint ix)
+   internal static unsafe ushort* UShortArrayAt(dy* self, uint ix)
    {
       ushort* retval;
       if (ix < (uint)(*(int*)((byte*)self + 8)))
@@ -494,11 +494,11 @@ internal partial class Module1
          retval = null;
       return retval;
    }
-   internal static unsafe uint aut(dy* self)
+   internal static unsafe uint UShortArrayCount(dy* self)
    {
       return (uint)(*(int*)((byte*)self + 8));
    }
-   internal static unsafe du.submatch_t* auw(dx* self, uint ix)
+   internal static unsafe du.submatch_t* SubmatchArrayAt(dx* self, uint ix)
    {
       du.submatch_t* retval;
       if (ix < (uint)(*(int*)((byte*)self + 8)))
@@ -507,19 +507,19 @@ internal partial class Module1
          retval = null;
       return retval;
    }
-   internal static unsafe uint aux(dx* self)
+   internal static unsafe uint SubmatchArrayCount(dx* self)
    {
       return (uint)(*(int*)((byte*)self + 8));
    }
 
-   internal static unsafe ea* auf(ea* self)
+   internal static unsafe ea* PosArrayInit(ea* self)
    {
       *(int*)self = 0;
       *(int*)((byte*)self + 4) = 0;
       *(int*)((byte*)self + 8) = 0;
       return self;
    }
-   internal static unsafe y.pos_t* avb(ea* self, uint ix)
+   internal static unsafe y.pos_t* PosArrayAt(ea* self, uint ix)
    {
       y.pos_t* retval;
       if (ix < (uint)(*(int*)((byte*)self + 8)))
@@ -528,13 +528,13 @@ internal partial class Module1
          retval = null;
       return retval;
    }
-   internal static unsafe uint avc(ea* self)
+   internal static unsafe uint PosArrayCount(ea* self)
    {
       return (uint)(*(int*)((byte*)self + 8));
    }
 
    [SpecialName]
-   internal static unsafe dr.ds.TNode* ave(dr.ds.TNode* self, dr.ds.TNode* other)
+   internal static unsafe dr.ds.TNode* NodeAssign(dr.ds.TNode* self, dr.ds.TNode* other)
    {
       *(int*)self = *(int*)other;
       *(int*)((byte*)self + 4) = *(int*)((byte*)other + 4);
@@ -545,7 +545,7 @@ internal partial class Module1
    /// 3, from the sub-opcode at pab[1]; unknown codes yield size 0, so a caller stepping by this
    /// size must not loop on a zero result.
    /// </summary>
-   internal static unsafe dr.ds.TNode* ave(dr.ds.TNode* self, byte* pab)
+   internal static unsafe dr.ds.TNode* NodeAssign(dr.ds.TNode* self, byte* pab)
    {
       *(int*)self = (int)pab;
       uint nbytes;
@@ -641,7 +641,7 @@ internal partial class Module1
    /// Post-increment: returns the current counter value and then advances it, so the first call
    /// returns the starting value.
    /// </summary>
-   internal static unsafe uint avi(dr.compiler_t* self)
+   internal static unsafe uint PostIncCounter68(dr.compiler_t* self)
    {
       uint tmp = (uint)(*(int*)((byte*)self + 68));
       uint retval = tmp;
@@ -650,7 +650,7 @@ internal partial class Module1
    }
 
 
-   internal static unsafe void avj(
+   internal static unsafe void SetTokenizerFlag52(
       dr.compiler_t.TTokenizer* self,
       [MarshalAs(UnmanagedType.U1)] bool b)
    {
@@ -658,13 +658,13 @@ internal partial class Module1
    }
 
 
-   internal static unsafe void avk(
+   internal static unsafe void SetTokenizerFlag53(
       dr.compiler_t.TTokenizer* self,
       [MarshalAs(UnmanagedType.U1)] bool b)
    {
       *(bool*)((byte*)self + 53) = b;
    }
-   internal static unsafe void avl(dr.compiler_t.TTokenizer* self, dr.syntax_t syn)
+   internal static unsafe void SetTokenizerSyntax(dr.compiler_t.TTokenizer* self, dr.syntax_t syn)
    {
       *(int*)((byte*)self + 24) = (int)syn;
    }
@@ -683,7 +683,7 @@ internal partial class Module1
    {
       return 0U;
    }
-   internal static unsafe uint avv(ViString* self)
+   internal static unsafe uint ViStringLength(ViString* self)
    {
       return (uint)(*(int*)((byte*)self + 4));
    }
@@ -691,7 +691,7 @@ internal partial class Module1
    /// True for letters according to iswalpha, for '0'..'9' and for '_'.
    /// </summary>
    [return: MarshalAs(UnmanagedType.U1)]
-   internal static unsafe bool avz(wide_char_t* wch)
+   internal static unsafe bool IsWordChar(wide_char_t* wch)
    {
       ushort wc = *(ushort*)wch;
       sbyte ascii;
@@ -705,9 +705,9 @@ internal partial class Module1
               ((ch < 128 || ch > 167) && (ch < 224 || ch > 235))) ? false : true;
    }
    /// <summary>
-   /// Post-increment of the counter at offset 64, in the same way as avi.
+   /// Post-increment of the counter at offset 64, in the same way as PostIncCounter68.
    /// </summary>
-   internal static unsafe uint awd(dr.compiler_t* self)
+   internal static unsafe uint PostIncCounter64(dr.compiler_t* self)
    {
       uint tmp = (uint)(*(int*)((byte*)self + 64));
       uint retval = tmp;
@@ -718,7 +718,7 @@ internal partial class Module1
    /// Appends the character as two bytes, low byte first. If asv yields no slot, that byte is
    /// dropped without error, yet the result is always 2.
    /// </summary>
-   internal static unsafe uint awh(wide_char_t* pch, dt* pdest)
+   internal static unsafe uint AppendWideCharBytes(wide_char_t* pch, dt* pdest)
    {
       byte* m_pBegin;
       byte b1;
@@ -743,7 +743,7 @@ internal partial class Module1
    /// Turns an iterator into a string view: the offset counts 2-byte characters, so offset 3 on a
    /// length-10 string moves the pointer 6 bytes and leaves length 7.
    /// </summary>
-   internal static unsafe ViString* awm(ViString.iterator* it, ViString* r)
+   internal static unsafe ViString* ViStringIterToView(ViString.iterator* it, ViString* r)
    {
       int ofs = *(int*)((byte*)it + 8);
       *(int*)r = ofs * 2 + *(int*)it;
@@ -751,7 +751,7 @@ internal partial class Module1
       return r;
    }
    [return: MarshalAs(UnmanagedType.U1)]
-   internal static unsafe bool awq(eb* self)
+   internal static unsafe bool CharSetIsNotEmpty(eb* self)
    {
       bool result;
       if ((*(int*)self == 0) && (*(int*)((byte*)self + 4) == 0))
@@ -765,27 +765,27 @@ internal partial class Module1
    /// Adds one single character: the count at offset 0 goes up and its bytes go to the buffer at
    /// offset 8.
    /// </summary>
-   internal static unsafe void awr(eb* self, wide_char_t* pch)
+   internal static unsafe void CharSetAddChar(eb* self, wide_char_t* pch)
    {
       *(int*)self = *(int*)self + 1;
       eb* pMem = (eb*)((byte*)self + 8);
-      awh(pch, (dt*)pMem);
+      AppendWideCharBytes(pch, (dt*)pMem);
    }
 
    /// <summary>
    /// Adds one range: the range count at offset 4 goes up, and begin then end are written as byte
    /// pairs to the buffer at offset 20, so each range takes 4 bytes.
    /// </summary>
-   internal static unsafe void aws(eb* self, wide_char_t* pchBeg, wide_char_t* pchEnd)
+   internal static unsafe void CharSetAddRange(eb* self, wide_char_t* pchBeg, wide_char_t* pchEnd)
    {
       *(int*)((byte*)self + 4) = *(int*)((byte*)self + 4) + 1;
       eb* pMem = (eb*)((byte*)self + 20);
       dt* pdest = (dt*)pMem;
-      awh(pchBeg, pdest);
-      awh(pchEnd, pdest);
+      AppendWideCharBytes(pchBeg, pdest);
+      AppendWideCharBytes(pchEnd, pdest);
    }
 
-   internal static unsafe void awt(eb* self, ECharClass cc)
+   internal static unsafe void CharSetAddClass(eb* self, ECharClass cc)
    {
       awv(self, cc);
    }
@@ -795,23 +795,23 @@ internal partial class Module1
    /// become 1..26, so 'A' (65) and 'a' (97) both give 1 and '[' (91) gives 27; any other character
    /// is returned unchanged.
    /// </summary>
-   internal static sbyte awz(sbyte ch)
+   internal static sbyte ControlCodeFromChar(sbyte ch)
    {
       if ((ch >= '@') && (ch <= '_')) return (sbyte)(ch - 64);
       if ((ch >= 'a') && (ch <= 'z')) return (sbyte)(ch - 96);
       return ch;
    }
-   internal static unsafe native_char_t* akg(native_char_t* s)
+   internal static unsafe native_char_t* ConstructNativeChar(native_char_t* s)
    {
       return s;
    }
-   internal static unsafe native_char_t* axa(native_char_t* pch, native_char_t* ach)
+   internal static unsafe native_char_t* CopyNativeChar(native_char_t* pch, native_char_t* ach)
    {
       *pch = *ach;
       return pch;
    }
    [return: MarshalAs(UnmanagedType.U1)]
-   internal static unsafe bool axb(wide_char_t* ch)
+   internal static unsafe bool IsWideSpace(wide_char_t* ch)
    {
       bool result;
       if (iswspace(*(ushort*)ch) == 0)
@@ -821,12 +821,12 @@ internal partial class Module1
       return result;
    }
    [return: MarshalAs(UnmanagedType.U1)]
-   internal static unsafe bool axc(wide_char_t* ch)
+   internal static unsafe bool IsWideAlnum(wide_char_t* ch)
    {
       return (iswalpha(*(ushort*)ch) == 0 && iswdigit(*(ushort*)ch) == 0) ? false : true;
    }
    [return: MarshalAs(UnmanagedType.U1)]
-   internal static unsafe bool axd(wide_char_t* ch)
+   internal static unsafe bool IsWideLower(wide_char_t* ch)
    {
       bool result;
       if (iswlower(*(ushort*)ch) == 0)
@@ -838,18 +838,18 @@ internal partial class Module1
    /// <summary>
    /// Writes the character only when a non-null buffer has room, but always reports a length of 1.
    /// </summary>
-   internal static unsafe uint axe(wide_char_t* ch, char* psz,
+   internal static unsafe uint WideCharToBuffer(wide_char_t* ch, char* psz,
                                         uint sizeof_psz)
    {
       if (psz != null && sizeof_psz != 0)
          *psz = *(char*)ch;
       return 1U;
    }
-   internal static unsafe uint axf(wide_char_t* ch)
+   internal static unsafe uint WideCharSize(wide_char_t* ch)
    {
       return 1U;
    }
-   internal static unsafe wide_char_t* anw(wide_char_t* pch_s, wide_char_t* ch)
+   internal static unsafe wide_char_t* SetWideChar(wide_char_t* pch_s, wide_char_t* ch)
    {
       *pch_s = *ch;
       return pch_s;
@@ -859,7 +859,7 @@ internal partial class Module1
    /// NUL and whitespace count as irrelevant; '_' and alphanumerics are word characters; everything
    /// else is a special character.
    /// </summary>
-   internal static genchartype_t axg(
+   internal static genchartype_t CharTypeFromChar(
       [MarshalAs(UnmanagedType.U2)] char ch)
    {
       genchartype_t term;
@@ -885,7 +885,7 @@ internal partial class Module1
    /// </summary>
    [return: MarshalAs(UnmanagedType.U1)]
    internal static unsafe
-   bool axo(MarkBank* self)
+   bool MarkBankInitOnce(MarkBank* self)
    {
       bool retval;
       if ((sbyte)*((byte*)self + 12) == 0)
@@ -897,32 +897,32 @@ internal partial class Module1
       else retval = false;
       return retval;
    }
-   internal static unsafe uint axq(MarkBank* self)
+   internal static unsafe uint MarkBankCount(MarkBank* self)
    {
       return (uint)(*(int*)((byte*)self + 8));
    }
 
    // uppercase letter and digit classification
-   internal static uint axs(sbyte ch)
+   internal static uint UpperOrDigitIndex(sbyte ch)
    {
       if ((ch >= 'A') && (ch <= 'Z')) return (uint)(ch - 'A');
       if ((ch >= '0') && (ch <= '9')) return (uint)(ch - 22);
       return ~0U;
    }
    [return: MarshalAs(UnmanagedType.U1)]
-   internal static bool axt(sbyte ch) { return ~0U != axs(ch); }
+   internal static bool IsUpperOrDigit(sbyte ch) { return ~0U != UpperOrDigitIndex(ch); }
 
    // opening/closing brace classification
    [return: MarshalAs(UnmanagedType.U1)]
-   internal static bool axu(sbyte ch) { switch (ch) { case (sbyte)'(': case (sbyte)')': case (sbyte)'[': case (sbyte)']': case (sbyte)'{': case (sbyte)'}': return true; default: return false; } }
+   internal static bool IsBraceChar(sbyte ch) { switch (ch) { case (sbyte)'(': case (sbyte)')': case (sbyte)'[': case (sbyte)']': case (sbyte)'{': case (sbyte)'}': return true; default: return false; } }
 
    /// <summary>
    /// Gives the partner bracket and whether the search runs backwards, which is true for closing
-   /// brackets. Unlike axu, '&lt;' and '&gt;' are also accepted here; any other character returns
+   /// brackets. Unlike IsBraceChar, '&lt;' and '&gt;' are also accepted here; any other character returns
    /// false and leaves *ach untouched.
    /// </summary>
    [return: MarshalAs(UnmanagedType.U1)]
-   internal static unsafe bool axv(sbyte ch, sbyte* ach, bool* pbBackwardsIn)
+   internal static unsafe bool GetMatchingBracket(sbyte ch, sbyte* ach, bool* pbBackwardsIn)
    {
       *pbBackwardsIn = false;
       switch (ch)
@@ -964,7 +964,7 @@ internal partial class Module1
    /// <summary>
    /// Any motion that is neither characterwise nor linewise maps to a box range.
    /// </summary>
-   internal static TextRangeType axw(ViMotionType mot)
+   internal static TextRangeType RangeTypeFromMotion(ViMotionType mot)
    {
       TextRangeType ty;
       if (mot == ViMotionType.VIMOTION_CHARACTERWISE)
