@@ -1283,9 +1283,9 @@ namespace VSHub
     {
       // Searching and redrawing is skipped when the same search with the same case options is
       // already being highlighted.
-      if( !m_has_HLSearch || !m_highlighting || !garvetia.ci_search.ci_search_equal_search( pSearch, m_pHLSearch ) || ignorecase != m_HLSearch_ignorecase || smartcase != m_HLSearch_smartcase )
+      if( !m_has_HLSearch || !m_highlighting || !garvetia.ViNative.SearchEquals( pSearch, m_pHLSearch ) || ignorecase != m_HLSearch_ignorecase || smartcase != m_HLSearch_smartcase )
       {
-        garvetia.ci_search.ci_search_copy_search( m_pHLSearch, pSearch );
+        garvetia.ViNative.CopySearch( m_pHLSearch, pSearch );
 
         // is_on is cleared on our copy of the search, whatever the caller passed in.
         m_pHLSearch->is_on = 0;

@@ -172,7 +172,7 @@ namespace VSHub
     private unsafe void LowLevelRescanHLS( VI_TPos from, VI_TPos to )
     {
       RemoveHLSearchRange( UtilRecurse.rcs_CreateRange( from, to, TextRangeType.VI_TRANGE_CHAR ) );
-      Regex qRegex = ci_search.ToRegex( ci_search.GetPattern( m_pHLSearch ), m_HLSearch_ignorecase, m_HLSearch_smartcase );
+      Regex qRegex = ViNative.ToRegex( ViNative.GetPattern( m_pHLSearch ), m_HLSearch_ignorecase, m_HLSearch_smartcase );
       if( qRegex == null ) return;
 
       foreach( ViEmuHLSearchTagger qTagger in m_lstHLSearchMarkers ) qTagger.BeginUpdate();

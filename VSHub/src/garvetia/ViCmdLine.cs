@@ -99,7 +99,7 @@ namespace garvetia
         {
             m_strLastSearch = strPattern;
             m_bLastSearchBackward = bBackward;
-            ci_search.SetPattern(m_pLastSearch, strPattern);
+            ViNative.SetPattern(m_pLastSearch, strPattern);
             m_pLastSearch->backward = bBackward ? 1 : 0;
         }
 
@@ -200,7 +200,7 @@ namespace garvetia
             posMatch = posFrom;
             uLength = 0;
             bWrapped = false;
-            Regex qRegex = ci_search.ToRegex(strPattern, m_pCore->ignorecase, m_pCore->smartcase);
+            Regex qRegex = ViNative.ToRegex(strPattern, m_pCore->ignorecase, m_pCore->smartcase);
             if (qRegex == null)
                 return false;
             for (int i = 0; i < nCount; ++i)

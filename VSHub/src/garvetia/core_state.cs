@@ -120,14 +120,14 @@ namespace garvetia
         [FieldOffset(1049)] public byte is_on;
     }
 
-    public static class ci_search
+    public static class ViNative
     {
-        public static unsafe void ci_search_copy_search(search_t* pDest, search_t* pSrc)
+        public static unsafe void CopySearch(search_t* pDest, search_t* pSrc)
         {
             *pDest = *pSrc;
         }
 
-        public static unsafe bool ci_search_equal_search(search_t* pA, search_t* pB)
+        public static unsafe bool SearchEquals(search_t* pA, search_t* pB)
         {
             return GetPattern(pA) == GetPattern(pB) && pA->backward == pB->backward;
         }
