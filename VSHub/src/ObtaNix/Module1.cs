@@ -43,7 +43,7 @@ namespace ObtaNix
 
     unsafe partial class Module1
     {
-        internal static unsafe bool aly(garvetia.gentextpos_t* self, garvetia.gentextpos_t* other)
+        internal static unsafe bool TextPosGreaterOrEqual(garvetia.gentextpos_t* self, garvetia.gentextpos_t* other)
         {
             uint* lhs = (uint*)self;
             uint* rhs = (uint*)other;
@@ -55,7 +55,7 @@ namespace ObtaNix
             return !less;
         }
 
-        internal static unsafe uint amd(sbyte ch)
+        internal static unsafe uint LowerOrSymbolIndex(sbyte ch)
         {
             // Adding 0x9f and truncating to a byte maps 'a' (97) to 0 and 'z' (122) to 25, so one
             // unsigned compare covers the whole lowercase range; every other value wraps above 25.
@@ -79,7 +79,7 @@ namespace ObtaNix
             return unchecked((uint)-1);
         }
 
-        internal static unsafe GlobalBufRef* amg(GlobalFullPos* self)
+        internal static unsafe GlobalBufRef* FullPosAsBufRef(GlobalFullPos* self)
         {
             return (GlobalBufRef*)self;
         }
@@ -88,7 +88,7 @@ namespace ObtaNix
         /// Frees the element block, then frees the object itself only when bit 0 of flags is set;
         /// the pointer is returned either way.
         /// </summary>
-        internal static unsafe void* amh(garvetia.cv* self, uint flags)
+        internal static unsafe void* MarkBankArrayDelete(garvetia.cv* self, uint flags)
         {
             cwt(*(void**)self);
             *(void**)self = null;
@@ -97,7 +97,7 @@ namespace ObtaNix
             return (void*)self;
         }
 
-        internal static unsafe garvetia.ViString* ami(garvetia.ViString* self)
+        internal static unsafe garvetia.ViString* ViStringInit(garvetia.ViString* self)
         {
             ((int*)self)[0] = 0;
             ((int*)self)[1] = 0;
@@ -108,7 +108,7 @@ namespace ObtaNix
         /// Builds a view over a zero-terminated string; a null pointer gives a length of 0 rather
         /// than being scanned.
         /// </summary>
-        internal static unsafe garvetia.ViString* ami(garvetia.ViString* self, char* pch)
+        internal static unsafe garvetia.ViString* ViStringInit(garvetia.ViString* self, char* pch)
         {
             *(char**)self = pch;
             uint length = 0;
@@ -129,27 +129,27 @@ namespace ObtaNix
         /// The count is stored as given and the text is not scanned, so it may cover embedded zeros
         /// or lack a terminator.
         /// </summary>
-        internal static unsafe garvetia.ViString* ami(garvetia.ViString* self, char* pch, uint count)
+        internal static unsafe garvetia.ViString* ViStringInit(garvetia.ViString* self, char* pch, uint count)
         {
             *(char**)self = pch;
             ((uint*)self)[1] = count;
             return self;
         }
 
-        internal static unsafe uint amj(garvetia.ViString* self)
+        internal static unsafe uint ViStringLength(garvetia.ViString* self)
         {
             return ((uint*)self)[1];
         }
 
         /// <summary>
-        /// No bounds check is made here; apv tests whether a position is within the view.
+        /// No bounds check is made here; ViStringIsValidPos tests whether a position is within the view.
         /// </summary>
-        internal static unsafe char* amk(garvetia.ViString* self, uint pos)
+        internal static unsafe char* ViStringCharAt(garvetia.ViString* self, uint pos)
         {
             return *(char**)self + pos;
         }
 
-        internal static unsafe garvetia.gentextpos_t* aml(garvetia.bl* self, uint ix)
+        internal static unsafe garvetia.gentextpos_t* TextPosArrayAt(garvetia.bl* self, uint ix)
         {
             // Out-of-range indices give null instead of reading past the stored count, which is
             // the third word.
@@ -158,12 +158,12 @@ namespace ObtaNix
             return null;
         }
 
-        internal static unsafe uint amm(garvetia.bl* self)
+        internal static unsafe uint TextPosArrayCount(garvetia.bl* self)
         {
             return ((uint*)self)[2];
         }
 
-        internal static unsafe garvetia.cv* amn(garvetia.cv* self)
+        internal static unsafe garvetia.cv* MarkBankArrayInit(garvetia.cv* self)
         {
             ((int*)self)[0] = 0;
             ((int*)self)[1] = 0;
@@ -171,7 +171,7 @@ namespace ObtaNix
             return self;
         }
 
-        internal static unsafe void amo(garvetia.cv* self)
+        internal static unsafe void MarkBankArrayFree(garvetia.cv* self)
         {
             cwt(*(void**)self);
             *(void**)self = null;
@@ -181,7 +181,7 @@ namespace ObtaNix
         /// Appends one element. The count is raised only after a free slot has been obtained, so a
         /// failed allocation leaves the array unchanged and reports NoMemory.
         /// </summary>
-        internal static unsafe ret_t amp(garvetia.cv* self, garvetia.MarkBank** el)
+        internal static unsafe ret_t MarkBankArrayAdd(garvetia.cv* self, garvetia.MarkBank** el)
         {
             garvetia.MarkBank** slot = amu(self);
             if (slot != null)
@@ -193,7 +193,7 @@ namespace ObtaNix
             return ret_t.NoMemory;
         }
 
-        internal static unsafe garvetia.MarkBank** amq(garvetia.cv* self, uint ix)
+        internal static unsafe garvetia.MarkBank** MarkBankArrayAt(garvetia.cv* self, uint ix)
         {
             // Valid indices run from 0 to count - 1; anything else returns null.
             if (ix < ((uint*)self)[2])
@@ -201,18 +201,18 @@ namespace ObtaNix
             return null;
         }
 
-        internal static unsafe uint amr(garvetia.cv* self)
+        internal static unsafe uint MarkBankArrayCount(garvetia.cv* self)
         {
             return ((uint*)self)[2];
         }
 
-        internal static unsafe garvetia.ViString.iterator* amv(garvetia.ViString.iterator* self)
+        internal static unsafe garvetia.ViString.iterator* ViStringIterIncrement(garvetia.ViString.iterator* self)
         {
             ((int*)self)[2]++;
             return self;
         }
 
-        internal static unsafe bool amw(garvetia.ViString.iterator* self, garvetia.ViString.iterator* other)
+        internal static unsafe bool ViStringIterEquals(garvetia.ViString.iterator* self, garvetia.ViString.iterator* other)
         {
             // Two iterators are equal when they refer to the same base and the same index; the
             // second word plays no part in the comparison.
@@ -225,12 +225,12 @@ namespace ObtaNix
             return self;
         }
 
-        internal static unsafe void anb(GlobalFullPos* self)
+        internal static unsafe void FreeGlobalFullPos(GlobalFullPos* self)
         {
             cwt(*(void**)self);
         }
 
-        internal static unsafe garvetia.ViString.iterator* anc(garvetia.ViString.iterator* self)
+        internal static unsafe garvetia.ViString.iterator* ViStringIterInit(garvetia.ViString.iterator* self)
         {
             ((int*)self)[0] = 0;
             ((int*)self)[1] = 0;
@@ -238,15 +238,15 @@ namespace ObtaNix
             return self;
         }
 
-        internal static unsafe bool ang(garvetia.ViString.iterator* self, garvetia.ViString.iterator* other)
+        internal static unsafe bool ViStringIterNotEquals(garvetia.ViString.iterator* self, garvetia.ViString.iterator* other)
         {
             bool equal = ((int*)self)[0] == ((int*)other)[0] && ((int*)self)[2] == ((int*)other)[2];
-            // This is the exact negation of amw, so the two must stay in step if the compared
+            // This is the exact negation of ViStringIterEquals, so the two must stay in step if the compared
             // fields change.
             return !equal;
         }
 
-        internal static RegistryKey ank(bool bReadOnly, bool bCreate)
+        internal static RegistryKey OpenPreferencesKey(bool bReadOnly, bool bCreate)
         {
             // The key is opened writable unless read-only access is asked for.
             RegistryKey key = Registry.CurrentUser.OpenSubKey("Software\\Dranoto\\ViEmuVS\\Preferences", !bReadOnly);
@@ -257,64 +257,64 @@ namespace ObtaNix
             return key;
         }
 
-        internal static byte anl(uint u)
+        internal static byte LowByte(uint u)
         {
             // This keeps the low byte of the value; 0x1234 gives 0x34.
             return (byte)u;
         }
 
-        internal static byte anm(uint u)
+        internal static byte SecondByte(uint u)
         {
             // This gives the second byte of the value; 0x1234 gives 0x12, and bits above 16 are
             // dropped.
             return (byte)(u >> 8);
         }
 
-        internal static unsafe garvetia.native_char_t* akg(garvetia.native_char_t* self, sbyte ch)
+        internal static unsafe garvetia.native_char_t* ConstructNativeChar(garvetia.native_char_t* self, sbyte ch)
         {
             *(sbyte*)self = ch;
             return self;
         }
 
-        internal static unsafe garvetia.wide_char_t* alo(garvetia.wide_char_t* self, char ch)
+        internal static unsafe garvetia.wide_char_t* ConstructWideChar(garvetia.wide_char_t* self, char ch)
         {
             *(char*)self = ch;
             return self;
         }
 
-        internal static unsafe char ann(garvetia.wide_char_t* self)
+        internal static unsafe char WideCharValue(garvetia.wide_char_t* self)
         {
             return *(char*)self;
         }
 
-        internal static unsafe bool ano(garvetia.wide_char_t* self)
+        internal static unsafe bool IsWideAlpha(garvetia.wide_char_t* self)
         {
             return iswalpha(*(ushort*)self) != 0;
         }
 
-        internal static unsafe bool anp(garvetia.wide_char_t* self)
+        internal static unsafe bool IsWideDigit(garvetia.wide_char_t* self)
         {
             return iswdigit(*(ushort*)self) != 0;
         }
 
-        internal static unsafe garvetia.wide_char_t* anq(garvetia.wide_char_t* self, garvetia.wide_char_t* result)
+        internal static unsafe garvetia.wide_char_t* ToLowerWideChar(garvetia.wide_char_t* self, garvetia.wide_char_t* result)
         {
             *(ushort*)result = towlower(*(ushort*)self);
             return result;
         }
 
-        internal static unsafe bool anr(garvetia.wide_char_t* self)
+        internal static unsafe bool IsWideUpper(garvetia.wide_char_t* self)
         {
             return iswupper(*(ushort*)self) != 0;
         }
 
-        internal static unsafe uint ans(garvetia.wide_char_t* self, byte* pab)
+        internal static unsafe uint WideCharFromBytes(garvetia.wide_char_t* self, byte* pab)
         {
             *(short*)self = (short)(pab[1] << 8 | pab[0]);
             return 2u;
         }
 
-        internal static unsafe bool ant(garvetia.wide_char_t* self, sbyte ch)
+        internal static unsafe bool WideCharEqualsNarrow(garvetia.wide_char_t* self, sbyte ch)
         {
             ushort value = *(ushort*)self;
             // Only ASCII code units can match; a wide character above 127 never equals a narrow
@@ -322,7 +322,7 @@ namespace ObtaNix
             return value <= 127 && value == ch;
         }
 
-        internal static unsafe sbyte anu(garvetia.wide_char_t* self)
+        internal static unsafe sbyte WideCharToNarrow(garvetia.wide_char_t* self)
         {
             ushort value = *(ushort*)self;
             if (value <= 127)
@@ -330,12 +330,12 @@ namespace ObtaNix
             return 0;
         }
 
-        internal static unsafe void anv(garvetia.wide_char_t* self, sbyte ch)
+        internal static unsafe void SetWideCharFromNarrow(garvetia.wide_char_t* self, sbyte ch)
         {
             *(ushort*)self = (ushort)ch;
         }
 
-        internal static unsafe uint anx(sbyte* p)
+        internal static unsafe uint NarrowStringLength(sbyte* p)
         {
             sbyte* end = p;
             while (*end != 0)
@@ -343,7 +343,7 @@ namespace ObtaNix
             return (uint)(end - p);
         }
 
-        internal static int aoc(VI_TPos pPos1, VI_TPos pPos2)
+        internal static int TPosGreater(VI_TPos pPos1, VI_TPos pPos2)
         {
             // Returns 1 only when the second position comes strictly before the first, and 0 when
             // they are equal or in order.
@@ -352,7 +352,7 @@ namespace ObtaNix
             return 0;
         }
 
-        internal static VI_TRange aod(VI_TPos posBeg, VI_TPos posEnd, garvetia.TextRangeType rngt)
+        internal static VI_TRange MakeTextRange(VI_TPos posBeg, VI_TPos posEnd, garvetia.TextRangeType rngt)
         {
             VI_TRange range = default(VI_TRange);
             range.posBeg = posBeg;
@@ -361,7 +361,7 @@ namespace ObtaNix
             return range;
         }
 
-        internal static garvetia.ECharClass aoe(sbyte c)
+        internal static garvetia.ECharClass CharClassFromChar(sbyte c)
         {
             switch (c)
             {
@@ -386,12 +386,12 @@ namespace ObtaNix
             return garvetia.ECharClass.None;
         }
 
-        internal static bool aof(byte c, byte first, byte last)
+        internal static bool CharInRange(byte c, byte first, byte last)
         {
             return c >= first && c <= last;
         }
 
-        internal static bool aog(garvetia.ECharClass cc, sbyte ch)
+        internal static bool CharClassMatches(garvetia.ECharClass cc, sbyte ch)
         {
             byte uch = (byte)ch;
             bool isDigit = uch >= '0' && uch <= '9';
@@ -422,7 +422,7 @@ namespace ObtaNix
                     return isPrint && !isDigit;
                 case garvetia.ECharClass.Space:
                     // Only space and tab count as space; the line break is handled by the atom's
-                    // own flag in aoh.
+                    // own flag in CharClassAtomMatches.
                     return ch == ' ' || ch == '\t';
                 case garvetia.ECharClass.Digit:
                     return isDigit;
@@ -453,19 +453,19 @@ namespace ObtaNix
             return false;
         }
 
-        internal static unsafe bool aoh(garvetia.TCharClassAtom* self, sbyte ch)
+        internal static unsafe bool CharClassAtomMatches(garvetia.TCharClassAtom* self, sbyte ch)
         {
             byte* atom = (byte*)self;
             // Byte 5 of the atom lets a newline match whatever the class or negation is.
             if (atom[5] != 0 && ch == '\n')
                 return true;
-            bool match = aog(*(garvetia.ECharClass*)atom, ch);
+            bool match = CharClassMatches(*(garvetia.ECharClass*)atom, ch);
             // Byte 4 is a negation flag; XOR with the match result inverts it when the flag is
             // set.
             return (atom[4] ^ (match ? 1 : 0)) != 0;
         }
 
-        internal static garvetia.ESpecialChar aok(sbyte ch)
+        internal static garvetia.ESpecialChar SpecialCharFromChar(sbyte ch)
         {
             switch (ch)
             {
@@ -489,12 +489,12 @@ namespace ObtaNix
             return garvetia.ESpecialChar.None;
         }
 
-        internal static unsafe VSHub.TenCoreRTV.gvcol_t* aom(VSHub.TenCoreRTV.gvcol_t* self)
+        internal static unsafe VSHub.TenCoreRTV.gvcol_t* GVColInit(VSHub.TenCoreRTV.gvcol_t* self)
         {
             return self;
         }
 
-        internal static unsafe void* aoo(garvetia.search_t* self, uint flags)
+        internal static unsafe void* SearchDelete(garvetia.search_t* self, uint flags)
         {
             // The buffer sits 4 bytes into the search object; only that buffer is freed, and the
             // object itself is deleted only when bit 0 of flags is set.
@@ -506,7 +506,7 @@ namespace ObtaNix
             return (void*)self;
         }
 
-        internal static unsafe void aoq(garvetia.search_t* self)
+        internal static unsafe void SearchDestroy(garvetia.search_t* self)
         {
             garvetia.dt* buffer = (garvetia.dt*)((byte*)self + 4);
             cwt(*(void**)buffer);
@@ -536,19 +536,19 @@ namespace ObtaNix
             return self;
         }
 
-        internal static unsafe garvetia.au* aov(garvetia.au* self)
+        internal static unsafe garvetia.au* AnsiStrInit(garvetia.au* self)
         {
             ((int*)self)[0] = 0;
             ((int*)self)[1] = 0;
             return self;
         }
 
-        internal static unsafe char* aow(garvetia.bj* self)
+        internal static unsafe char* GetWideBufferChars(garvetia.bj* self)
         {
             return *(char**)self;
         }
 
-        internal static unsafe void aox(garvetia.dt* self)
+        internal static unsafe void ByteArrayFree(garvetia.dt* self)
         {
             cwt(*(void**)self);
             *(void**)self = null;
@@ -556,9 +556,9 @@ namespace ObtaNix
 
         [SecuritySafeCritical]
         [DebuggerStepThrough]
-        internal static unsafe bm* aoz(bm* self)
+        internal static unsafe bm* AllocGCHandle(bm* self)
         {
-            // Allocates an empty handle so that apa can set its target later; the handle's pointer
+            // Allocates an empty handle so that SetBufAccess can set its target later; the handle's pointer
             // form is what the object stores.
             IntPtr handle = TenHandle.ToIntPtr(TenHandle.Alloc(null));
             *(void**)self = handle.ToPointer();
@@ -567,9 +567,9 @@ namespace ObtaNix
 
         [SecurityCritical]
         [DebuggerStepThrough]
-        internal static unsafe bm* apa(bm* self, VI_BufPtr t)
+        internal static unsafe bm* SetBufAccess(bm* self, VI_BufPtr t)
         {
-            // The handle must have been created by aoz; this only changes the target and never
+            // The handle must have been created by AllocGCHandle; this only changes the target and never
             // allocates or frees.
             TenHandle handle = TenHandle.FromIntPtr(new IntPtr(*(void**)self));
             handle.Target = t;
@@ -584,33 +584,33 @@ namespace ObtaNix
         /// <summary>
         /// The position is the start of the given line, column 0.
         /// </summary>
-        internal static unsafe pos_t* apd(garvetia.y* self, pos_t* result, uint line)
+        internal static unsafe pos_t* PosFromLine(garvetia.y* self, pos_t* result, uint line)
         {
             ((uint*)result)[0] = line;
             ((uint*)result)[1] = 0;
             return result;
         }
 
-        internal static unsafe pos_t* ape(garvetia.y* self, pos_t* result, uint line, uint col)
+        internal static unsafe pos_t* PosFromLineCol(garvetia.y* self, pos_t* result, uint line, uint col)
         {
             ((uint*)result)[0] = line;
             ((uint*)result)[1] = col;
             return result;
         }
 
-        internal static unsafe bool apg(pos_t* self, pos_t* other)
+        internal static unsafe bool PosEquals(pos_t* self, pos_t* other)
         {
             return ((uint*)self)[0] == ((uint*)other)[0] && ((uint*)self)[1] == ((uint*)other)[1];
         }
 
-        internal static unsafe bool aph(pos_t* self, pos_t* other)
+        internal static unsafe bool PosLessThan(pos_t* self, pos_t* other)
         {
             uint* lhs = (uint*)self;
             uint* rhs = (uint*)other;
             return lhs[0] < rhs[0] || (lhs[0] == rhs[0] && lhs[1] < rhs[1]);
         }
 
-        internal static unsafe bool api(pos_t* self, pos_t* other)
+        internal static unsafe bool PosLessOrEqual(pos_t* self, pos_t* other)
         {
             uint* lhs = (uint*)self;
             uint* rhs = (uint*)other;
@@ -618,12 +618,12 @@ namespace ObtaNix
             return lhs[0] < rhs[0] || (lhs[0] == rhs[0] && lhs[1] <= rhs[1]);
         }
 
-        internal static unsafe garvetia.dq* apl(garvetia.ViCore* self)
+        internal static unsafe garvetia.dq* CoreGetOptions(garvetia.ViCore* self)
         {
             return (garvetia.dq*)((byte*)self + 4628);
         }
 
-        internal static unsafe uint apm(garvetia.dv* self)
+        internal static unsafe uint InlineWideStrLength(garvetia.dv* self)
         {
             char* start = (char*)self;
             char* end = start;
@@ -632,13 +632,13 @@ namespace ObtaNix
             return (uint)(end - start);
         }
 
-        internal static unsafe garvetia.ViPerViewMemory* apn(garvetia.ViPerViewMemory* self)
+        internal static unsafe garvetia.ViPerViewMemory* PerViewMemoryInit(garvetia.ViPerViewMemory* self)
         {
             *(int*)self = 0;
             return self;
         }
 
-        internal static unsafe garvetia.du* apq(garvetia.du* self)
+        internal static unsafe garvetia.du* InitSubmatches(garvetia.du* self)
         {
             int* items = (int*)((byte*)self + 16);
             items[0] = 0;
@@ -647,7 +647,7 @@ namespace ObtaNix
             return self;
         }
 
-        internal static unsafe void apr(garvetia.du* self)
+        internal static unsafe void FreeSubmatches(garvetia.du* self)
         {
             garvetia.dx* items = (garvetia.dx*)((byte*)self + 16);
             cwt(*(void**)items);
@@ -659,14 +659,14 @@ namespace ObtaNix
             return self;
         }
 
-        internal static unsafe bool apu(garvetia.ViString* self)
+        internal static unsafe bool ViStringIsValid(garvetia.ViString* self)
         {
             // A view is valid unless it claims characters but has a null pointer; an empty view
             // with a null pointer is valid.
             return !(((uint*)self)[1] != 0 && *(void**)self == null);
         }
 
-        internal static unsafe bool apv(garvetia.ViString* self, uint pos)
+        internal static unsafe bool ViStringIsValidPos(garvetia.ViString* self, uint pos)
         {
             // The end position, equal to the length, is accepted so that one-past-the-end can be
             // addressed.
@@ -691,13 +691,13 @@ namespace ObtaNix
             return result;
         }
 
-        internal static unsafe garvetia.dv* aqa(garvetia.dv* self)
+        internal static unsafe garvetia.dv* InlineWideStrInit(garvetia.dv* self)
         {
             *(short*)self = 0;
             return self;
         }
 
-        internal static unsafe garvetia.ViString* aqb(garvetia.dv* self, garvetia.ViString* view)
+        internal static unsafe garvetia.ViString* InlineWideStrView(garvetia.dv* self, garvetia.ViString* view)
         {
             char* start = (char*)self;
             char* end = start;
@@ -708,7 +708,7 @@ namespace ObtaNix
             return view;
         }
 
-        internal static unsafe garvetia.dx* aqd(garvetia.dx* self)
+        internal static unsafe garvetia.dx* SubmatchArrayInit(garvetia.dx* self)
         {
             ((int*)self)[0] = 0;
             ((int*)self)[1] = 0;
@@ -716,13 +716,13 @@ namespace ObtaNix
             return self;
         }
 
-        internal static unsafe void aqe(garvetia.dx* self)
+        internal static unsafe void SubmatchArrayFree(garvetia.dx* self)
         {
             cwt(*(void**)self);
             *(void**)self = null;
         }
 
-        internal static unsafe garvetia.dt* aqg(garvetia.dt* self)
+        internal static unsafe garvetia.dt* ByteArrayInit(garvetia.dt* self)
         {
             ((int*)self)[0] = 0;
             ((int*)self)[1] = 0;
@@ -730,7 +730,7 @@ namespace ObtaNix
             return self;
         }
 
-        internal static unsafe char* aqh(garvetia.dv* self)
+        internal static unsafe char* InlineWideStrChars(garvetia.dv* self)
         {
             return (char*)self;
         }
