@@ -360,7 +360,7 @@ unsafe partial class Module1
 	/// Otherwise the flag at 44 is set for a count of 2 or more and the flag at 93 only for a count
 	/// of 0. A count of 1 sets neither.
 	/// </summary>
-	internal static void garvetia_fw_UpdateFrameMode(garvetia.ViMoves* _this)
+	internal static void garvetia_ViMoves_UpdateFrameMode(garvetia.ViMoves* _this)
 	{
 		if (*((byte*)_this + 96) != 0)
 		{
@@ -723,7 +723,7 @@ unsafe partial class Module1
 
 	internal static void gp_Flush(garvetia.gp* _this)
 	{
-		cl_Flush((garvetia.ViCore*)*(int*)_this);
+		ViCore_Flush((garvetia.ViCore*)*(int*)_this);
 	}
 
 	internal static garvetia.gc* gp_GetHistoryStack(garvetia.gp* _this)
@@ -997,13 +997,13 @@ unsafe partial class Module1
 	}
 
 	[return: MarshalAs(UnmanagedType.U1)]
-	internal static bool garvetia_m_operator_lt(garvetia.ViString* m_this, uint pos)
+	internal static bool garvetia_ViString_operator_lt(garvetia.ViString* m_this, uint pos)
 	{
 		return pos < (uint)*(int*)((byte*)m_this + 4);
 	}
 
 	[return: MarshalAs(UnmanagedType.U1)]
-	internal static bool cl_HasRegChar(garvetia.ViCore* _this)
+	internal static bool ViCore_HasRegChar(garvetia.ViCore* _this)
 	{
 		return *((byte*)_this + 4613) != 0;
 	}
@@ -1011,7 +1011,7 @@ unsafe partial class Module1
 	/// <summary>
 	/// Same three writes as gp_SetRegChar but on the register set directly; keep the two in step.
 	/// </summary>
-	internal static void cl_SetRegCharByKey(garvetia.ViCore* _this, sbyte ch)
+	internal static void ViCore_SetRegCharByKey(garvetia.ViCore* _this, sbyte ch)
 	{
 		*(sbyte*)((byte*)_this + 4613) = 1;
 		*(sbyte*)((byte*)_this + 4614) = ch;
