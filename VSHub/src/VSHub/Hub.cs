@@ -471,8 +471,8 @@ namespace VSHub
 		public unsafe void EnterInsertMode()
 		{
 			ViCore* pViCore = m_pViCore;
-			// The caret and cursor are switched only when the
-			// core is not already in that mode, so repeated calls are no-ops.
+			// The caret and cursor are switched only when the core is not already in that mode, so
+			// repeated calls are no-ops.
 			if (pViCore->mode != (int)ViMode.VI_MODE_INSERT)
 			{
 			    CommonFuncs.EnterInsertMode(pViCore, false);
@@ -487,8 +487,7 @@ namespace VSHub
 		public unsafe void EnterNormalMode()
 		{
 			ViCore* pViCore = m_pViCore;
-			// The mode is written before the
-			// visual state is reset and the caret type is refreshed.
+			// The mode is written before the visual state is reset and the caret type is refreshed.
 			if (pViCore->mode != (int)ViMode.VI_MODE_NORMAL)
 			{
 				pViCore->mode = (int)ViMode.VI_MODE_NORMAL;
